@@ -1,0 +1,3 @@
+namespace ValroNor;
+
+internal sealed record PageChoice(PageMode Mode, List<(int First, int Last)> Ranges);
