@@ -52,7 +52,7 @@ internal static class BgRemoval
         // With Gray8 a row is one byte per pixel, so the stride equals Size.
         var image = BitmapSource.Create(Size, Size, 96, 96, System.Windows.Media.PixelFormats.Gray8, null, mask, Size);
         var encoder = new PngBitmapEncoder();
-        encoder.Frames.Add(BitmapFrame.Create(image));
+        encoder.Frames.Add(System.Windows.Media.Imaging.BitmapFrame.Create(image));
         using var stream = File.Create(path);
         encoder.Save(stream);
     }

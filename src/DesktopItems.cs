@@ -11,7 +11,7 @@ internal static class DesktopItems
     /// Top-level entries of Desktop + Public\Desktop, folders included. Hidden and system items, desktop.ini,
     /// Office lock files and uninstallers are skipped.
     /// </summary>
-    public static List<(string Name, string Target)> Find()
+    public static List<(string Name, string Path)> Find()
     {
         // Tests can point this at other folders instead of the two real desktops.
         var roots = TestFolders ?? new[]

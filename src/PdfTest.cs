@@ -103,7 +103,7 @@ internal static class PdfTest
             Check(mergedPages == 6 && Path.GetFileName(merged) == "2 먼저 외 2개 (합침).pdf" && size == "450x450",
                 $"merge 3 → {Path.GetFileName(merged)} {mergedPages} pages, first page is 「2 먼저」 ({size}) in {sw.ElapsedMilliseconds} ms — {LastNote()}");
             // -------------------------------------------------------------- 3. each page on its own
-            var each = Run("split", [a], Job(pages: new PageChoice(PageMode.Each, [])));
+            var each = Run("split", [a], Job(pages: new PageChoice(PageMode.EachPage, [])));
             var eachFiles = Directory.GetFiles(each).Select(Path.GetFileName).OrderBy(x => x!).ToArray();
             Check(eachFiles.Length == 3 && eachFiles[0] == "가 문서-01.pdf" && Directory.GetFiles(each).All(f => Count(f) == 1),
                 "split each page → " + Path.GetFileName(each) + "\\" + string.Join(", ", eachFiles));
@@ -273,7 +273,7 @@ internal static class PdfTest
                         steps.Add($"rotate {sw3.ElapsedMilliseconds}ms");
                         // long documents are not split page by page
                         if (pages > 1 && pages <= 60)
-                        { if (Directory.GetFiles(Run("split", [src], Job(pages: new PageChoice(PageMode.Each, [])))).Length != pages) throw new Exception("split count"); steps.Add("split ok"); }
+                        { if (Directory.GetFiles(Run("split", [src], Job(pages: new PageChoice(PageMode.EachPage, [])))).Length != pages) throw new Exception("split count"); steps.Add("split ok"); }
                         ok++;
                         Line("  ok   " + Path.GetFileName(rawPath) + ": " + string.Join(", ", steps));
                     }

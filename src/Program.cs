@@ -621,7 +621,7 @@ static class Program
         double progress = 0;
         int finished = 0;
         // Extraction: each archive once, however many of its parts were picked
-        bool archives = option.Kind is ActionKind.ExtractHere or ActionKind.ExtractToDesktop or ActionKind.ExtractElsewhere or ActionKind.ExtractSeparate or ActionKind.ExtractSkip;
+        bool archives = option.Kind is ActionKind.ExtractHere or ActionKind.ExtractToDesktop or ActionKind.ExtractElsewhere or ActionKind.ExtractSmart or ActionKind.ExtractToFolder;
         // Compress, "Make PDF" and HEIC folders take the whole batch in one call
         bool singleton = option.Kind is ActionKind.Compress or ActionKind.MakePdf or ActionKind.FolderToJpg;
         // PDF merge: several PDFs in, one PDF out - also a single run

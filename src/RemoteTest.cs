@@ -256,7 +256,7 @@ namespace ValroNor {
                 ? Directory.EnumerateFiles(pub).Count(f => f.EndsWith(".lnk", StringComparison.OrdinalIgnoreCase)) : 0;
             Log.Write($"test-remote programs: desktop {liveItems.Count} (public .lnk {publicBefore}), start menu {liveMenu.Count}");
             Ok("public desktop included", publicBefore == 0 || liveItems.Any(d => d.Path.StartsWith(pub, StringComparison.OrdinalIgnoreCase)));
-            Ok("no uninstallers", Enumerable.Concat(liveItems, liveMenu).All(d => !d.Name.Contains("제거") && !d.Name.Contains("uninstall", StringComparison.OrdinalIgnoreCase)));
+            Ok("no uninstallers", Enumerable.Concat<(string Name, string Path)>(liveItems, liveMenu).All(d => !d.Name.Contains("제거") && !d.Name.Contains("uninstall", StringComparison.OrdinalIgnoreCase)));
             Ok("start menu found", liveMenu.Count > 0);
 
             Log.Write($"test-remote done: {bad} failed");

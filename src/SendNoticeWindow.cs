@@ -24,8 +24,8 @@ internal sealed class SendNoticeWindow : Window
         BorderBrush = Ui.Track;
         BorderThickness = new Thickness(1);
 
-        var ok = Ui.Button("보내기", primary: true);
-        var no = Ui.Button("보내지 않기", primary: false);
+        var ok = Ui.Button("보내기", accent: true);
+        var no = Ui.Button("보내지 않기", accent: false);
         ok.IsDefault = true;
         no.IsCancel = true;
         ok.Click += (_, _) => DialogResult = true;

@@ -27,7 +27,7 @@ static class WebJobs
         { ".jpg", ".jpeg", ".png", ".webp" };
 
     public static async Task<WebResult> TranslateAsync(string text,
-        Action<double>? progress, CancellationToken ct)
+        Action<double>? progress, CancellationToken ct = default)
     {
         var r = await Recipes.GetAsync("translate");
         var vars = r.VarsFor(text);
@@ -63,7 +63,7 @@ static class WebJobs
     /// 파일을 번역합니다. 글 문서(.hwp, .txt 등)는 글을 읽어 번역하고, 문서·사진은 사이트에 올려
     /// 번역된 파일을 원본 옆에 "(번역)"을 붙인 이름으로 저장합니다.
     /// </summary>
-    public static async Task<WebResult> TranslateFileAsync(string path, CancellationToken ct)
+    public static async Task<WebResult> TranslateFileAsync(string path, CancellationToken ct = default)
     {
         string ext = Path.GetExtension(path);
         long size = new FileInfo(path).Length;
@@ -170,7 +170,7 @@ static class WebJobs
     // ── 맞춤법 검사 ──
 
     public static async Task<WebResult> SpellAsync(string text,
-                                                   Action<double>? progress, CancellationToken ct)
+                                                   Action<double>? progress, CancellationToken ct = default)
     {
         var r = await Recipes.GetAsync("spell");
         var pieces = r.Split(text);
@@ -184,7 +184,7 @@ static class WebJobs
             // Blank pieces are copied unchanged and never sent to the site.
             if (core.Length == 0) { corrected.Append(piece); continue; }
 
-            var raw = await WebEngine.Shared.RunPieceAsync(r, core, new(), ct);
+            var raw = await WebEngine.Shared.RunPieceAsync(r, core, new Dictionary<string, string>(), ct);
             var (fixedCore, found) = ReadMarked(raw);
 
             // 앞뒤 공백은 원문의 것을 씁니다.

@@ -1,0 +1,3 @@
+namespace ValroNor;
+
+internal enum DictKind { Korean, English, Mini }

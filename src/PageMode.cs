@@ -1,0 +1,3 @@
+namespace ValroNor;
+
+internal enum PageMode { EachPage, Ranges, Remove }

@@ -1,0 +1,3 @@
+namespace ValroNor;
+
+internal enum PickerLayout { Drag, Hold, Shake, Auto }
