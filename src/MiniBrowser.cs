@@ -1,0 +1,281 @@
+using System.Text.Json;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Input;
+using System.Windows.Media;
+using Microsoft.Web.WebView2.Core;
+using Microsoft.Web.WebView2.Wpf;
+
+namespace ValroNor;
+
+/// <summary>
+/// A small visible browser window for the pages a person reads for themselves: translation, the
+/// speller, the dictionaries, Naver's answer boxes and the speed test. WebEngine is the hidden one
+/// that reads pages for the web jobs; the two share nothing.
+/// </summary>
+/// <remarks>
+/// Only the listed hosts open here; any other navigation, a link or a pop-up, is cancelled. Kept
+/// free of WPF types until a window is built, so IsAllowed works where WPF does not.
+/// </remarks>
+internal static class MiniBrowser
+{
+    // The recipe pages (as WebEngine lists them), the dictionaries and the speed test.
+    private static readonly string[] Hosts =
+    {
+        "translate.google.co.kr", "translate.google.com",
+        "search.naver.com", "m.search.naver.com",
+        "ko.dict.naver.com", "en.dict.naver.com", "m.dict.naver.com",
+        "fast.com",
+    };
+
+    private const string NaverSearch = "https://search.naver.com/search.naver?where=nexearch&query=";
+
+    /// <summary>
+    /// Needs an absolute https address whose host exactly matches a listed one, ignoring case, so
+    /// a look-alike such as search.naver.com.evil.com is refused.
+    /// </summary>
+    public static bool IsAllowed(string? url)
+        => Uri.TryCreate(url, UriKind.Absolute, out var u) && u.Scheme == "https"
+           && Hosts.Contains(u.Host, StringComparer.OrdinalIgnoreCase);
+
+    // One mini browser at a time: a new page closes the window of the previous one.
+    private static Window? _window;
+    private static WebView2? _web;
+    // Whether the page just opened has loaded (and, for the speller, taken the text).
+    private static Task<bool> _page = Task.FromResult(false);
+    // Every window shares one browser profile; created on first use, again after a failure.
+    private static Task<CoreWebView2Environment>? _env;
+
+    public static void Open(string title, string url, string? query = null)
+    {
+        var web = Show(title, 520, 720, query);
+        _page = Guard(() => NavigateAsync(web, url));
+    }
+
+    /// <summary>Google Translate with the text, into English when it is mostly Korean, otherwise into Korean.</summary>
+    public static void OpenTranslate(string text)
+    {
+        var web = Show("번역", 600, 640, null);
+        _page = Guard(async () =>
+        {
+            // The recipe decides the page and the direction (Recipe.MostlyHangul through VarsFor).
+            // The text travels in the address, so only its first piece goes: what one page of the
+            // recipe takes.
+            var r = await Recipes.GetAsync("translate");
+            return await NavigateAsync(web, r.Fill(r.OpenUrl ?? r.Url, r.Split(text)[0], r.VarsFor(text)));
+        });
+    }
+
+    /// <summary>The Naver speller page of the "spell" recipe, with the text put in its box and checked.</summary>
+    public static void OpenSpeller(string text)
+    {
+        var web = Show("맞춤법 검사", 600, 720, null);
+        _page = Guard(async () =>
+        {
+            var r = await Recipes.GetAsync("spell");
+            // The box takes one piece of the recipe (the speller's own limit).
+            var piece = r.Split(text)[0];
+            if (!await NavigateAsync(web, r.Fill(r.Url, piece, r.VarsFor(text)))) return false;
+            // Nothing copied: the empty speller is what there is to show.
+            if (string.IsNullOrWhiteSpace(text)) return true;
+            // The box is drawn by the page's own script after the load.
+            var hasBox = "!!document.querySelector(" + JsonSerializer.Serialize(r.InputSelector) + ")";
+            var until = DateTime.UtcNow.AddMilliseconds(r.TimeoutMs);
+            while (JsonSerializer.Deserialize<bool?>(await web.CoreWebView2.ExecuteScriptAsync(hasBox)) != true)
+            {
+                if (DateTime.UtcNow > until) return false;
+                await Task.Delay(150);
+            }
+            await web.CoreWebView2.ExecuteScriptAsync(FillScript(r, piece));
+            return true;
+        });
+    }
+
+    /// <summary>The Naver dictionary with the word looked up; no word opens the empty dictionary.</summary>
+    public static void OpenDictionary(DictKind kind, string? word)
+    {
+        var (title, home, width, height) = kind switch
+        {
+            DictKind.Korean => ("국어사전", "https://ko.dict.naver.com/", 560.0, 720.0),
+            DictKind.English => ("영어사전", "https://en.dict.naver.com/", 560.0, 720.0),
+            // The mobile all-in-one dictionary fits the small window.
+            _ => ("작은 사전", "https://m.dict.naver.com/", 380.0, 560.0),
+        };
+        word = word?.Trim();
+        var url = string.IsNullOrEmpty(word) ? home : home + "#/search?query=" + Uri.EscapeDataString(word);
+        var web = Show(title, width, height, null);
+        _page = Guard(() => NavigateAsync(web, url));
+    }
+
+    /// <summary>A new visible window with no page, for the close test.</summary>
+    public static void OpenBlankForTest()
+    {
+        Show("미니 브라우저", 520, 720, null);
+        _page = Task.FromResult(false);
+    }
+
+    /// <summary>
+    /// Waits waitMs for the page just opened to load and show its answer, then writes what the
+    /// window shows to png. False when no page loaded, the window is gone or the capture failed.
+    /// </summary>
+    public static async Task<bool> CaptureAsync(string png, int waitMs)
+    {
+        var (web, page) = (_web, _page);
+        await Task.Delay(waitMs);
+        // A page still loading after waitMs counts as not loaded.
+        if (web?.CoreWebView2 is null || !page.IsCompleted || !page.Result || web != _web) return false;
+        try
+        {
+            using var f = File.Create(png);
+            await web.CoreWebView2.CapturePreviewAsync(CoreWebView2CapturePreviewImageFormat.Png, f);
+            return true;
+        }
+        catch (Exception e) { Log.Write("mini browser: capture failed (" + e.GetType().Name + ")"); return false; }
+    }
+
+    /// <summary>Closes the previous mini browser and opens a new one, bottom right, in front.</summary>
+    private static WebView2 Show(string title, double width, double height, string? query)
+    {
+        _window?.Close();
+        var web = new WebView2();
+        var w = new Window
+        {
+            Title = "퀵클릭 — " + title,
+            // Without the system caption, the bar built below is the only way to drag or close.
+            WindowStyle = WindowStyle.None,
+            ResizeMode = ResizeMode.NoResize,
+            Topmost = true,
+            ShowInTaskbar = true,
+            Width = width,
+            Height = height,
+            Background = Ui.Panel,
+            BorderBrush = Ui.Track,
+            BorderThickness = new Thickness(1),
+        };
+        Ui.PlaceBottomRight(w);
+
+        var bar = new DockPanel { Margin = new Thickness(14, 8, 8, 6) };
+        var x = Ui.CloseX(w.Close, 12, "닫기 (Esc)");
+        // Pressing on the ✕ must not start a drag of the bar, which would swallow the release
+        // that closes.
+        x.MouseLeftButtonDown += (_, e) => e.Handled = true;
+        DockPanel.SetDock(x, Dock.Right);
+        bar.Children.Add(x);
+        if (query != null)
+        {
+            // What was searched stays in a box, so another Naver search opens in the same window.
+            var box = new TextBox
+            {
+                Text = query, Width = 170, FontFamily = Ui.Font, FontSize = 13, Padding = new Thickness(6, 3, 6, 3),
+                Margin = new Thickness(8, 0, 4, 0), VerticalAlignment = VerticalAlignment.Center,
+                Background = Ui.Frozen(Color.FromRgb(0x25, 0x27, 0x2E)), Foreground = Ui.Text, CaretBrush = Ui.Text,
+                BorderBrush = Ui.Track, ToolTip = "네이버 검색 (Enter)",
+            };
+            box.KeyDown += (_, e) =>
+            {
+                if (e.Key != Key.Enter || string.IsNullOrWhiteSpace(box.Text)) return;
+                _page = Guard(() => NavigateAsync(web, NaverSearch + Uri.EscapeDataString(box.Text.Trim())));
+            };
+            DockPanel.SetDock(box, Dock.Right);
+            bar.Children.Add(box);
+        }
+        bar.Children.Add(new TextBlock
+        {
+            Text = title, FontFamily = Ui.Font, FontSize = 15, FontWeight = FontWeights.SemiBold,
+            Foreground = Ui.Text, VerticalAlignment = VerticalAlignment.Center, TextTrimming = TextTrimming.CharacterEllipsis,
+        });
+        // DragMove throws unless the left button is down.
+        bar.MouseLeftButtonDown += (_, e) => { if (e.ButtonState == MouseButtonState.Pressed) try { w.DragMove(); } catch { } };
+
+        var root = new DockPanel();
+        DockPanel.SetDock(bar, Dock.Top);
+        root.Children.Add(bar);
+        root.Children.Add(web);
+        w.Content = root;
+
+        // The WebView2 control passes Esc on to the window as a key event even while the page has
+        // the focus, so one handler covers both.
+        w.PreviewKeyDown += (_, e) => { if (e.Key == Key.Escape) w.Close(); };
+        // Every new core gets the host check before its first navigation.
+        web.CoreWebView2InitializationCompleted += (_, e) => { if (e.IsSuccess) KeepToHosts(web.CoreWebView2); };
+        w.Closed += (_, _) =>
+        {
+            web.Dispose();
+            if (_window == w) { _window = null; _web = null; }
+        };
+        _window = w;
+        _web = web;
+        w.Show();
+        w.Activate();
+        return web;
+    }
+
+    private static void KeepToHosts(CoreWebView2 core)
+    {
+        var s = core.Settings;
+        s.AreDevToolsEnabled = false;
+        s.IsStatusBarEnabled = false;
+        // Redirects pass through NavigationStarting as well, so a listed page cannot lead away.
+        core.NavigationStarting += (_, e) =>
+        {
+            if (IsAllowed(e.Uri)) return;
+            e.Cancel = true;
+            Log.Write("mini browser: navigation off the list cancelled");
+        };
+        // A pop-up to a listed page opens in this window; any other is dropped.
+        core.NewWindowRequested += (_, e) =>
+        {
+            e.Handled = true;
+            if (IsAllowed(e.Uri)) core.Navigate(e.Uri);
+        };
+    }
+
+    /// <summary>True once the page has loaded; a failed load, a cancelled one or 20 s without an end give false.</summary>
+    private static async Task<bool> NavigateAsync(WebView2 web, string url)
+    {
+        if (web.CoreWebView2 is null)
+        {
+            if (_env is null || _env.IsFaulted)
+                _env = CoreWebView2Environment.CreateAsync(userDataFolder: Path.Combine(AppData.Dir, "MiniBrowser"));
+            await web.EnsureCoreWebView2Async(await _env);
+        }
+        var core = web.CoreWebView2;
+        var done = new TaskCompletionSource<bool>();
+        void OnDone(object? s, CoreWebView2NavigationCompletedEventArgs e) => done.TrySetResult(e.IsSuccess);
+        core.NavigationCompleted += OnDone;
+        try
+        {
+            core.Navigate(url);
+            return await Task.WhenAny(done.Task, Task.Delay(20000)) == done.Task && done.Task.Result;
+        }
+        finally { core.NavigationCompleted -= OnDone; }
+    }
+
+    /// <summary>
+    /// The page work runs on its own after Open returns, so a failure (no WebView2 runtime, the
+    /// window closed while loading) is logged here by type and read as a page that did not load.
+    /// </summary>
+    private static async Task<bool> Guard(Func<Task<bool>> load)
+    {
+        try { return await load(); }
+        catch (Exception e) { Log.Write("mini browser: page failed (" + e.GetType().Name + ")"); return false; }
+    }
+
+    // Types the text into the recipe's box the way WebEngine does: the native value setter and the
+    // events a page listens for, then the recipe's check button.
+    private static string FillScript(Recipe r, string text) =>
+        $$"""
+        (() => {
+          const box = document.querySelector({{JsonSerializer.Serialize(r.InputSelector)}});
+          box.focus();
+          const proto = box.tagName === 'TEXTAREA' ? HTMLTextAreaElement.prototype : HTMLInputElement.prototype;
+          Object.getOwnPropertyDescriptor(proto, 'value').set.call(box, {{JsonSerializer.Serialize(text)}});
+          box.dispatchEvent(new Event('input', { bubbles: true }));
+          box.dispatchEvent(new Event('change', { bubbles: true }));
+          box.dispatchEvent(new KeyboardEvent('keyup', { bubbles: true }));
+          const go = {{JsonSerializer.Serialize(r.SubmitSelector)}};
+          if (go) document.querySelector(go)?.click();
+          return true;
+        })()
+        """;
+}
