@@ -239,7 +239,7 @@ internal static class MiniBrowser
                 _env = CoreWebView2Environment.CreateAsync(userDataFolder: Path.Combine(AppData.Dir, "MiniBrowser"));
             await web.EnsureCoreWebView2Async(await _env);
         }
-        var core = web.CoreWebView2;
+        var core = web.CoreWebView2!;
         var done = new TaskCompletionSource<bool>();
         void OnDone(object? s, CoreWebView2NavigationCompletedEventArgs e) => done.TrySetResult(e.IsSuccess);
         core.NavigationCompleted += OnDone;
