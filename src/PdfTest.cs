@@ -153,7 +153,7 @@ internal static class PdfTest
             string locked = Run("lock", [a], Job(), secret: "비번 123!");
             bool sealed_ = false;
             try { Count(locked); } catch (Pdfium.OpenException ex) { sealed_ = ex.NeedsPassword; }
-            Check(sealed_ && Count(locked, "") == 3 && PdfTools.LooksLocked(locked) && !PdfTools.LooksLocked(a),
+            Check(sealed_ && Count(locked, "비번 123!") == 3 && PdfTools.LooksLocked(locked) && !PdfTools.LooksLocked(a),
                 "lock → " + Path.GetFileName(locked) + ": no open without the password, opens with it (AES-256)");
             Check(FileActions.GridFor([locked])[6]?.Option?.Arg == "unlock", "locked PDF shows ↙ 비밀번호 풀기");
             Check(Run("lock", [locked], Job(), secret: "x") == null, "lock on a locked PDF: left alone — " + LastNote());
@@ -221,7 +221,7 @@ internal static class PdfTest
             string barredOut = Run("compress", [barred], Job(pw: (_, _) => "비번 123!"));
             bool stillLocked = false;
             try { Count(barredOut); } catch (Pdfium.OpenException ex) { stillLocked = ex.NeedsPassword; }
-            Check(stillLocked && Count(barredOut, "") == 1 && new FileInfo(barredOut).Length < new FileInfo(barred).Length / 2,
+            Check(stillLocked && Count(barredOut, "비번 123!") == 1 && new FileInfo(barredOut).Length < new FileInfo(barred).Length / 2,
                 $"shrink a locked PDF: keeps its password ({new FileInfo(barred).Length / 1024} KB → {new FileInfo(barredOut).Length / 1024} KB)");
 
             // -------------------------------------------------------------- 10. cancel mid-way: nothing left behind

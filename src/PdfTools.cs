@@ -442,7 +442,7 @@ static class PdfTools
     // -------------------------------------------------------------------
     // Split
 
-    public static List<(int, int)>? ParseRanges(string text, int count, out string? error)
+    public static List<(int First, int Last)>? ParseRanges(string text, int count, out string? error)
     {
         error = null;
         var ranges = new List<(int, int)>();

@@ -110,7 +110,7 @@ static partial class Pdfium
 
         Doc() { }
 
-        public static Doc Open(string path, string password)
+        public static Doc Open(string path, string? password = null)
         {
             lock (Gate) return OpenCore(path, password);
         }
