@@ -162,7 +162,7 @@ internal sealed class CountWindow : ToolWindow
         Recount();
 
         var panel = new StackPanel();
-        panel.Children.Add(Ui.Label("복사한 글을 세었어요. 고치거나 붙여 넣으면 다시 세요.", 12.5, Ui.Dim));
+        panel.Children.Add(Ui.Label("복사한 글을 세었어요. 고치거나 붙여 넣으면 다시 세어요.", 12.5, Ui.Dim));
         panel.Children.Add(box);
         panel.Children.Add(numbers);
         Body.Content = panel;
