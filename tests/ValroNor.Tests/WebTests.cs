@@ -41,4 +41,22 @@ public class WebTests
         Assert.All(pieces.SkipLast(1), p => Assert.EndsWith("\n", p));
         Assert.Equal(big, string.Concat(pieces));
     }
+
+    [Fact]
+    public void SpellingResultGivesTheFixesAndAllOfThemGiveTheCorrectedText()
+    {
+        const string original = "아버지가방에들어가신다. 어의없는 일이 됬다.";
+        // The speller's answer as WebEngine reads it off the page, marks and all.
+        var (corrected, kinds) = WebJobs.ReadMarked(
+            """<em class="green_text">아버지가 방에</em> 들어가신다. <em class="red_text">어이없는</em> 일이 <em class="red_text">됐다</em>.""");
+        Assert.Equal("아버지가 방에 들어가신다. 어이없는 일이 됐다.", corrected);
+
+        var fixes = WebJobs.Diff(original, corrected, kinds);
+        Assert.Equal(3, fixes.Count);
+        Assert.Equal(("아버지가방에들어가신다.", "띄어쓰기"), (fixes[0].Original, fixes[0].Kind));
+        Assert.Equal(("어의없는", "어이없는", "맞춤법"), (fixes[1].Original, fixes[1].Suggestion, fixes[1].Kind));
+        // A fix covers whole space-separated words, so the last one keeps its period.
+        Assert.Equal("됐다.", fixes[2].Suggestion);
+        Assert.Equal(corrected, WebJobs.ApplyAll(original, fixes));
+    }
 }
