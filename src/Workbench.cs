@@ -381,6 +381,7 @@ internal sealed class Workbench : ToolWindow
         var ct = _cancel.Token;
         Func<string, Task<string[]>> one;
         IEnumerable<string> items = _files;
+        string? plugin = null;
         switch (_mode)
         {
             case "convert":
@@ -396,7 +397,6 @@ internal sealed class Workbench : ToolWindow
                 one = f => OnSta(() => Converter.ShrinkImage(f) is { } smaller ? new[] { smaller } : []);
                 break;
             case "erase":
-                string? plugin = null;
                 one = async f =>
                 {
                     plugin ??= await Plugins.Ensure(BgRemoval.Plugin,
@@ -440,7 +440,7 @@ internal sealed class Workbench : ToolWindow
 
         _busy = true;
         _run.IsEnabled = false;
-        if (_mode != "erase") Status("만드는 중…");
+        Status(_mode == "erase" ? "배경을 지우는 중…" : "만드는 중…");
         var made = new List<string>();
         int skipped = 0, failed = 0;
         string? reason = null;
@@ -461,6 +461,9 @@ internal sealed class Workbench : ToolWindow
                     // The type and the stack only: messages of file errors carry the file's path.
                     Log.Write($"workbench {_mode} failed: {e.GetType().Name}{e.StackTrace}");
                     if (e is UserMessageException && reason == null) reason = e.Message;
+                    // The plugin could not be had (offline, too old an app): the other pictures
+                    // would only wait for the same answer.
+                    if (_mode == "erase" && plugin == null) break;
                 }
             }
         }
@@ -588,7 +591,7 @@ internal sealed class Workbench : ToolWindow
                 continue;
             }
             // Strong enough that a face or a number cannot be read back, whatever the area's size.
-            var radius = Math.Max(4, Math.Max(x1 - x0, y1 - y0) / 12);
+            var radius = Math.Max(6, Math.Max(x1 - x0, y1 - y0) / 8);
             // Three box passes come close to a Gaussian blur.
             for (var pass = 0; pass < 3; pass++)
             {
@@ -735,7 +738,7 @@ internal sealed class Workbench : ToolWindow
         var photoPath = Converter.UniquePath(Path.Combine(dir, name + " (증명사진).jpg"));
         File.WriteAllBytes(photoPath, Photos.EncodeJpeg(photo, 95));
 
-        const double Gap = 3;   // mm between copies, room for the scissors
+        const double Gap = 2;   // mm between copies and at the edges, room for the scissors
         int sw = (int)Math.Round(SheetW / 25.4 * Dpi), sh = (int)Math.Round(SheetH / 25.4 * Dpi);
         var cols = (int)((SheetW - Gap) / (widthMm + Gap));
         var rows = (int)((SheetH - Gap) / (heightMm + Gap));
