@@ -10,7 +10,7 @@ internal static class SevenZipEngine
 {
     // 7-Zip's own 7z.exe and 7z.dll ship beside the app on Windows; elsewhere 7zz (Debian's
     // 7zip) or the older 7z comes from PATH.
-    private static readonly string Exe = OperatingSystem.IsWindows()
+    internal static readonly string Exe = OperatingSystem.IsWindows()
         ? Path.Combine(AppContext.BaseDirectory, "7z.exe")
         : new[] { "7zz", "7z" }.FirstOrDefault(name => (Environment.GetEnvironmentVariable("PATH") ?? "")
               .Split(Path.PathSeparator).Any(dir => File.Exists(Path.Combine(dir, name)))) ?? "7zz";
@@ -127,6 +127,8 @@ internal static class SevenZipEngine
         token.ThrowIfCancellationRequested();
         // 1 is a warning (say, data after the end of the archive): the work is done all the same.
         if (process.ExitCode > 1) throw new SevenZipException($"7-Zip ({process.ExitCode}): " + Wording(errors.Result, archive));
+        // A quick job ends before 7-Zip prints more than its first 0%.
+        progress?.Invoke(1);
         return text.ToString();
     }
 
