@@ -852,6 +852,8 @@ internal sealed class Workbench : ToolWindow
         {
             try { done.SetResult(work()); }
             catch (Exception e) { done.SetException(e); }
+            // A thread's dispatcher, and every picture made on it, stays in memory until it is shut down.
+            finally { System.Windows.Threading.Dispatcher.FromThread(Thread.CurrentThread)?.InvokeShutdown(); }
         })
         { IsBackground = true, Name = "workbench" };
         thread.SetApartmentState(ApartmentState.STA);
