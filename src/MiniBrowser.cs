@@ -123,7 +123,8 @@ internal static class MiniBrowser
         var (web, page) = (_web, _page);
         await Task.Delay(waitMs);
         // A page still loading after waitMs counts as not loaded.
-        if (web?.CoreWebView2 is null || !page.IsCompleted || !page.Result || web != _web) return false;
+        // The window check comes first: a closed window's control is disposed and throws when read.
+        if (web is null || web != _web || web.CoreWebView2 is null || !page.IsCompleted || !page.Result) return false;
         try
         {
             using var f = File.Create(png);
@@ -156,9 +157,6 @@ internal static class MiniBrowser
 
         var bar = new DockPanel { Margin = new Thickness(14, 8, 8, 6) };
         var x = Ui.CloseX(w.Close, 12, "닫기 (Esc)");
-        // Pressing on the ✕ must not start a drag of the bar, which would swallow the release
-        // that closes.
-        x.MouseLeftButtonDown += (_, e) => e.Handled = true;
         DockPanel.SetDock(x, Dock.Right);
         bar.Children.Add(x);
         if (query != null)
@@ -194,8 +192,9 @@ internal static class MiniBrowser
         w.Content = root;
 
         // The WebView2 control passes Esc on to the window as a key event even while the page has
-        // the focus, so one handler covers both.
-        w.PreviewKeyDown += (_, e) => { if (e.Key == Key.Escape) w.Close(); };
+        // the focus, so one handler covers both. The close waits until that event has finished
+        // routing: disposing the control inside its own key forwarding can throw.
+        w.PreviewKeyDown += (_, e) => { if (e.Key == Key.Escape) w.Dispatcher.BeginInvoke(w.Close); };
         // Every new core gets the host check before its first navigation.
         web.CoreWebView2InitializationCompleted += (_, e) => { if (e.IsSuccess) KeepToHosts(web.CoreWebView2); };
         w.Closed += (_, _) =>

@@ -59,7 +59,13 @@ internal sealed class ProgressWindow : Window
 
         // No title bar: dragging anywhere moves it.
         MouseLeftButtonDown += (_, e) => { if (e.ButtonState == MouseButtonState.Pressed) try { DragMove(); } catch { } };
-        PreviewKeyDown += (_, e) => { if (e.Key == Key.Escape) Cancel(); };
+        // Alt+F4 cancels as Esc does instead of closing: the job's timer would show the closed
+        // window again, which throws.
+        PreviewKeyDown += (_, e) =>
+        {
+            if (e.Key == Key.Escape) Cancel();
+            else if (e.SystemKey == Key.F4) { e.Handled = true; Cancel(); }
+        };
         SetValue(0);
     }
 

@@ -53,6 +53,8 @@ internal static class Ui
             HorizontalAlignment = HorizontalAlignment.Right, VerticalAlignment = VerticalAlignment.Top,
             Child = new TextBlock { Text = "✕", FontFamily = Font, FontSize = size, Foreground = Dim },
         };
+        // The press is kept from the title bars' DragMove, whose move loop would swallow the release.
+        x.MouseLeftButtonDown += (_, e) => e.Handled = true;
         x.MouseLeftButtonUp += (_, e) => { e.Handled = true; onClick(); };
         return x;
     }
