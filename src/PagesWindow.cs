@@ -42,8 +42,8 @@ internal static class PagesWindow
             Foreground = Ui.Text, Margin = new Thickness(0, 8, 0, 0), Cursor = Cursors.Hand,
         };
         var each = Choice($"한 쪽씩 모두 나누기 (PDF {pageCount}개)", true);
-        var ranges = Choice("적은 쪽끼리 나누기 (범위마다 PDF 하나)", false);
-        var remove = Choice("적은 쪽 빼기 (나머지로 PDF 하나)", false);
+        var ranges = Choice("입력한 쪽끼리 나누기 (범위마다 PDF 하나)", false);
+        var remove = Choice("입력한 쪽 빼기 (나머지로 PDF 하나)", false);
 
         var field = new TextBox
         {

@@ -61,8 +61,9 @@ internal static class RenameWindow
         ok.Click += (_, _) =>
         {
             string name = field.Text.Trim();
+            if (name.Length == 0) { Problem("이름을 적어 주세요."); return; }
             // Windows drops trailing dots itself, which would give a name other than the one typed.
-            if (name.Length == 0 || name.EndsWith('.')) { Problem("이름을 적어 주세요."); return; }
+            if (name.EndsWith('.')) { Problem("이름은 마침표(.)로 끝날 수 없어요."); return; }
             if (name.IndexOfAny(Path.GetInvalidFileNameChars()) >= 0)
             { Problem("이름에는 \\ / : * ? \" < > | 를 쓸 수 없어요."); return; }
             if (name == oldName) { w.DialogResult = false; return; }
