@@ -86,7 +86,7 @@ internal static class MiniBrowser
                 if (DateTime.UtcNow > until) return false;
                 await Task.Delay(150);
             }
-            await web.CoreWebView2.ExecuteScriptAsync(FillScript(r, piece));
+            await web.CoreWebView2.ExecuteScriptAsync(WebEngine.FillScript(r, piece));
             return true;
         });
     }
@@ -259,22 +259,4 @@ internal static class MiniBrowser
         try { return await load(); }
         catch (Exception e) { Log.Write("mini browser: page failed (" + e.GetType().Name + ")"); return false; }
     }
-
-    // Types the text into the recipe's box the way WebEngine does: the native value setter and the
-    // events a page listens for, then the recipe's check button.
-    private static string FillScript(Recipe r, string text) =>
-        $$"""
-        (() => {
-          const box = document.querySelector({{JsonSerializer.Serialize(r.InputSelector)}});
-          box.focus();
-          const proto = box.tagName === 'TEXTAREA' ? HTMLTextAreaElement.prototype : HTMLInputElement.prototype;
-          Object.getOwnPropertyDescriptor(proto, 'value').set.call(box, {{JsonSerializer.Serialize(text)}});
-          box.dispatchEvent(new Event('input', { bubbles: true }));
-          box.dispatchEvent(new Event('change', { bubbles: true }));
-          box.dispatchEvent(new KeyboardEvent('keyup', { bubbles: true }));
-          const go = {{JsonSerializer.Serialize(r.SubmitSelector)}};
-          if (go) document.querySelector(go)?.click();
-          return true;
-        })()
-        """;
 }

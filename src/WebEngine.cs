@@ -487,7 +487,7 @@ sealed class WebEngine
     /// The native value setter is called so pages that track the box's value themselves notice the
     /// change. An empty submit selector is falsy in the script, so nothing is clicked.
     /// </summary>
-    private static string FillScript(Recipe r, string text) =>
+    internal static string FillScript(Recipe r, string text) =>
         $$"""
         (() => {
           const box = document.querySelector({{JsonSerializer.Serialize(r.InputSelector)}});
