@@ -36,7 +36,7 @@ public class ArchiveTests
 
         int failed = ArchiveTest.Run(folder);
         Assert.True(failed == 0, File.ReadAllText(Path.Combine(folder, "report.txt")));
-        File.Copy(Path.Combine(folder, "report.txt"), "/tmp/archive-report.txt", true); Directory.Delete(folder, true);
+        Directory.Delete(folder, true);
     }
 
     [Fact]
