@@ -21,20 +21,7 @@ internal static class PagesWindow
 
     private static PageChoice? Prompt(string fileName, int pageCount)
     {
-        var w = new Window
-        {
-            Title = "PDF 나누기 - 퀵클릭",
-            WindowStyle = WindowStyle.None,
-            ResizeMode = ResizeMode.NoResize,
-            Topmost = true,
-            ShowInTaskbar = true,
-            Width = 420,
-            SizeToContent = SizeToContent.Height,
-            WindowStartupLocation = WindowStartupLocation.CenterScreen,
-            Background = Ui.Panel,
-            BorderBrush = Ui.Track,
-            BorderThickness = new Thickness(1),
-        };
+        var w = Ui.Dialog("PDF 나누기", 420);
 
         RadioButton Choice(string text, bool on) => new()
         {
@@ -91,36 +78,13 @@ internal static class PagesWindow
             w.DialogResult = true;
         };
 
-        var buttons = new StackPanel
-        {
-            Orientation = Orientation.Horizontal,
-            HorizontalAlignment = HorizontalAlignment.Right,
-            Margin = new Thickness(0, 14, 0, 0),
-        };
-        buttons.Children.Add(no);
-        buttons.Children.Add(ok);
-
-        var head = new DockPanel();
-        var x = Ui.CloseX(() => w.DialogResult = false, 12, "닫기 (Esc)");
-        DockPanel.SetDock(x, Dock.Right);
-        head.Children.Add(x);
-        var label = Ui.Label($"「{fileName}」 ({pageCount}쪽)", 15, Ui.Text);
-        label.VerticalAlignment = VerticalAlignment.Center;
-        head.Children.Add(label);
-
-        var root = new StackPanel { Margin = new Thickness(18, 14, 12, 18) };
-        root.Children.Add(head);
-        root.Children.Add(each);
-        root.Children.Add(ranges);
-        root.Children.Add(remove);
-        root.Children.Add(field);
-        root.Children.Add(hint);
-        root.Children.Add(error);
-        root.Children.Add(buttons);
-        w.Content = root;
-
-        w.MouseLeftButtonDown += (_, e) => { if (e.ButtonState == MouseButtonState.Pressed) try { w.DragMove(); } catch { } };
-        w.Loaded += (_, _) => w.Activate();
+        var body = Ui.DialogBody(w, $"「{fileName}」 ({pageCount}쪽)", no, ok);
+        body.Children.Add(each);
+        body.Children.Add(ranges);
+        body.Children.Add(remove);
+        body.Children.Add(field);
+        body.Children.Add(hint);
+        body.Children.Add(error);
 
         w.ShowDialog();
         Log.Write("pages prompt: " + (choice?.Mode.ToString() ?? "cancelled"));

@@ -1,6 +1,5 @@
 using System.Windows;
 using System.Windows.Controls;
-using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Threading;
 
@@ -31,20 +30,7 @@ internal static class PasswordWindow
 
     private static string? Prompt(string title, string heading, string detail, string? wrong, bool twice)
     {
-        var w = new Window
-        {
-            Title = title + " - 퀵클릭",
-            WindowStyle = WindowStyle.None,
-            ResizeMode = ResizeMode.NoResize,
-            Topmost = true,
-            ShowInTaskbar = true,
-            Width = 380,
-            SizeToContent = SizeToContent.Height,
-            WindowStartupLocation = WindowStartupLocation.CenterScreen,
-            Background = Ui.Panel,
-            BorderBrush = Ui.Track,
-            BorderThickness = new Thickness(1),
-        };
+        var w = Ui.Dialog(title, 380);
 
         var first = Field();
         var second = Field();
@@ -71,43 +57,20 @@ internal static class PasswordWindow
             w.DialogResult = true;
         };
 
-        var buttons = new StackPanel
-        {
-            Orientation = Orientation.Horizontal,
-            HorizontalAlignment = HorizontalAlignment.Right,
-            Margin = new Thickness(0, 14, 0, 0),
-        };
-        // Cancel first so that OK sits rightmost, as in the other dialogs.
-        buttons.Children.Add(no);
-        buttons.Children.Add(ok);
-
-        var head = new DockPanel();
-        var x = Ui.CloseX(() => w.DialogResult = false, 12, "닫기 (Esc)");
-        DockPanel.SetDock(x, Dock.Right);
-        head.Children.Add(x);
-        var label = Ui.Label(heading, 15, Ui.Text);
-        label.VerticalAlignment = VerticalAlignment.Center;
-        head.Children.Add(label);
-
-        var root = new StackPanel { Margin = new Thickness(18, 14, 12, 18) };
-        root.Children.Add(head);
+        var body = Ui.DialogBody(w, heading, no, ok);
         var sub = Ui.Label(detail, 13, Ui.Dim);
         sub.Margin = new Thickness(0, 6, 6, 8);
-        root.Children.Add(sub);
-        root.Children.Add(first);
+        body.Children.Add(sub);
+        body.Children.Add(first);
         if (twice)
         {
             var again = Ui.Label("한 번 더", 12.5, Ui.Dim);
             again.Margin = new Thickness(0, 8, 0, 0);
-            root.Children.Add(again);
-            root.Children.Add(second);
+            body.Children.Add(again);
+            body.Children.Add(second);
         }
-        root.Children.Add(error);
-        root.Children.Add(buttons);
-        w.Content = root;
-
-        w.MouseLeftButtonDown += (_, e) => { if (e.ButtonState == MouseButtonState.Pressed) try { w.DragMove(); } catch { } };
-        w.Loaded += (_, _) => { w.Activate(); first.Focus(); };
+        body.Children.Add(error);
+        w.Loaded += (_, _) => first.Focus();
 
         bool given = w.ShowDialog() == true;
         Log.Write("password prompt: " + (given ? "answered" : "cancelled"));

@@ -1,6 +1,5 @@
 using System.Windows;
 using System.Windows.Controls;
-using System.Windows.Input;
 using System.Windows.Media;
 
 namespace ValroNor;
@@ -23,20 +22,7 @@ internal static class RenameWindow
         string oldName = Path.GetFileName(path);
         string dir = Path.GetDirectoryName(path)!;
 
-        var w = new Window
-        {
-            Title = "이름 바꾸기 - 퀵클릭",
-            WindowStyle = WindowStyle.None,
-            ResizeMode = ResizeMode.NoResize,
-            Topmost = true,
-            ShowInTaskbar = true,
-            Width = 420,
-            SizeToContent = SizeToContent.Height,
-            WindowStartupLocation = WindowStartupLocation.CenterScreen,
-            Background = Ui.Panel,
-            BorderBrush = Ui.Track,
-            BorderThickness = new Thickness(1),
-        };
+        var w = Ui.Dialog("이름 바꾸기", 420);
 
         var field = new TextBox
         {
@@ -89,34 +75,11 @@ internal static class RenameWindow
             w.DialogResult = true;
         };
 
-        var buttons = new StackPanel
-        {
-            Orientation = Orientation.Horizontal,
-            HorizontalAlignment = HorizontalAlignment.Right,
-            Margin = new Thickness(0, 14, 0, 0),
-        };
-        buttons.Children.Add(no);
-        buttons.Children.Add(ok);
-
-        var head = new DockPanel();
-        var x = Ui.CloseX(() => w.DialogResult = false, 12, "닫기 (Esc)");
-        DockPanel.SetDock(x, Dock.Right);
-        head.Children.Add(x);
-        var label = Ui.Label(folder ? "폴더 이름 바꾸기" : "파일 이름 바꾸기", 15, Ui.Text);
-        label.VerticalAlignment = VerticalAlignment.Center;
-        head.Children.Add(label);
-
-        var root = new StackPanel { Margin = new Thickness(18, 14, 12, 18) };
-        root.Children.Add(head);
-        root.Children.Add(field);
-        root.Children.Add(error);
-        root.Children.Add(buttons);
-        w.Content = root;
-
-        w.MouseLeftButtonDown += (_, e) => { if (e.ButtonState == MouseButtonState.Pressed) try { w.DragMove(); } catch { } };
+        var body = Ui.DialogBody(w, folder ? "폴더 이름 바꾸기" : "파일 이름 바꾸기", no, ok);
+        body.Children.Add(field);
+        body.Children.Add(error);
         w.Loaded += (_, _) =>
         {
-            w.Activate();
             field.Focus();
             // As in Explorer, the name is selected without its extension so typing keeps the type.
             int dot = folder ? -1 : oldName.LastIndexOf('.');

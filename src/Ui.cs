@@ -67,4 +67,53 @@ internal static class Ui
         w.Left = area.Right - w.Width - 12;
         w.Top = area.Bottom - w.Height - 12;
     }
+
+    /// <summary>
+    /// A small modal box: no title bar, so it can be dragged anywhere. <see cref="DialogBody"/>
+    /// fills it.
+    /// </summary>
+    public static Window Dialog(string title, double width)
+    {
+        var w = new Window
+        {
+            Title = title + " - 퀵클릭", WindowStyle = WindowStyle.None, ResizeMode = ResizeMode.NoResize,
+            Topmost = true, ShowInTaskbar = true, Width = width, SizeToContent = SizeToContent.Height,
+            WindowStartupLocation = WindowStartupLocation.CenterScreen,
+            Background = Panel, BorderBrush = Track, BorderThickness = new Thickness(1),
+        };
+        w.MouseLeftButtonDown += (_, e) => { if (e.ButtonState == MouseButtonState.Pressed) try { w.DragMove(); } catch { } };
+        w.Loaded += (_, _) => w.Activate();
+        return w;
+    }
+
+    /// <summary>
+    /// The box's heading with a ✕ that cancels, then the panel returned for the caller's fields,
+    /// then cancel and OK, OK rightmost.
+    /// </summary>
+    public static StackPanel DialogBody(Window w, string heading, Button cancel, Button ok)
+    {
+        var head = new DockPanel();
+        var x = CloseX(() => w.DialogResult = false, 12, "닫기 (Esc)");
+        DockPanel.SetDock(x, Dock.Right);
+        head.Children.Add(x);
+        var label = Label(heading, 15, Text);
+        label.VerticalAlignment = VerticalAlignment.Center;
+        head.Children.Add(label);
+
+        var buttons = new StackPanel
+        {
+            Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Right,
+            Margin = new Thickness(0, 14, 0, 0),
+        };
+        buttons.Children.Add(cancel);
+        buttons.Children.Add(ok);
+
+        var body = new StackPanel();
+        var root = new StackPanel { Margin = new Thickness(18, 14, 12, 18) };
+        root.Children.Add(head);
+        root.Children.Add(body);
+        root.Children.Add(buttons);
+        w.Content = root;
+        return body;
+    }
 }
