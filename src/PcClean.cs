@@ -242,7 +242,8 @@ internal static class PcClean
             var code = ProductCode.Match(args);
             return ("msiexec.exe", (code.Success ? "/x " + code.Value : args) + " /qn /norestart");
         }
-        if (exe.StartsWith("unins", StringComparison.OrdinalIgnoreCase) && exe.EndsWith(".exe", StringComparison.OrdinalIgnoreCase))
+        // Only Inno's own name takes Inno's switches: uninstall.exe and uninst.exe are NSIS names.
+        if (Regex.IsMatch(file, @"(^|[\\/])unins\d{3}\.exe$", RegexOptions.IgnoreCase))
             return (file, (args + " /VERYSILENT /SUPPRESSMSGBOXES /NORESTART").Trim());
         if (Regex.IsMatch(args, @"(^|\s)/S(\s|$)", RegexOptions.IgnoreCase)) return (file, args);
         return (file, (args + " /S").Trim());
