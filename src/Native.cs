@@ -75,20 +75,12 @@ internal static class Native
         public nint dwExtraInfo;
     }
 
-    [StructLayout(LayoutKind.Sequential)]
-    public struct HARDWAREINPUT
-    {
-        public uint uMsg;
-        public ushort wParamL, wParamH;
-    }
-
     // The union is as large as its largest member (MOUSEINPUT), which SendInput checks through cbSize.
     [StructLayout(LayoutKind.Explicit)]
     public struct InputUnion
     {
         [FieldOffset(0)] public MOUSEINPUT mi;
         [FieldOffset(0)] public KEYBDINPUT ki;
-        [FieldOffset(0)] public HARDWAREINPUT hi;
     }
 
     [StructLayout(LayoutKind.Sequential)]
@@ -129,10 +121,16 @@ internal static class Native
     [DllImport("user32.dll")] public static extern bool GetWindowRect(nint hWnd, out RECT r);
     [DllImport("user32.dll")]
     public static extern bool SetWindowPos(nint hWnd, nint after, int x, int y, int cx, int cy, uint flags);
-    [DllImport("user32.dll", EntryPoint = "GetWindowLongPtrW")]
-    public static extern nint GetWindowLongPtr(nint hWnd, int index);
-    [DllImport("user32.dll", EntryPoint = "SetWindowLongPtrW")]
-    public static extern nint SetWindowLongPtr(nint hWnd, int index, nint value);
+    // A 32-bit user32.dll exports no ...LongPtrW (there they are macros for the ...LongW calls),
+    // and nint is 32 bits in such a process, so the same signature fits both.
+    public static nint GetWindowLongPtr(nint hWnd, int index) =>
+        IntPtr.Size == 8 ? GetWindowLongPtr64(hWnd, index) : GetWindowLong32(hWnd, index);
+    public static nint SetWindowLongPtr(nint hWnd, int index, nint value) =>
+        IntPtr.Size == 8 ? SetWindowLongPtr64(hWnd, index, value) : SetWindowLong32(hWnd, index, value);
+    [DllImport("user32.dll", EntryPoint = "GetWindowLongPtrW")] static extern nint GetWindowLongPtr64(nint hWnd, int index);
+    [DllImport("user32.dll", EntryPoint = "GetWindowLongW")] static extern nint GetWindowLong32(nint hWnd, int index);
+    [DllImport("user32.dll", EntryPoint = "SetWindowLongPtrW")] static extern nint SetWindowLongPtr64(nint hWnd, int index, nint value);
+    [DllImport("user32.dll", EntryPoint = "SetWindowLongW")] static extern nint SetWindowLong32(nint hWnd, int index, nint value);
     [DllImport("user32.dll")] public static extern nint MonitorFromPoint(POINT p, uint flags);
     [DllImport("user32.dll")] public static extern bool GetMonitorInfo(nint monitor, ref MONITORINFO info);
     [DllImport("user32.dll")] public static extern nint GetForegroundWindow();
