@@ -620,6 +620,9 @@ static class Program
         ProgressWindow? window = null;
         double progress = 0;
         int finished = 0;
+        // Set on the UI thread while a password or page prompt is open: its ShowDialog keeps the
+        // dispatcher running, and the refresh tick must not show the window over the entry box.
+        bool prompting = false;
         // Extraction: each archive once, however many of its parts were picked
         bool archives = option.Kind is ActionKind.ExtractHere or ActionKind.ExtractToDesktop or ActionKind.ExtractElsewhere or ActionKind.ExtractSmart or ActionKind.ExtractToFolder;
         // Compress, "Make PDF" and HEIC folders take the whole batch in one call
@@ -649,7 +652,7 @@ static class Program
         {
             // The finished flag is checked on every tick so that a tick already queued after the
             // worker is done cannot create or reshow the window.
-            if (Volatile.Read(ref finished) != 0) return;
+            if (Volatile.Read(ref finished) != 0 || prompting) return;
             window ??= new ProgressWindow(title, cancel);
             if (!window.IsVisible) window.Show();
             window.SetValue(Volatile.Read(ref progress));
@@ -689,19 +692,19 @@ static class Program
                     AskPassword = (name, retry) =>
                     {
                         // The window must not cover the entry box
-                        timer.Dispatcher.Invoke(() => window?.Hide());
+                        timer.Dispatcher.Invoke(() => { prompting = true; window?.Hide(); });
                         // PDF jobs use the PDF password prompt, and other jobs use the archive
                         // prompt.
                         string? value = pdf ? PasswordWindow.AskPdf(app.Dispatcher, name, retry)
                                             : PasswordWindow.Ask(app.Dispatcher, name, retry);
-                        timer.Dispatcher.Invoke(() => { if (window != null && timer.IsEnabled) window.Show(); });
+                        timer.Dispatcher.Invoke(() => { prompting = false; if (window != null && timer.IsEnabled) window.Show(); });
                         return value;
                     },
                     AskPages = (name, length) =>
                     {
-                        timer.Dispatcher.Invoke(() => window?.Hide());
+                        timer.Dispatcher.Invoke(() => { prompting = true; window?.Hide(); });
                         var choice = PagesWindow.Ask(app.Dispatcher, name, length);
-                        timer.Dispatcher.Invoke(() => { if (window != null && timer.IsEnabled) window.Show(); });
+                        timer.Dispatcher.Invoke(() => { prompting = false; if (window != null && timer.IsEnabled) window.Show(); });
                         return choice;
                     }
                 };
