@@ -8,12 +8,17 @@ namespace ValroNor;
 /// <summary>Extracts, lists and compresses by running 7-Zip's command-line program.</summary>
 internal static class SevenZipEngine
 {
-    // 7-Zip's own 7z.exe and 7z.dll ship beside the app on Windows; elsewhere 7zz (Debian's
-    // 7zip) or the older 7z comes from PATH.
+    // On Windows 7-Zip's 7z.exe (with its 7z.dll) beside the app, else where 7-Zip's installer
+    // puts it, else on PATH; elsewhere 7zz (Debian's 7zip) or the older 7z from PATH.
     internal static readonly string Exe = OperatingSystem.IsWindows()
-        ? Path.Combine(AppContext.BaseDirectory, "7z.exe")
-        : new[] { "7zz", "7z" }.FirstOrDefault(name => (Environment.GetEnvironmentVariable("PATH") ?? "")
-              .Split(Path.PathSeparator).Any(dir => File.Exists(Path.Combine(dir, name)))) ?? "7zz";
+        ? Found("7z.exe", AppContext.BaseDirectory, Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), "7-Zip"))
+          ?? Path.Combine(AppContext.BaseDirectory, "7z.exe")
+        : Found("7zz") ?? Found("7z") ?? "7zz";
+
+    /// <summary>The program in the first of these folders, then of PATH's, that holds it.</summary>
+    private static string? Found(string name, params string[] first) => first
+        .Concat((Environment.GetEnvironmentVariable("PATH") ?? "").Split(Path.PathSeparator))
+        .Select(dir => Path.Combine(dir, name)).FirstOrDefault(File.Exists);
 
     // -bsp1 redraws one progress line with backspaces: " 42% 3 - name".
     private static readonly Regex Percent = new(@"^\s*(\d+)%");
