@@ -482,14 +482,14 @@ internal sealed class Workbench : ToolWindow
         var done = made.Count switch
         {
             0 => "",
-            1 => $"「{Path.GetFileName(made[0])}」을(를) 만들었어요.",
-            _ when _mode == "idphoto" => $"「{Path.GetFileName(made[0])}」과(와) 인쇄용 PDF를 만들었어요.",
-            _ => $"사진 {made.Count}장을 만들었어요.",
+            1 => $"「{Path.GetFileName(made[0])}」을(를) 만들었습니다.",
+            _ when _mode == "idphoto" => $"「{Path.GetFileName(made[0])}」과(와) 인쇄용 PDF를 만들었습니다.",
+            _ => $"사진 {made.Count}장을 만들었습니다.",
         };
         if (skipped > 0)
             done = (done + (made.Count == 0 && skipped == 1
-                ? " 더 줄어들지 않아 그대로 두었어요."
-                : $" {skipped}장은 더 줄어들지 않아 그대로 두었어요.")).Trim();
+                ? " 더 줄어들지 않아 그대로 두었습니다."
+                : $" {skipped}장은 더 줄어들지 않아 그대로 두었습니다.")).Trim();
         if (failed == 0)
         {
             _notify(done);
@@ -642,7 +642,7 @@ internal sealed class Workbench : ToolWindow
         var fill = Ui.Frozen(Color.FromArgb(0x70, 0xFF, 0xFF, 0xFF));
         var edge = new Pen(Ui.Frozen(Color.FromArgb(0x50, 0, 0, 0)), Math.Max(1, size / 28));
         edge.Freeze();
-        var stamped = Render(w, h, 96, dc =>
+        var stamped = Render(w, h, img.DpiX, dc =>
         {
             dc.DrawImage(img, new Rect(0, 0, w, h));
             dc.PushTransform(new RotateTransform(-30, w / 2.0, h / 2.0));
@@ -681,7 +681,7 @@ internal sealed class Workbench : ToolWindow
         const int Limit = 16000;
         var fit = Math.Min(1.0, (double)Limit / total);
         int W = across ? total : common, H = across ? common : total;
-        var joined = Render((int)Math.Max(1, W * fit), (int)Math.Max(1, H * fit), 96, dc =>
+        var joined = Render((int)Math.Max(1, W * fit), (int)Math.Max(1, H * fit), imgs[0].DpiX, dc =>
         {
             dc.PushTransform(new ScaleTransform(fit, fit));
             var at = 0;
