@@ -2,7 +2,6 @@ using System.Text.Json;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
-using System.Windows.Media;
 using Microsoft.Web.WebView2.Core;
 using Microsoft.Web.WebView2.Wpf;
 
@@ -28,8 +27,6 @@ internal static class MiniBrowser
         "fast.com",
     };
 
-    private const string NaverSearch = "https://search.naver.com/search.naver?where=nexearch&query=";
-
     /// <summary>
     /// Needs an absolute https address whose host exactly matches a listed one, ignoring case, so
     /// a look-alike such as search.naver.com.evil.com is refused.
@@ -46,16 +43,17 @@ internal static class MiniBrowser
     // Every window shares one browser profile; created on first use, again after a failure.
     private static Task<CoreWebView2Environment>? _env;
 
+    /// <summary>The page at <paramref name="url"/>; a search's caller puts its query in the title and the address already.</summary>
     public static void Open(string title, string url, string? query = null)
     {
-        var web = Show(title, 520, 720, query);
+        var web = Show(title, 520, 720);
         _page = Guard(() => NavigateAsync(web, url));
     }
 
     /// <summary>Google Translate with the text, into English when it is mostly Korean, otherwise into Korean.</summary>
     public static void OpenTranslate(string text)
     {
-        var web = Show("번역", 600, 640, null);
+        var web = Show("번역", 600, 640);
         _page = Guard(async () =>
         {
             // The recipe decides the page and the direction (Recipe.MostlyHangul through VarsFor).
@@ -69,7 +67,7 @@ internal static class MiniBrowser
     /// <summary>The Naver speller page of the "spell" recipe, with the text put in its box and checked.</summary>
     public static void OpenSpeller(string text)
     {
-        var web = Show("맞춤법 검사", 600, 720, null);
+        var web = Show("맞춤법 검사", 600, 720);
         _page = Guard(async () =>
         {
             var r = await Recipes.GetAsync("spell");
@@ -103,14 +101,14 @@ internal static class MiniBrowser
         };
         word = word?.Trim();
         var url = string.IsNullOrEmpty(word) ? home : home + "#/search?query=" + Uri.EscapeDataString(word);
-        var web = Show(title, width, height, null);
+        var web = Show(title, width, height);
         _page = Guard(() => NavigateAsync(web, url));
     }
 
     /// <summary>A new visible window with no page, for the close test.</summary>
     public static void OpenBlankForTest()
     {
-        Show("미니 브라우저", 520, 720, null);
+        Show("미니 브라우저", 520, 720);
         _page = Task.FromResult(false);
     }
 
@@ -135,7 +133,7 @@ internal static class MiniBrowser
     }
 
     /// <summary>Closes the previous mini browser and opens a new one, bottom right, in front.</summary>
-    private static WebView2 Show(string title, double width, double height, string? query)
+    private static WebView2 Show(string title, double width, double height)
     {
         _window?.Close();
         var web = new WebView2();
@@ -159,24 +157,6 @@ internal static class MiniBrowser
         var x = Ui.CloseX(w.Close, 12, "닫기 (Esc)");
         DockPanel.SetDock(x, Dock.Right);
         bar.Children.Add(x);
-        if (query != null)
-        {
-            // What was searched stays in a box, so another Naver search opens in the same window.
-            var box = new TextBox
-            {
-                Text = query, Width = 170, FontFamily = Ui.Font, FontSize = 13, Padding = new Thickness(6, 3, 6, 3),
-                Margin = new Thickness(8, 0, 4, 0), VerticalAlignment = VerticalAlignment.Center,
-                Background = Ui.Frozen(Color.FromRgb(0x25, 0x27, 0x2E)), Foreground = Ui.Text, CaretBrush = Ui.Text,
-                BorderBrush = Ui.Track, ToolTip = "네이버 검색 (Enter)",
-            };
-            box.KeyDown += (_, e) =>
-            {
-                if (e.Key != Key.Enter || string.IsNullOrWhiteSpace(box.Text)) return;
-                _page = Guard(() => NavigateAsync(web, NaverSearch + Uri.EscapeDataString(box.Text.Trim())));
-            };
-            DockPanel.SetDock(box, Dock.Right);
-            bar.Children.Add(box);
-        }
         bar.Children.Add(new TextBlock
         {
             Text = title, FontFamily = Ui.Font, FontSize = 15, FontWeight = FontWeights.SemiBold,
