@@ -376,7 +376,12 @@ internal static class Plugins
         var stdout = new StreamWriter(Console.OpenStandardOutput(), new UTF8Encoding(false)) { AutoFlush = true };
         void emit(object o) { lock (stdout) stdout.WriteLine(JsonSerializer.Serialize(o)); }   // 왜 lock: 진행률은 기능 쪽 쓰레드에서도 올 수 있음
         int ai = 1;                              // [0]은 --plugin-run
-        bool unsignedTest = ai < args.Length && args[ai] == "--unsigned-test"; // 자동 확인이 임시 어셈블리를 올릴 때만 — 출시에는 쓰지 않음
+        // 자동 확인이 임시 어셈블리를 올릴 때만 — 출시(Release) 빌드는 이 표시를 받지 않음
+#if DEBUG
+        bool unsignedTest = ai < args.Length && args[ai] == "--unsigned-test";
+#else
+        bool unsignedTest = false;
+#endif
         if (unsignedTest) { ai++; }
         try
         {
