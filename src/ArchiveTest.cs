@@ -88,8 +88,9 @@ internal static class ArchiveTest
         foreach (string first in Directory.GetFiles(folder, "unsafe*"))
         {
             // The archive sits one level down in "inner", so anything written above it also shows
-            // up in "unsafe".
-            string dir = Path.Combine(work, "unsafe", "inner");
+            // up in its own folder, one per archive.
+            string outer = Path.Combine(work, Path.GetFileName(first).Replace('.', '_'));
+            string dir = Path.Combine(outer, "inner");
             Directory.CreateDirectory(dir);
             string start = Path.Combine(dir, Path.GetFileName(first));
             File.Copy(first, start);
@@ -100,9 +101,9 @@ internal static class ArchiveTest
                 refused = false;
             }
             catch (IOException) { refused = true; }
-            // Passes only if "unsafe" holds just "inner" and "inner" holds just the archive copy.
+            // Passes only if outer holds just "inner" and "inner" holds just the archive copy.
             bool nothingWritten = refused &&
-                Directory.GetFileSystemEntries(Path.Combine(work, "unsafe")).Length == 1 &&
+                Directory.GetFileSystemEntries(outer).Length == 1 &&
                 Directory.GetFileSystemEntries(dir).Length == 1;
             if (!refused || !nothingWritten) failures++;
             Line($"{(refused && nothingWritten ? "PASS" : "FAIL")} {Path.GetFileName(first)}: refused = {refused}, nothing written = {nothingWritten}");

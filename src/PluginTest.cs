@@ -104,7 +104,7 @@ static class PluginTest
                 // The last progress report has to reach 1 for the run to pass.
                 string[] outs = Plugins.Run(current, "stamp", new[] { jpg }, work, "{}", p => last = p, CancellationToken.None);
                 Check(outs.Length == 1 && File.Exists(result) && File.ReadAllText(result).Contains("1.0.0") && last >= 1,
-                    $"runs in its own process on the dropped file: {string.Join(", ", outs.Select(Path.GetFileName))} ({File.ReadAllText(result)})");
+                    $"runs in its own process on the dropped file: {string.Join(", ", outs.Select(Path.GetFileName))} ({(File.Exists(result) ? File.ReadAllText(result) : "no result")})");
                 File.Delete(result);
 
                 // --- a newer version is listed: updated in the background, not used now.
@@ -122,7 +122,7 @@ static class PluginTest
                 Plugins.CleanOld();
                 Check(!Directory.Exists(Path.Combine(appData, "dummy", "1.0.0")), "old version folder removed at clean-up");
                 Plugins.Run(Plugins.Installed("dummy"), "stamp", new[] { jpg }, work, "{}", _ => { }, CancellationToken.None);
-                Check(File.ReadAllText(result).Contains("1.0.1"), "next run uses 1.0.1");
+                Check(File.Exists(result) && File.ReadAllText(result).Contains("1.0.1"), "next run uses 1.0.1");
                 File.Delete(result);
 
                 // --- a corrupt download is refused and leaves the working install alone.

@@ -31,6 +31,8 @@ public class ArchiveTests
         using (var unsafeZip = ZipFile.Open(Path.Combine(folder, "unsafe.zip"), ZipArchiveMode.Create))
         using (var evil = new StreamWriter(unsafeZip.CreateEntry("../evil.txt").Open()))
             evil.Write("evil");
+        // A second refused archive must get its own folder, not the first one's leftovers.
+        File.Copy(Path.Combine(folder, "unsafe.zip"), Path.Combine(folder, "unsafe2.zip"));
         File.WriteAllText(Path.Combine(folder, "old.alz"), "ALZ\u0001");
         File.WriteAllText(Path.Combine(folder, "old.egg"), "EGGA");
 
