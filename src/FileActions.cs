@@ -154,8 +154,7 @@ internal static class FileActions
         var bag = new GridCell[9];
         var i = 0;
         // At most eight items fit, the rest are dropped, and the centre of a bag is never filled.
-        // The image branch's More list can exceed eight, so the cells added last, path copy first,
-        // are lost.
+        // The image branch's More list can exceed eight; GridFor moves the overflow on.
         foreach (var item in items.Take(8)) bag[Clockwise[i++]] = item;
         return new GridCell { Label = label, Glyph = glyph, Bag = bag };
     }
@@ -279,6 +278,11 @@ internal static class FileActions
 
         more.Add(Cell("경로\n복사", G.Link, ActionKind.CopyPath));
         g[DownRight] = Bag("더보기", G.More, more);
+        // What 더보기 cannot hold goes on in 기본 메뉴, whose first four cells are filled and which
+        // has 경로 복사 already.
+        int free = 4;
+        foreach (var cell in more.Skip(8).Where(c => c.Option?.Kind != ActionKind.CopyPath))
+            g[Down]!.Bag![Clockwise[free++]] = cell;
         return g;
     }
 

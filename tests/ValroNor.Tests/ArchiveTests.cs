@@ -56,6 +56,21 @@ public class ArchiveTests
         Assert.Contains(g[FileActions.DownRight]!.Bag!, c => c?.Option is { Label: "zip으로 다시 압축", Kind: ActionKind.Compress });
     }
 
+    [Fact]
+    public void GridKeepsEveryPictureActionWithinReach()
+    {
+        string dir = Directory.CreateTempSubdirectory("valronor-grid-").FullName;
+        string[] jpgs = [Path.Combine(dir, "1.jpg"), Path.Combine(dir, "2.jpg")];
+        foreach (var f in jpgs) File.WriteAllBytes(f, []);
+        var g = FileActions.GridFor(jpgs);
+        Directory.Delete(dir, true);
+
+        // Two pictures that text and code reading take fill 더보기 past its eight cells.
+        var reach = new[] { FileActions.Down, FileActions.DownRight }.SelectMany(i => g[i]!.Bag!).Select(c => c?.Option?.Label);
+        Assert.Contains("zip으로 압축", reach);
+        Assert.Contains("7z로 압축", reach);
+    }
+
     /// <summary>Builds a fixture with 7-Zip's own "a" command, run in folder.</summary>
     private static void SevenZip(string folder, params string[] args)
     {
