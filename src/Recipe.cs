@@ -80,9 +80,9 @@ internal sealed class Recipe
         // Text that fits whole comes back as a single part, even when it is empty.
         if (Fits(text)) { parts.Add(text); return parts; }
 
-        //  Split after the separator so each piece keeps its ending.
+        //  Split after the separator and the spaces that follow it, so each piece keeps its ending.
         IEnumerable<string> segs = ChunkSplit == "sentence"
-            ? Regex.Split(text, @"(?<=[.!?。…\n])\s*").Where(s => s.Length > 0)
+            ? Regex.Split(text, @"(?<=[.!?。…\n]\s*)(?!\s)").Where(s => s.Length > 0)
             : Regex.Split(text, @"(?<=\n)").Where(s => s.Length > 0);
 
         var cur = new StringBuilder();

@@ -282,7 +282,7 @@ static class WebJobs
                 if (orig == sugg) continue;
                 // If the texts match once spaces are removed, only the spacing changed.
                 string kind = orig.Replace(" ", "") == sugg.Replace(" ", "") ? "띄어쓰기"
-                    : kinds.FirstOrDefault(k => sugg.Contains(k.Bad) || k.Bad.Contains(sugg)).Kind ?? "맞춤법";
+                    : kinds.FirstOrDefault(k => sugg.Length > 0 && (sugg.Contains(k.Bad) || k.Bad.Contains(sugg))).Kind ?? "맞춤법";
                 fixes.Add(new SpellFix(start, len, orig, sugg, kind));
             }
         }

@@ -43,6 +43,16 @@ public class WebTests
     }
 
     [Fact]
+    public void SpellSplitsAtSentenceEndsKeepingTheSpacesBetween()
+    {
+        var spell = BuiltIn("spell");
+        string text = string.Concat(Enumerable.Range(1, 30).Select(i => $"{i}번째 문장입니다.  \n"));
+        var pieces = spell.Split(text);
+        Assert.True(pieces.Count >= 2);
+        Assert.Equal(text, string.Concat(pieces));
+    }
+
+    [Fact]
     public void SpellingResultGivesTheFixesAndAllOfThemGiveTheCorrectedText()
     {
         const string original = "아버지가방에들어가신다. 어의없는 일이 됬다.";
