@@ -723,7 +723,7 @@ static class Program
                     // A null result means there was nothing to do for this item. It is counted as
                     // skipped, not as failed, and later appears in the closing message as left
                     // alone.
-                    if (made == null) { skipped++; Log.Write($"{option.Kind}: {items[i]} nothing to do, skipped"); continue; }
+                    if (made == null) { skipped++; Log.Write($"{option.Kind}: {items[i]} nothing to do, skipped"); if (together) break; continue; }
                     done.Add(made);
                     Log.Write($"{option.Kind} -> {made}");
                     // A batch handled in one call is done after its first success, so the loop
@@ -733,10 +733,12 @@ static class Program
                 catch (Exception e) when (e is OperationCanceledException or UserCancelledException)
                 {
                     // Only OperationCanceledException stops the whole loop. UserCancelledException
-                    // counts as a failure for this one item, and the loop moves on to the next.
+                    // counts as a failure for this one item, and the loop moves on to the next,
+                    // unless the whole batch went in this one call.
                     cancelled = e is OperationCanceledException;
                     Log.Write($"{option.Kind} cancelled for {items[i]}");
                     if (!cancelled) failed++;
+                    if (together) break;
                 }
                 catch (Exception e)
                 {
