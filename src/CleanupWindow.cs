@@ -149,7 +149,9 @@ internal sealed class CleanupWindow : ToolWindow
     [System.Runtime.InteropServices.StructLayout(System.Runtime.InteropServices.LayoutKind.Sequential, Pack = 4)]
     private struct SHQUERYRBINFO
     {
-        public int cbSize;
+        // A DWORD in shellapi.h, but padded to 8 bytes before i64Size on 64-bit Windows (packed on
+        // 32-bit); pointer width gives both layouts under Pack = 4.
+        public nint cbSize;
         public long i64Size;
         public long i64NumItems;
     }

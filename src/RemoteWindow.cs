@@ -562,8 +562,8 @@ internal sealed class RemoteWindow : Window
     }
 
     // The pointer came onto the remote while a peek was running - the peek ends where it
-    // is and the remote stays. The peek timer still fires; it sees _peekTaken and leaves
-    // the remote open.
+    // is and the remote stays. The peek timer or its fade still ends; it sees _peekTaken and
+    // leaves the remote open.
     private void TakeOverPeek()
     {
         // _peeking must be false before HotKeys(true) below, because HotKeys refuses to register
@@ -637,9 +637,13 @@ internal sealed class RemoteWindow : Window
                 done?.Invoke(stays);
                 return;
             }
+            // Marked as a fade so TakeOverPeek's CancelLeave can stop it.
+            _fading = true;
             DoubleAnimation fade = new(1, 0, TimeSpan.FromMilliseconds(600));
             fade.Completed += (_, _) =>
             {
+                if (_peekTaken) { _peekTaken = false; done?.Invoke(true); return; }
+                _fading = false;
                 _peeking = false;
                 _hintUntil = DateTime.MinValue;
                 BeginAnimation(OpacityProperty, null); Opacity = 1;

@@ -22,8 +22,8 @@ sealed class TimerWindow : ToolWindow
 
     /// <summary>
     /// Hooked once for the whole type. The shared ticker refreshes whichever window is open. When
-    /// the end time passes, it clears the end time and stops ticking, so each run rings only once,
-    /// even if the window is closed.
+    /// the end time passes, it clears the end time and stops ticking unless the stopwatch still
+    /// runs, so each run rings only once, even if the window is closed.
     /// </summary>
     static TimerWindow() => Ticker.Tick += (_, _) =>
     {
@@ -31,7 +31,7 @@ sealed class TimerWindow : ToolWindow
         if (_end is { } e && DateTime.Now >= e)
         {
             _end = null;
-            Ticker.Stop();
+            if (!Watch.IsRunning) Ticker.Stop();
             Log.Write("timer done");
             Ring();
         }
@@ -87,6 +87,8 @@ sealed class TimerWindow : ToolWindow
         mode.Children.Add(Btn("스톱워치", _stopwatch, () => { _stopwatch = true; Build(); }));
         panel.Children.Add(mode);
 
+        // _big is reused on every rebuild, and an element can have only one parent.
+        if (_big.Parent is Panel p) p.Children.Remove(_big);
         panel.Children.Add(_big);
 
         var row = new WrapPanel { HorizontalAlignment = HorizontalAlignment.Center };
@@ -290,9 +292,11 @@ sealed class VatWindow : ToolWindow
         panel.Children.Add(mode);
 
         panel.Children.Add(Ui.Label(_fromTotal ? "부가세 포함 합계 (원)" : "공급가액 (원)", 13, Ui.Dim));
-        // A WPF element can have only one parent, and _amount is reused on every rebuild, so it
-        // must be detached from the previous panel before it is added to the new one.
+        // A WPF element can have only one parent, and _amount and _out are reused on every
+        // rebuild, so they must be detached from the previous panel before they are added to the
+        // new one.
         if (_amount.Parent is Panel p) p.Children.Remove(_amount);
+        if (_out.Parent is Panel q) q.Children.Remove(_out);
         panel.Children.Add(_amount);
         panel.Children.Add(_out);
 
