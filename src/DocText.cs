@@ -92,7 +92,8 @@ internal static class DocText
                         // A self-closing text tag sends no end tag, so it must not switch
                         // gathering on.
                         if (textTags.Contains(x.LocalName)) t = !x.IsEmptyElement;
-                        else if (x.LocalName == "tab") sb.Append('\t');
+                        // A tab stop in the paragraph settings carries its position; a typed tab has none.
+                        else if (x.LocalName == "tab" && !x.HasAttributes) sb.Append('\t');
                         else if (x.LocalName is "br" or "lineBreak") sb.Append('\n');
                         break;
                     case XmlNodeType.EndElement:

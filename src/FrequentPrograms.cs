@@ -50,13 +50,13 @@ internal static class FrequentPrograms
             int count = runs.GetValueOrDefault(Path.GetFileName(lnk).ToLowerInvariant());
             var launch = Target(lnk);
             if (launch is not null) count += runs.GetValueOrDefault(Path.GetFileName(launch).ToLowerInvariant());
-            // Shortcuts are de-duplicated by target path, ignoring case, after the Junk filter. A
-            // shortcut whose target could not be read is never de-duplicated.
-            if (launch is not null && !taken.Add(launch)) continue;   // one shortcut, one copy
             bool known = Known.Any(low.Contains);
             // An entry is kept only if it was launched at least once or its name contains a Known
             // entry.
             if (count <= 0 && !known) continue;
+            // Shortcuts are de-duplicated by target path, ignoring case, after the Junk filter and
+            // among kept ones only. A shortcut whose target could not be read is never de-duplicated.
+            if (launch is not null && !taken.Add(launch)) continue;   // one shortcut, one copy
             picked.Add((name, lnk, count, known));
         }
 

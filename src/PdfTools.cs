@@ -452,8 +452,9 @@ static class PdfTools
                                                           StringSplitOptions.RemoveEmptyEntries))
         {
             // Accepts "a-b", "-b" (from page 1), "a-" (to the last page), "-" (all pages) or a
-            // single number; with 10 pages "3-" becomes (3,10).
-            var match = Regex.Match(part, @"^(\d*)-(\d*)$|^(\d+)$");
+            // single number; with 10 pages "3-" becomes (3,10). Only ASCII digits, nine at most,
+            // so int.Parse below always succeeds.
+            var match = Regex.Match(part, @"^([0-9]{0,9})-([0-9]{0,9})$|^([0-9]{1,9})$");
             if (!match.Success)
             {
                 error = $"「{part}」을(를) 이해하지 못했습니다. 예: 1-3, 5";

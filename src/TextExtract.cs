@@ -55,9 +55,13 @@ internal static class TextExtract
                 string temp = Path.Combine(Path.GetDirectoryName(file)!, ".valronor-" + Guid.NewGuid().ToString("N")[..8] + ".txt");
                 // Newlines collapse to "\n" first, so an existing "\r\n" ends as "\r\n" rather
                 // than "\r\r\n".
-                await File.WriteAllTextAsync(temp, text.Replace("\r\n", "\n").Replace("\n", "\r\n"),
-                    new UTF8Encoding(true), ct);
-                File.Move(temp, Converter.UniquePath(outPath));
+                try
+                {
+                    await File.WriteAllTextAsync(temp, text.Replace("\r\n", "\n").Replace("\n", "\r\n"),
+                        new UTF8Encoding(true), ct);
+                    File.Move(temp, Converter.UniquePath(outPath));
+                }
+                catch { File.Delete(temp); throw; }   // a cancelled or failed write leaves nothing behind
                 saved.Add(outPath);
                 parts.Add((name, text.Trim()));
             }

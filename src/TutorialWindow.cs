@@ -198,6 +198,7 @@ internal sealed class TutorialWindow : Window
             // half-written zip. An existing zip is reused as is, so content changes here apply
             // only after it is deleted.
             var tmp = path + ".tmp";
+            File.Delete(tmp);   // left by an attempt that failed; Create mode refuses an existing file
             // UTF-8 entry names keep the Korean file names readable. A failed photo just leaves
             // the photo out of the zip.
             using (var zip = System.IO.Compression.ZipFile.Open(tmp, System.IO.Compression.ZipArchiveMode.Create, System.Text.Encoding.UTF8))
