@@ -64,9 +64,9 @@ internal static class CloseTest
                     {
                         SelfTest.MoveTo((int)p.X, (int)p.Y);
                         Thread.Sleep(80);
-                        SelfTest.Mouse(0x0002);
+                        SelfTest.Mouse(Native.MOUSEEVENTF_LEFTDOWN);
                         Thread.Sleep(70);
-                        SelfTest.Mouse(0x0004);
+                        SelfTest.Mouse(Native.MOUSEEVENTF_LEFTUP);
                     });
                     await Task.Delay(500);
                     bool gone = !w.IsVisible;
@@ -90,7 +90,7 @@ internal static class CloseTest
                 {
                     SelfTest.MoveTo((int)grip.X, (int)grip.Y);
                     Thread.Sleep(80);
-                    SelfTest.Mouse(0x0002);
+                    SelfTest.Mouse(Native.MOUSEEVENTF_LEFTDOWN);
                     // Ten steps of 8 px left and 3 px up carry the cursor 80 px left and 30 px up
                     // in all, well past the 20 px the check below asks for.
                     for (int i = 1; i <= 10; i++)
@@ -98,7 +98,7 @@ internal static class CloseTest
                         SelfTest.MoveTo((int)grip.X - i * 8, (int)grip.Y - i * 3);
                         Thread.Sleep(20);
                     }
-                    SelfTest.Mouse(0x0004);
+                    SelfTest.Mouse(Native.MOUSEEVENTF_LEFTUP);
                 });
                 await Task.Delay(400);
                 Expect("title drag still moves the window", w.IsVisible && Math.Abs(w.Left - left) > 20);

@@ -16,7 +16,6 @@ internal static class Keys
         SendInput((uint)inputs.Length, inputs, System.Runtime.InteropServices.Marshal.SizeOf<INPUT>());
     }
 
-    // type 1 is a keyboard input; flag 2 is key up
     private static INPUT Key(ushort vk, bool up) => new()
-    { type = 1, U = new InputUnion { ki = new KEYBDINPUT { wVk = vk, dwFlags = up ? 2u : 0u } } };
+    { type = INPUT_KEYBOARD, U = new InputUnion { ki = new KEYBDINPUT { wVk = vk, dwFlags = up ? KEYEVENTF_KEYUP : 0u } } };
 }

@@ -145,7 +145,7 @@ internal static class PdfTest
             var pics = Directory.GetFiles(bmps, "*.jpg");
             var first = BitmapFrame.Create(new Uri(pics[0]));
             Check(pics.Length == 3 && Math.Abs(first.PixelWidth - 1666) <= 1,
-                $"to JPG: {pics.Length} pictures in 「{Path.GetFileName(bmps)}」, {first.PixelWidth}x{first.PixelHeight} at {200} dpi, {sw.ElapsedMilliseconds} ms");
+                $"to JPG: {pics.Length} pictures in 「{Path.GetFileName(bmps)}」, {first.PixelWidth}x{first.PixelHeight} at {PdfTools.JpgDpi} dpi, {sw.ElapsedMilliseconds} ms");
             var single = Run("jpg", [c], Job());
             Check(File.Exists(single) && Path.GetFileName(single) == "2 먼저.jpg", "one page → one file " + Path.GetFileName(single));
 

@@ -111,7 +111,7 @@ static class PdfTools
             catch (Pdfium.OpenException x)
             {
                 throw new UserMessageException(
-                    x.Code == 5 // PDFium's security error
+                    x.Code == Pdfium.ErrSecurity
                         ? $"「{Path.GetFileName(path)}」은(는) 지원하지 않는 방식으로 보호된 PDF입니다."
                         : $"「{Path.GetFileName(path)}」을(를) PDF로 읽을 수 없습니다. 손상된 파일일 수 있습니다.",
                     $"open {path}: {x.Message}");
@@ -205,7 +205,7 @@ static class PdfTools
             {
                 lock (Pdfium.Gate)
                 using (var pdf = Pdfium.Doc.Open(path, password))
-                    pdf.Save(clean, password != null ? 3u : 2u);
+                    pdf.Save(clean, password != null ? Pdfium.SaveRemoveSecurity : Pdfium.SaveNoIncremental);
                 // The rewritten copy is read fully into memory, so the temp file can be deleted in
                 // finally while the document is still in use.
                 using var stream = new MemoryStream(File.ReadAllBytes(clean));
@@ -252,7 +252,7 @@ static class PdfTools
             lock (Pdfium.Gate)
             {
                 pages = all.PageCount;
-                all.Save(temp, 2u);
+                all.Save(temp, Pdfium.SaveNoIncremental);
             }
         });
         note($"PDF {ordered.Length}개를 「{Path.GetFileName(result)}」({pages}쪽)로 합쳤습니다. 순서는 파일 이름 순입니다.");
@@ -271,7 +271,7 @@ static class PdfTools
             lock (Pdfium.Gate)
             {
                 doc.Rotate(quarterTurns, job.Progress, job.Token);
-                doc.Save(temp, 2u);
+                doc.Save(temp, Pdfium.SaveNoIncremental);
             }
         });
         // 1 is shown as right, 3 as left, and every other value as 180°.
@@ -397,7 +397,7 @@ static class PdfTools
             }
             var result = WriteFile(Path.Combine(Path.GetDirectoryName(file)!, Base(file) + " (암호 해제).pdf"), temp =>
             {
-                lock (Pdfium.Gate) doc!.Save(temp, 3u);
+                lock (Pdfium.Gate) doc!.Save(temp, Pdfium.SaveRemoveSecurity);
             });
             note($"비밀번호 없이 열리는 「{Path.GetFileName(result)}」을(를) 만들었습니다. 원본은 그대로입니다.");
             return result;
@@ -509,7 +509,7 @@ static class PdfTools
             {
                 using var part = Pdfium.Doc.CreateNew();
                 part.Import(doc, range);
-                part.Save(path, 2u);
+                part.Save(path, Pdfium.SaveNoIncremental);
             }
         }
 

@@ -38,7 +38,7 @@ namespace ValroNor {
                 .SequenceEqual(RemoteItems.Dictionaries.Where(d => RemoteItems.Get(d) != null)));
 
             // A page holds 15 keys, so these are the keys on page 1.
-            var page1 = keys.Take(15).Select(k => k.Identity).ToHashSet();
+            var page1 = keys.Take(RemoteStore.PageSize).Select(k => k.Identity).ToHashSet();
             Ok("dock = 인터넷 + 4 empty, not on page 1",
                 RemoteStore.Dock()[0]?.Feature == "browser" && RemoteStore.Dock().Skip(1).All(d => d == null)
                 && RemoteStore.Dock().All(d => d == null || !page1.Contains(d.Identity)));

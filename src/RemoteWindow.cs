@@ -190,7 +190,7 @@ internal sealed class RemoteWindow : Window
         Updater.WaitingChanged += () => { if (IsVisible) Redraw(); };
 
         // The dock row under the grid, on a band of its own so it reads as different.
-        for (int c = 0; c < 5; c++)
+        for (int c = 0; c < DockSize; c++)
             _dockRow.ColumnDefinitions.Add(new() { Width = new(KeyW + (c < 4 ? Gap : 0)) });
         _dockRow.Width = GridW;
         _dockRow.Height = DockKeyH;
@@ -422,47 +422,47 @@ internal sealed class RemoteWindow : Window
 
     private void Place() => PlaceNear(this, _hwnd, _clock, W, H);
 
-    internal static void PlaceNear(Window win, nint _hwnd, Native.RECT _clock, double W, double H)
+    internal static void PlaceNear(Window win, nint hwnd, Native.RECT clock, double width, double height)
     {
         // Moved onto the clock's screen first, so the DPI read below is that screen's.
-        Native.SetWindowPos(_hwnd, Native.HWND_TOPMOST, _clock.Left, _clock.Top - 50, 0, 0,
+        Native.SetWindowPos(hwnd, Native.HWND_TOPMOST, clock.Left, clock.Top - 50, 0, 0,
             Native.SWP_NOSIZE | Native.SWP_NOACTIVATE);
         DpiScale dpi = VisualTreeHelper.GetDpi(win);
         double k = dpi.DpiScaleX;
         // This converts units to physical pixels. The same scale serves both axes. Example: 562 ×
         // 364 at 150% is 843 × 546 pixels.
-        int pw = (int)Math.Ceiling(W * k), ph = (int)Math.Ceiling(H * k);
+        int pw = (int)Math.Ceiling(width * k), ph = (int)Math.Ceiling(height * k);
         Native.MONITORINFO info = new() { cbSize = Marshal.SizeOf<Native.MONITORINFO>() };
-        Native.GetMonitorInfo(Native.MonitorFromPoint(new() { X = (_clock.Left + _clock.Right) / 2, Y = (_clock.Top + _clock.Bottom) / 2 }, Native.MONITOR_DEFAULTTONEAREST), ref info);
+        Native.GetMonitorInfo(Native.MonitorFromPoint(new() { X = (clock.Left + clock.Right) / 2, Y = (clock.Top + clock.Bottom) / 2 }, Native.MONITOR_DEFAULTTONEAREST), ref info);
         Native.RECT work = info.rcWork;
         // The right edges line up with the clock, but never closer than 8 pixels to the right edge
         // of the work area.
-        int x = Math.Min(_clock.Right, work.Right - 8) - pw;
+        int x = Math.Min(clock.Right, work.Right - GapPx) - pw;
         int y;
         // A 2-pixel tolerance decides whether the clock sits below the work area, which means a
         // bottom taskbar.
-        if (_clock.Top >= work.Bottom - 2)
+        if (clock.Top >= work.Bottom - 2)
         {
-            y = Math.Min(_clock.Top, work.Bottom) - 8 - ph;      // the clock is in a bottom taskbar - above it
+            y = Math.Min(clock.Top, work.Bottom) - GapPx - ph;      // the clock is in a bottom taskbar - above it
         }
-        else if (_clock.Bottom <= work.Top + 2)
+        else if (clock.Bottom <= work.Top + 2)
         {
-            y = Math.Max(_clock.Bottom, work.Top) + 8;           // the clock is at the top - below it
+            y = Math.Max(clock.Bottom, work.Top) + GapPx;           // the clock is at the top - below it
         }
         else
         {
             // The clock is inside the work area - beside it, bottom edges in line, on the
             // side of the screen with more room.
-            y = _clock.Bottom - ph;
+            y = clock.Bottom - ph;
             // This is a side taskbar. A clock left of the centre of the work area means a taskbar
             // on the left, so the remote goes to the clock's right, and the other way round.
-            x = _clock.Left < (work.Left + work.Right) / 2 ? _clock.Right + 8 : _clock.Left - 8 - pw;
+            x = clock.Left < (work.Left + work.Right) / 2 ? clock.Right + GapPx : clock.Left - GapPx - pw;
         }
         // The left and top edges stay at least 8 pixels inside the work area. This wins over the
         // alignment above when there isn't room.
-        x = Math.Max(work.Left + 8, x); y = Math.Max(work.Top + 8, y);
+        x = Math.Max(work.Left + GapPx, x); y = Math.Max(work.Top + GapPx, y);
         // The final move also puts the window back at the top of the topmost order.
-        Native.SetWindowPos(_hwnd, Native.HWND_TOPMOST, x, y, 0, 0, Native.SWP_NOSIZE | Native.SWP_NOACTIVATE);
+        Native.SetWindowPos(hwnd, Native.HWND_TOPMOST, x, y, 0, 0, Native.SWP_NOSIZE | Native.SWP_NOACTIVATE);
     }
 
     // The pointer moving over the clock. Leaving both the clock and the remote lets it go
@@ -841,7 +841,7 @@ internal sealed class RemoteWindow : Window
         _dockRow.Children.Clear();
         _dockGlows.Clear();
         var bar = RemoteStore.Dock();
-        for (int c = 0; c < 5; c++)
+        for (int c = 0; c < DockSize; c++)
         {
             RemoteKey? k = bar[c];
             // '@' keys (the clock and copied text) and keys that don't show appear as empty dock
@@ -1362,7 +1362,7 @@ internal sealed class RemoteWindow : Window
         if (p.Dock)
         {
             var bar = RemoteStore.Dock();
-            return p.Index >= 0 && p.Index < 5 ? bar[p.Index] : null;
+            return p.Index >= 0 && p.Index < DockSize ? bar[p.Index] : null;
         }
         return p.Index >= 0 && p.Index < _vis.Count ? all[_vis[p.Index]] : null;
     }

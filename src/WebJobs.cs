@@ -74,7 +74,7 @@ static class WebJobs
             if (size > MaxTextDocBytes) throw new UserMessageException("파일이 너무 큽니다 (100MB까지).");
             // This reads one character past MaxTextDocChars, so the length check below can tell
             // whether the text was cut.
-            var body0 = await Task.Run(() => DocText.Read(path, 100_001), ct);
+            var body0 = await Task.Run(() => DocText.Read(path, MaxTextDocChars + 1), ct);
             if (string.IsNullOrWhiteSpace(body0)) throw new UserMessageException($"「{name}」에서 글을 찾지 못했습니다.");
             bool cut = body0.Length > MaxTextDocChars;
             string suffix = cut ? " (앞쪽 10만 자까지)" : "";

@@ -248,7 +248,7 @@ internal static class WebTest
                 // A document over 10 MB is refused before anything is sent.
                 string bigDoc = Path.Combine(folder, "too-big.docx");
                 // One byte over 10 MiB; a file of exactly 10 MiB is not what this check covers.
-                using (var f = File.Create(bigDoc)) f.SetLength(10 * 1024 * 1024 + 1);
+                using (var f = File.Create(bigDoc)) f.SetLength(WebJobs.MaxDocBytes + 1);
                 bool tooBig = false;
                 try { await WebJobs.TranslateFileAsync(bigDoc); }
                 catch (UserMessageException ex) { tooBig = ex.Message.Contains("10MB"); }
