@@ -8,8 +8,8 @@ using Windows.Storage.Streams;
 
 namespace ValroNor;
 
-/// <summary>Detects human face bounding boxes for the arrange-handles mode
-/// (UC-09/INV-05). Uses the Windows.Media.FaceAnalysis APIs that already ship
+/// <summary>Detects human face bounding boxes for the arrange-handles mode.
+/// Uses the Windows.Media.FaceAnalysis APIs that already ship
 /// with the OS — no extra NuGet, no model download, everything offline. Results
 /// are in the decoded image's own orientation (EXIF normalised by the decoder),
 /// which is where the caller's square frame lives.</summary>

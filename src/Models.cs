@@ -3,7 +3,7 @@ namespace ValroNor;
 /// <summary>The leaf operation behind a grid button: its label, kind and argument.</summary>
 internal sealed record PickOption(string Label, ActionKind Kind, string Arg = "");
 
-/// <summary>One entry row shown when a menu action opens an archive (UC-15).</summary>
+/// <summary>One entry row shown when a menu action opens an archive.</summary>
 internal sealed record ArchiveEntry(string Path, long Size, bool IsDirectory);
 
 /// <summary>One button in the popup's 3x3 grid. A button is EITHER a leaf action

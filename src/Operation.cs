@@ -5,7 +5,7 @@ using System.Windows;
 namespace ValroNor;
 
 /// <summary>Progress + cancel + interactive asks handed to a background
-/// operation (UC-08). <see cref="AskPassword"/>/<see cref="AskPages"/> run on a
+/// operation. <see cref="AskPassword"/>/<see cref="AskPages"/> run on a
 /// worker thread and MARSHAL to the UI thread, blocking until answered.</summary>
 internal sealed class Job
 {
@@ -23,5 +23,5 @@ internal sealed class Job
 }
 
 /// <summary>The user dismissed a prompt (e.g. closed the password box). Surfaces
-/// as a cancellation, not an error toast (UC-08/INV-11).</summary>
+/// as a cancellation, not an error toast.</summary>
 internal sealed class UserCancelledException : Exception { }

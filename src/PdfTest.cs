@@ -83,14 +83,14 @@ internal static class PdfTest
             }
             string LastNote() => notes.LastOrDefault() ?? "";
 
-            // -------------------------------------------------------------- 1. which actions show for a PDF
+            // -------------------------------------------------------------- which actions show for a PDF
             var grid = FileActions.GridFor([a]);
             Check(grid[5]?.Option?.Arg == "compress" && grid[1]?.Option?.Arg == "split" && grid[0]?.Option?.Arg == "jpg"
                   && grid[6]?.Option?.Arg == "lock" && grid[2]?.Bag != null && grid[3]?.Option?.Kind == ActionKind.Open, "");
             var two = FileActions.GridFor([a, b]);
             Check(two[1]?.Option?.Arg == "merge" && two[1]!.Label.StartsWith("2개"), "two PDFs: ↑ 「2개 하나로 합치기」");
 
-            // -------------------------------------------------------------- 2. merge keeps the order the files were dropped in, becomes 첫장-외-N개
+            // -------------------------------------------------------------- merge goes in file name order, becomes 첫장-외-N개
             var sw = Stopwatch.StartNew();
             var merged = Run("merge", [a, b, c], Job());
             int mergedPages = Count(merged);
@@ -102,13 +102,13 @@ internal static class PdfTest
             }
             Check(mergedPages == 6 && Path.GetFileName(merged) == "2 먼저 외 2개 (합침).pdf" && size == "450x450",
                 $"merge 3 → {Path.GetFileName(merged)} {mergedPages} pages, first page is 「2 먼저」 ({size}) in {sw.ElapsedMilliseconds} ms — {LastNote()}");
-            // -------------------------------------------------------------- 3. each page on its own
+            // -------------------------------------------------------------- each page on its own
             var each = Run("split", [a], Job(pages: new PageChoice(PageMode.EachPage, [])));
             var eachFiles = Directory.GetFiles(each).Select(Path.GetFileName).OrderBy(x => x!).ToArray();
             Check(eachFiles.Length == 3 && eachFiles[0] == "가 문서-01.pdf" && Directory.GetFiles(each).All(f => Count(f) == 1),
                 "split each page → " + Path.GetFileName(each) + "\\" + string.Join(", ", eachFiles));
 
-            // -------------------------------------------------------------- 4. ranges: 「1-2, 3」 makes two PDFs
+            // -------------------------------------------------------------- ranges: 「1-2, 3」 makes two PDFs
             var ranges = PdfTools.ParseRanges("1-2, 3", 3, out _);
             var cut = Run("split", [a], Job(pages: new PageChoice(PageMode.Ranges, ranges)));
             Check(Directory.GetFiles(cut).Select(f => Count(f)).OrderBy(x => x).SequenceEqual([1, 2]),
@@ -117,7 +117,7 @@ internal static class PdfTest
             var one = Run("split", [a], Job(pages: new PageChoice(PageMode.Ranges, PdfTools.ParseRanges("2-3", 3, out _)!)));
             Check(File.Exists(one) && Count(one) == 2, "one range 2-3 → " + Path.GetFileName(one));
 
-            // -------------------------------------------------------------- 5. exclude: drops the named pages
+            // -------------------------------------------------------------- exclude: drops the named pages
             var dropped = Run("split", [a], Job(pages: new PageChoice(PageMode.Remove, PdfTools.ParseRanges("2", 3, out _)!)));
             Check(Count(dropped) == 2, $"drop page 2 → {Path.GetFileName(dropped)} ({Count(dropped)} pages) — {LastNote()}");
 
@@ -132,14 +132,14 @@ internal static class PdfTest
             Check(dropAll, "dropping every page refused");
             Check(Run("split", [c], Job()) == null, "one-page PDF: nothing to split — " + LastNote());
 
-            // -------------------------------------------------------------- 6. rotate right, then back
+            // -------------------------------------------------------------- rotate right, then back
             string rotated = Run("rotate:1", [a], Job());
             using (var d = Pdfium.Doc.Open(rotated))
                 Check(Enumerable.Range(0, 3).All(i => d.RotationOf(i) == 1), "rotate right → " + Path.GetFileName(rotated) + ", every page 90°");
             using (var back = Pdfium.Doc.Open(Run("rotate:3", [rotated], Job())))
                 Check(back.RotationOf(0) == 0, "rotate left again → back to 0°");
 
-            // -------------------------------------------------------------- 7. PDF → JPG
+            // -------------------------------------------------------------- PDF → JPG
             sw.Restart();
             var bmps = Run("jpg", [a], Job());
             var pics = Directory.GetFiles(bmps, "*.jpg");
@@ -149,7 +149,7 @@ internal static class PdfTest
             var single = Run("jpg", [c], Job());
             Check(File.Exists(single) && Path.GetFileName(single) == "2 먼저.jpg", "one page → one file " + Path.GetFileName(single));
 
-            // -------------------------------------------------------------- 8. lock and unlock
+            // -------------------------------------------------------------- lock and unlock
             string locked = Run("lock", [a], Job(), secret: "비번 123!");
             bool sealed_ = false;
             try { Count(locked); } catch (Pdfium.OpenException ex) { sealed_ = ex.NeedsPassword; }
@@ -177,7 +177,7 @@ internal static class PdfTest
             Check(Directory.GetFiles(Run("jpg", [locked], Job(pw: (_, _) => "비번 123!"))).Length == 3,
                 "locked PDF to JPG after the password");
 
-            // -------------------------------------------------------------- 9a. 사용 권한 제한이 걸린 PDF (testdata)
+            // -------------------------------------------------------------- 사용 권한 제한이 걸린 PDF (testdata)
             string? testdata = null;
             for (var d = new DirectoryInfo(AppContext.BaseDirectory); d != null && testdata == null; d = d.Parent)
                 if (Directory.Exists(Path.Combine(d.FullName, "testdata"))) testdata = Path.Combine(d.FullName, "testdata");
@@ -200,7 +200,7 @@ internal static class PdfTest
                 Check(FileActions.GridFor([r])[6]?.Option?.Arg == "unlock", fixture + ": ↙ shows 비밀번호 풀기");
             }
 
-            // -------------------------------------------------------------- 9. make PDFs smaller
+            // -------------------------------------------------------------- make PDFs smaller
             long beforeBytes = new FileInfo(big).Length;
             sw.Restart();
             var shrunk = Run("compress", [big], Job());
@@ -224,7 +224,7 @@ internal static class PdfTest
             Check(stillLocked && Count(barredOut, "비번 123!") == 1 && new FileInfo(barredOut).Length < new FileInfo(barred).Length / 2,
                 $"shrink a locked PDF: keeps its password ({new FileInfo(barred).Length / 1024} KB → {new FileInfo(barredOut).Length / 1024} KB)");
 
-            // -------------------------------------------------------------- 10. cancel mid-way: nothing left behind
+            // -------------------------------------------------------------- cancel mid-way: nothing left behind
             var bigOne = Pdf("많은 쪽.pdf", Enumerable.Range(0, 40).Select(i => Picture($"m{i}.jpg", 1240, 1754, 85, true)).ToArray());
             using (var cts = new CancellationTokenSource(400))
             {
@@ -234,11 +234,11 @@ internal static class PdfTest
                 Check(cancelled2 && !Directory.Exists(Path.Combine(work, "많은 쪽 (JPG)")), "cancel while making JPGs: stops, no folder left");
             }
 
-            // -------------------------------------------------------------- 12. the source files are never written to, and nothing is left to delete
+            // -------------------------------------------------------------- the source files are never written to, and nothing is left to delete
             Check(originals.All(kv => Hash(kv.Key) == kv.Value), "originals unchanged (sha256)");
             Check(!Directory.EnumerateFileSystemEntries(work, ".valronor-*").Any(), "no temporary files left");
 
-            // -------------------------------------------------------------- 11. real PDFs passed in
+            // -------------------------------------------------------------- real PDFs passed in
             var real_ = real.SelectMany(r => Directory.Exists(r) ? Directory.GetFiles(r, "*.pdf") : [r])
                             .Where(File.Exists).ToList();
             if (real_.Count > 0)
