@@ -195,7 +195,7 @@ internal sealed class DragWatcher : IDisposable
                 var info = Marshal.PtrToStructure<Native.MSLLHOOKSTRUCT>(lParam);
                 // The high word is signed. A negative value means the wheel turned toward the
                 // user, which maps to +1.
-                int delta = (short)((uint)info.mouseData >> 16); // 높은 16비트가 휠 회전량
+                int delta = (short)(info.mouseData >> 16); // 높은 16비트가 휠 회전량
                 // Returning nonzero swallows the wheel event.
                 if (delta != 0 && OnWheel(delta < 0 ? 1 : -1)) return 1; // 선반이 받음: 아래 창에는 넘기지 않음
             }

@@ -53,7 +53,7 @@ static class Photos
 
     /// <summary>One image → one PDF whose page is exactly <paramref name="widthMm"/>×<paramref name="heightMm"/>.</summary>
     public static void WriteSheetPdf(string path, int w, int h, byte[] jpeg, double widthMm, double heightMm) =>
-        WritePdf(path, new() { (w, h, jpeg) }, ((double, double)?)(widthMm * 72 / 25.4, heightMm * 72 / 25.4));
+        WritePdf(path, new() { (w, h, jpeg) }, (widthMm * 72 / 25.4, heightMm * 72 / 25.4));
 
     // One JPEG stream per page.
     private static void WritePdf(string path, List<(int W, int H, byte[] Jpg)> images,

@@ -348,7 +348,7 @@ static class Program
                 {
                     // A second copy started from the Start menu shows the guide
                     void ShowGuide() => TutorialWindow.OnStartedByUser(picker, NotifyBubble);
-                    app.Dispatcher.BeginInvoke((Action)(() =>
+                    app.Dispatcher.BeginInvoke(() =>
                     {
                         // Starting from the icon without --welcome goes straight to the guide.
                         // Otherwise the first-run path decides what to show.
@@ -356,7 +356,7 @@ static class Program
                             ShowGuide();   // they came from the icon - they want the guide
                         else
                             TutorialWindow.ShowFirstTime(picker, welcome);
-                    }));
+                    });
                     // Auto-reset means each Set from a second copy shows the guide exactly once.
                     var showGuide = new EventWaitHandle(false, EventResetMode.AutoReset, ShowGuideEvent);
                     var waitForSignal = new Thread(() =>
@@ -376,8 +376,8 @@ static class Program
                 }
 
                 if (!selftest)
-                    app.Dispatcher.BeginInvoke((Action)(() =>
-                        Remote = StartRemote(app, picker, welcome || updated, fromIcon, NotifyBubble)));
+                    app.Dispatcher.BeginInvoke(() =>
+                        Remote = StartRemote(app, picker, welcome || updated, fromIcon, NotifyBubble));
 
                 if (!selftest)
                 {
@@ -833,7 +833,7 @@ static class Program
                 };
                 wait.Start();
             }
-            TutorialWindow.AfterClose += () => app.Dispatcher.BeginInvoke((Action)remote.ShowAfterTutorial,
+            TutorialWindow.AfterClose += () => app.Dispatcher.BeginInvoke(remote.ShowAfterTutorial,
                 System.Windows.Threading.DispatcherPriority.Background);
             Log.Write("remote ready");
             return remote;

@@ -299,12 +299,11 @@ internal sealed class RemoteAddWindow : Window
             };
             cell.MouseEnter += (_, _) => cell.Background = Hot;
             cell.MouseLeave += (_, _) => cell.Background = Brushes.Transparent;
-            var path1 = path;
             cell.MouseLeftButtonUp += (_, _) =>
             {
                 // A program already on the bar can still be picked. On the bar, Add replaces the
                 // slot.
-                var k = RemoteStore.FromDropped(path1);
+                var k = RemoteStore.FromDropped(path);
                 if (k != null) Add([k]);
                 else _error.Text = "넣지 못했습니다.";
             };
@@ -355,10 +354,9 @@ internal sealed class RemoteAddWindow : Window
             };
             label.MouseEnter += (_, _) => label.Background = Hot;
             label.MouseLeave += (_, _) => label.Background = Brushes.Transparent;
-            var path0 = path;
             label.MouseLeftButtonUp += (_, _) =>
             {
-                var k = RemoteStore.FromDropped(path0);
+                var k = RemoteStore.FromDropped(path);
                 if (k != null) Add([k]);
                 else _error.Text = "넣지 못했습니다.";
             };
@@ -567,10 +565,9 @@ internal sealed class RemoteAddWindow : Window
             };
             row.MouseEnter += (_, _) => row.Background = Hot;
             row.MouseLeave += (_, _) => row.Background = Brushes.Transparent;
-            var row0 = path;
             row.MouseLeftButtonUp += (_, _) =>
             {
-                var k = RemoteStore.FromDropped(row0);
+                var k = RemoteStore.FromDropped(path);
                 if (k == null) { _error.Text = "넣지 못했습니다."; return; }
                 Add([k]);
             };
@@ -787,9 +784,7 @@ internal sealed class RemoteAddWindow : Window
                 {
                     chip.MouseEnter += (_, _) => chip.Background = Hot;
                     chip.MouseLeave += (_, _) => chip.Background = Box;
-                    var key = id;
-                    // The id is copied per chip so each click adds its own feature.
-                    chip.MouseLeftButtonUp += (_, _) => Add([new RemoteKey(key)]);
+                    chip.MouseLeftButtonUp += (_, _) => Add([new RemoteKey(id)]);
                 }
                 wrap.Children.Add(chip);
             }

@@ -93,7 +93,7 @@ internal sealed class RemoteImport : Window
                     Margin = new Thickness(14, 0, 14, 8),
                 };
                 var tabList = new List<Border>();
-                foreach (var b in browsers)
+                foreach (var browser in browsers)
                 {
                     var tab = new Border
                     {
@@ -101,10 +101,9 @@ internal sealed class RemoteImport : Window
                         Padding = new Thickness(14, 6, 14, 7),
                         Margin = new Thickness(0, 0, 6, 0),
                         Background = Box, Cursor = System.Windows.Input.Cursors.Hand,
-                        Child = Ui.Label(b.Name, 13, Ui.Text),
+                        Child = Ui.Label(browser.Name, 13, Ui.Text),
                     };
                     tabList.Add(tab);
-                    var browser = b;
                     tab.MouseLeftButtonUp += (_, _) =>
                     {
                         // Only the clicked tab is highlighted.

@@ -912,7 +912,7 @@ internal sealed class RemoteWindow : Window
     private static Border PictureFace(ImageSource? pic, string fallbackGlyph, string label, string? small, bool compact)
     {
         Border b = Face(fallbackGlyph, label, KeyBrush, Ink, small, compact);
-        if (pic != null && ((Decorator)b).Child is StackPanel s && s.Children.Count > 0)
+        if (pic != null && b.Child is StackPanel s && s.Children.Count > 0)
         {
             s.Children.RemoveAt(0);
             double d = compact ? 22 : 26;
