@@ -166,9 +166,9 @@ internal static class ArchiveTest
         string src = Path.Combine(folder, "src");
         if (Directory.Exists(src))
         {
-            string work2 = Path.Combine(work, "compress");
-            CopyDir(src, work2);
-            var sources = Directory.GetFileSystemEntries(work2);
+            string compressDir = Path.Combine(work, "compress");
+            CopyDir(src, compressDir);
+            var sources = Directory.GetFileSystemEntries(compressDir);
             // Each pass runs once as a single archive and once split into volumes.
             foreach (bool split in new[] { false, true })
             {
@@ -176,15 +176,15 @@ internal static class ArchiveTest
                 {
                     string made = FileActions.Compress(sources, null, split);
                     string back = FileActions.Extract(made, ActionKind.ExtractToFolder, null);
-                    // Folders contribute all their nested files by path relative to work2, and
+                    // Folders contribute all their nested files by path relative to compressDir, and
                     // loose files contribute their name. Empty folders are not compared.
                     var expected = sources.SelectMany(i => Directory.Exists(i)
-                        ? Directory.GetFiles(i, "*", SearchOption.AllDirectories).Select(f => Path.GetRelativePath(work2, f))
+                        ? Directory.GetFiles(i, "*", SearchOption.AllDirectories).Select(f => Path.GetRelativePath(compressDir, f))
                         : new[] { Path.GetFileName(i) }).OrderBy(x => x).ToArray();
                     var actual = Directory.GetFiles(back, "*", SearchOption.AllDirectories)
                         .Select(f => Path.GetRelativePath(back, f)).OrderBy(x => x).ToArray();
                     bool same = expected.SequenceEqual(actual) && expected.All(rel =>
-                        File.ReadAllBytes(Path.Combine(work2, rel)).AsSpan().SequenceEqual(File.ReadAllBytes(Path.Combine(back, rel))));
+                        File.ReadAllBytes(Path.Combine(compressDir, rel)).AsSpan().SequenceEqual(File.ReadAllBytes(Path.Combine(back, rel))));
                     if (!same) failures++;
                     Line($"{(same ? "PASS" : "FAIL")} compress {sources.Length} item(s) -> {Path.GetFileName(made)}, round trip identical = {same}");
 
@@ -216,11 +216,11 @@ internal static class ArchiveTest
         // Stop half-way through writing, and nothing is left behind.
         if (Directory.Exists(src))
         {
-            string work2 = Path.Combine(work, "compress-cancel");
-            CopyDir(src, work2);
-            var sources = Directory.GetFileSystemEntries(work2);
-            // Taken before compressing, so an archive or temp file left in work2 raises the count.
-            int before = Directory.GetFileSystemEntries(work2).Length;
+            string cancelDir = Path.Combine(work, "compress-cancel");
+            CopyDir(src, cancelDir);
+            var sources = Directory.GetFileSystemEntries(cancelDir);
+            // Taken before compressing, so an archive or temp file left in cancelDir raises the count.
+            int before = Directory.GetFileSystemEntries(cancelDir).Length;
             using var cts = new CancellationTokenSource();
             try
             {
@@ -229,7 +229,7 @@ internal static class ArchiveTest
             }
             catch (OperationCanceledException)
             {
-                bool nothing = Directory.GetFileSystemEntries(work2).Length == before;
+                bool nothing = Directory.GetFileSystemEntries(cancelDir).Length == before;
                 if (!nothing) failures++;
                 Line($"{(nothing ? "PASS" : "FAIL")} cancel while compressing: nothing left behind = {nothing}");
             }

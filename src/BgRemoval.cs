@@ -27,18 +27,18 @@ internal static class BgRemoval
             BitmapPixelFormat.Bgra8, BitmapAlphaMode.Straight, transform,
             ExifOrientationMode.RespectExifOrientation, ColorManagementMode.DoNotColorManage);
         // Bgra8 gives 4 bytes per pixel: 320*320*4 = 409,600 bytes.
-        byte[] top = pixels.DetachPixelData();
+        byte[] bgra = pixels.DetachPixelData();
 
-        var rows = new byte[Size * Size * 3];
+        var rgb = new byte[Size * Size * 3];
         // Swaps blue and red and drops alpha, giving 307,200 bytes. With straight alpha,
         // transparent pixels keep whatever colour they store.
         for (var pixel = 0; pixel < Size * Size; pixel++)
         {
-            rows[pixel * 3] = top[pixel * 4 + 2];
-            rows[pixel * 3 + 1] = top[pixel * 4 + 1];
-            rows[pixel * 3 + 2] = top[pixel * 4];
+            rgb[pixel * 3] = bgra[pixel * 4 + 2];
+            rgb[pixel * 3 + 1] = bgra[pixel * 4 + 1];
+            rgb[pixel * 3 + 2] = bgra[pixel * 4];
         }
-        return rows;
+        return rgb;
     }
 
     /// <summary>Writes the 320x320 8-bit grayscale mask, rows top-down exactly as the plugin filled them.</summary>

@@ -37,7 +37,7 @@ internal sealed class CleanupWindow : ToolWindow
     }
 
     /// <summary>(bytes, item count) in the recycle bin.</summary>
-    internal static (long Bytes, long Items) Recycle()
+    internal static (long Bytes, long Items) RecycleBinSize()
     {
         // cbSize must hold the struct size before the call.
         var info = new SHQUERYRBINFO { cbSize = System.Runtime.InteropServices.Marshal.SizeOf<SHQUERYRBINFO>() };
@@ -79,7 +79,7 @@ internal sealed class CleanupWindow : ToolWindow
     private void Build()
     {
         var body = new StackPanel();
-        var (binBytes, binItems) = Recycle();
+        var (binBytes, binItems) = RecycleBinSize();
         var (tmpBytes, tmpFiles) = _recycleOnly ? (0L, 0) : Temp();
 
         var useTemp = new CheckBox { Content = $"임시 파일 {Gb(tmpBytes)} ({tmpFiles:N0}개, 하루 넘은 것만)", IsChecked = tmpBytes > 0, IsEnabled = tmpBytes > 0, Foreground = Ui.Text, FontFamily = Ui.Font, FontSize = 14, Margin = new Thickness(0, 6, 0, 8) };
@@ -110,7 +110,7 @@ internal sealed class CleanupWindow : ToolWindow
             if (temp) freed += DeleteTemp();
             // The bin size is read right before emptying, because afterwards the query reports
             // zero; this is the amount shown as freed.
-            if (bin) { freed += Recycle().Bytes; SHEmptyRecycleBin(IntPtr.Zero, null, SHERB_NOCONFIRMATION | SHERB_NOPROGRESSUI | SHERB_NOSOUND); }
+            if (bin) { freed += RecycleBinSize().Bytes; SHEmptyRecycleBin(IntPtr.Zero, null, SHERB_NOCONFIRMATION | SHERB_NOPROGRESSUI | SHERB_NOSOUND); }
             Log.Write($"cleanup done: temp {temp}, recycle bin {bin}");
             // Replacing the whole body removes the button, so cleanup can't run twice.
             Body.Content = new TextBlock { Text = Gb(freed) + " 정리했어요.", FontFamily = Ui.Font, FontSize = 18, Foreground = Ui.Text, Margin = new Thickness(0, 20, 0, 0) };

@@ -51,7 +51,7 @@ internal sealed class ClockSpot
         _poll.Tick += (_, _) => Sample();
         // A display change can move the clock, so the stamp is cleared and the next poll looks the
         // clock up again.
-        Microsoft.Win32.SystemEvents.DisplaySettingsChanged += (_, _) => _found = DateTime.MinValue;
+        Microsoft.Win32.SystemEvents.DisplaySettingsChanged += (_, _) => _lastLookup = DateTime.MinValue;
     }
 
     public void Start()
@@ -61,7 +61,7 @@ internal sealed class ClockSpot
     }
 
     // Time of the last lookup; the clock is looked up again every 30 seconds or after a display change.
-    private DateTime _found = DateTime.MinValue;
+    private DateTime _lastLookup = DateTime.MinValue;
 
     /// <summary>
     /// The right and bottom edges are exclusive, and the margin widens every side. With Left 100,
@@ -74,7 +74,7 @@ internal sealed class ClockSpot
 
     private void Sample()
     {
-        if ((DateTime.UtcNow - _found).TotalSeconds > 30) Refresh();
+        if ((DateTime.UtcNow - _lastLookup).TotalSeconds > 30) Refresh();
         if (!Native.GetCursorPos(out var p)) return;
 
         var nearBand = Contains(_band, p, margin: 4);
@@ -138,7 +138,7 @@ internal sealed class ClockSpot
         _looking = true;
         // The time is stamped when the lookup starts, so a lookup that finds nothing is retried
         // only every 30 seconds, not on every poll.
-        _found = DateTime.UtcNow;
+        _lastLookup = DateTime.UtcNow;
         // Off the UI thread: the accessibility lookup can be slow or can hang.
         Task.Run(() =>
         {

@@ -54,10 +54,10 @@ internal static class CloseTest
                     if (w == null) { Expect(name + ": opened", false); continue; }
                     w.Activate();
                     await Task.Delay(200);
-                    var x = Find(w);
-                    if (x == null) { Expect(name + ": X found", false); w.Close(); continue; }
+                    var closeButton = Find(w);
+                    if (closeButton == null) { Expect(name + ": X found", false); w.Close(); continue; }
                     // Near the button's lower left corner, still inside it.
-                    var p = x.PointToScreen(new Point(4, x.ActualHeight - 4));
+                    var p = closeButton.PointToScreen(new Point(4, closeButton.ActualHeight - 4));
                     // The input is sent from a worker thread, so the UI thread stays free to
                     // hit-test and handle the click while the sender sleeps.
                     await Task.Run(() =>

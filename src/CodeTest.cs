@@ -109,8 +109,8 @@ internal static class CodeTest
 
                 // Index 8 is the ninth cell of the grid. Its 더보기 list must offer code reading for
                 // pictures and not for a PDF.
-                Check(ActionsForTest(new[] { plain }) && ActionsForTest(new[] { plain, turned })
-                      && !ActionsForTest(new[] { Path.Combine(folder, "x.pdf") }),
+                Check(OffersReadCode(new[] { plain }) && OffersReadCode(new[] { plain, turned })
+                      && !OffersReadCode(new[] { Path.Combine(folder, "x.pdf") }),
                     "9칸: picture 더보기 has QR·바코드 읽기, PDF does not");
 
                 string log = File.Exists(Log.FilePath) ? ReadFrom(Log.FilePath, logStart) : "";
@@ -189,6 +189,6 @@ internal static class CodeTest
         encoder.Save(fs);
     }
 
-    internal static bool ActionsForTest(string[] f) =>
+    internal static bool OffersReadCode(string[] f) =>
         FileActions.GridFor(f)[8].Bag.Any(c => c?.Option?.Kind == ActionKind.ReadCode);
 }

@@ -43,12 +43,12 @@ internal static class DesktopItems
 
             foreach (var e in entries)
             {
-                var nm = Path.GetFileName(e);
-                if (nm.Equals("desktop.ini", StringComparison.OrdinalIgnoreCase) || nm.StartsWith("~$")) continue;
+                var fileName = Path.GetFileName(e);
+                if (fileName.Equals("desktop.ini", StringComparison.OrdinalIgnoreCase) || fileName.StartsWith("~$")) continue;
 
                 // Folders keep their whole name, because stripping an extension would cut a dotted
                 // folder name.
-                var name = Directory.Exists(e) ? nm : Path.GetFileNameWithoutExtension(e);
+                var name = Directory.Exists(e) ? fileName : Path.GetFileNameWithoutExtension(e);
                 if (name.Contains("uninstall", StringComparison.OrdinalIgnoreCase) || name.Contains("제거") || name.Contains("언인스톨")) continue;
                 if (seen.Add(name + "|" + Path.GetExtension(e))) list.Add((name, e));
             }

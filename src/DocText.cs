@@ -81,9 +81,9 @@ internal static class DocText
             using var s = entry.Open();
             // Prohibit makes a DTD throw an XmlException instead of being skipped. The null
             // resolver fetches nothing outside the package.
-            var read = new XmlReaderSettings { DtdProcessing = DtdProcessing.Prohibit, XmlResolver = null! };
-            using var x = XmlReader.Create(s, read); // DTD·외부 엔티티 정의 거부
-            bool t = false;
+            var settings = new XmlReaderSettings { DtdProcessing = DtdProcessing.Prohibit, XmlResolver = null! };
+            using var x = XmlReader.Create(s, settings); // DTD·외부 엔티티 정의 거부
+            bool inText = false;
             while (x.Read())
             {
                 switch (x.NodeType)
@@ -91,19 +91,19 @@ internal static class DocText
                     case XmlNodeType.Element:
                         // A self-closing text tag sends no end tag, so it must not switch
                         // gathering on.
-                        if (textTags.Contains(x.LocalName)) t = !x.IsEmptyElement;
+                        if (textTags.Contains(x.LocalName)) inText = !x.IsEmptyElement;
                         // A tab stop in the paragraph settings carries its position; a typed tab has none.
                         else if (x.LocalName == "tab" && !x.HasAttributes) sb.Append('\t');
                         else if (x.LocalName is "br" or "lineBreak") sb.Append('\n');
                         break;
                     case XmlNodeType.EndElement:
-                        if (textTags.Contains(x.LocalName)) t = false;
+                        if (textTags.Contains(x.LocalName)) inText = false;
                         else if (paraTags.Contains(x.LocalName)) sb.Append('\n');
                         break;
                     default:
                         // Whitespace nodes count too, so spaces inside a text tag survive. Text
                         // outside text tags is dropped.
-                        if (t && x.NodeType is XmlNodeType.Text or XmlNodeType.CDATA or XmlNodeType.SignificantWhitespace or XmlNodeType.Whitespace) sb.Append(x.Value);
+                        if (inText && x.NodeType is XmlNodeType.Text or XmlNodeType.CDATA or XmlNodeType.SignificantWhitespace or XmlNodeType.Whitespace) sb.Append(x.Value);
                         break;
                 }
                 if (sb.Length >= maxChars) return Cap(sb.ToString(), maxChars);
@@ -219,8 +219,8 @@ internal static class DocText
 
     private sealed class CompoundFile
     {
-        private readonly byte[] _f;
-        private readonly int _sector, _mini;
+        private readonly byte[] _file;
+        private readonly int _sectorSize, _miniSectorSize;
         private readonly uint _cutoff;
         private readonly byte[] _miniStream;
         private const uint End = 0xFFFFFFFE, Free = 0xFFFFFFFF;
@@ -229,30 +229,30 @@ internal static class DocText
 
         public CompoundFile(byte[] file)
         {
-            _f = file;
+            _file = file;
             if (file.Length < 512 || BitConverter.ToUInt64(file, 0) != 0xE11AB1A1E011CFD0UL) throw new UserMessageException("한글(hwp) 5.0 문서가 아닙니다.");
-            _sector = 1 << BitConverter.ToUInt16(file, 30);
-            _mini = 1 << BitConverter.ToUInt16(file, 32);
+            _sectorSize = 1 << BitConverter.ToUInt16(file, 30);
+            _miniSectorSize = 1 << BitConverter.ToUInt16(file, 32);
             _cutoff = BitConverter.ToUInt32(file, 56);
             uint miniFatStart = BitConverter.ToUInt32(file, 60);
             uint difStart = BitConverter.ToUInt32(file, 68);
             int difRemaining = BitConverter.ToInt32(file, 72);
-            var faTSectors = new List<uint>();
+            var fatSectors = new List<uint>();
             // The header itself lists the first 109 FAT sectors from offset 76. Values from
             // 0xFFFFFFFA up are markers, not sectors.
-            for (int i = 0; i < 109; i++) { uint s = BitConverter.ToUInt32(file, 76 + i * 4); if (s < 0xFFFFFFFA) faTSectors.Add(s); }
+            for (int i = 0; i < 109; i++) { uint s = BitConverter.ToUInt32(file, 76 + i * 4); if (s < 0xFFFFFFFA) fatSectors.Add(s); }
             // The remaining-count bounds this walk even if the links loop.
             for (uint dif = difStart; dif < 0xFFFFFFFA && difRemaining-- > 0;)
             {
                 int o = Off(dif);
                 // Each DIFAT sector holds sector/4 − 1 FAT sector numbers and ends with the link
                 // to the next one. 512-byte sectors give 127 numbers plus the link.
-                int slots = _sector / 4 - 1;
-                for (int i = 0; i < slots; i++) { uint s = BitConverter.ToUInt32(file, o + i * 4); if (s < 0xFFFFFFFA) faTSectors.Add(s); }
+                int slots = _sectorSize / 4 - 1;
+                for (int i = 0; i < slots; i++) { uint s = BitConverter.ToUInt32(file, o + i * 4); if (s < 0xFFFFFFFA) fatSectors.Add(s); }
                 dif = BitConverter.ToUInt32(file, o + slots * 4);
             }
-            foreach (uint s in faTSectors)
-                for (int i = 0; i < _sector / 4; i++) _fat.Add(BitConverter.ToUInt32(file, Off(s) + i * 4));
+            foreach (uint s in fatSectors)
+                for (int i = 0; i < _sectorSize / 4; i++) _fat.Add(BitConverter.ToUInt32(file, Off(s) + i * 4));
             var dir = Chain(BitConverter.ToUInt32(file, 48), -1);
             for (int i = 0; i + 128 <= dir.Length; i += 128)
             {
@@ -275,8 +275,8 @@ internal static class DocText
         {
             // Sector n starts at (n+1) × sector size because the header fills the first slot. With
             // 512-byte sectors, sector 0 is at byte 512.
-            long o = (sector + 1L) * _sector;
-            if (o + _sector > _f.Length) throw new InvalidDataException("sector past end");
+            long o = (sector + 1L) * _sectorSize;
+            if (o + _sectorSize > _file.Length) throw new InvalidDataException("sector past end");
             return (int)o;
         }
 
@@ -289,7 +289,7 @@ internal static class DocText
             {
                 // A chain with more links than the FAT has entries can only be a loop.
                 if (++guard > _fat.Count + 1) throw new InvalidDataException("sector loop");
-                ms.Write(_f, Off(s), _sector);
+                ms.Write(_file, Off(s), _sectorSize);
                 if (size >= 0 && ms.Length >= size) break;
             }
             var raw = ms.ToArray();
@@ -305,9 +305,9 @@ internal static class DocText
                 if (++guard > _miniFat.Count + 1) throw new InvalidDataException("mini sector loop");
                 // Mini sectors are counted from the start of the mini stream, with no header
                 // offset.
-                long o = (long)s * _mini;
-                if (o + _mini > _miniStream.Length) throw new InvalidDataException("mini sector past end");
-                ms.Write(_miniStream, (int)o, _mini);
+                long o = (long)s * _miniSectorSize;
+                if (o + _miniSectorSize > _miniStream.Length) throw new InvalidDataException("mini sector past end");
+                ms.Write(_miniStream, (int)o, _miniSectorSize);
             }
             var raw = ms.ToArray();
             return raw.Length <= size ? raw : raw[..(int)size];

@@ -37,20 +37,20 @@ internal static class Faces
             ScaledHeight = (uint)Math.Max(1, H * scale),
             InterpolationMode = BitmapInterpolationMode.Fant,
         };
-        using SoftwareBitmap ssbRaw = await decoder.GetSoftwareBitmapAsync(
+        using SoftwareBitmap bgra = await decoder.GetSoftwareBitmapAsync(
             BitmapPixelFormat.Bgra8, BitmapAlphaMode.Premultiplied, transform,
             ExifOrientationMode.RespectExifOrientation, ColorManagementMode.DoNotColorManage);
-        using SoftwareBitmap ssb = SoftwareBitmap.Convert(ssbRaw, BitmapPixelFormat.Gray8); // detector input
+        using SoftwareBitmap gray = SoftwareBitmap.Convert(bgra, BitmapPixelFormat.Gray8); // detector input
         var detector = await FaceDetector.CreateAsync();
         // Never below the detector's default; at 1600x1200 and 0.05 it is 60 px.
-        uint minSide = (uint)Math.Max(detector.MinDetectableFaceSize.Width, Math.Min(ssb.PixelWidth, ssb.PixelHeight) * minFraction);
+        uint minSide = (uint)Math.Max(detector.MinDetectableFaceSize.Width, Math.Min(gray.PixelWidth, gray.PixelHeight) * minFraction);
         detector.MinDetectableFaceSize = new BitmapSize
         {
             Width = minSide,
             Height = minSide,
         };
-        var found = await detector.DetectFacesAsync(ssb);
-        double w = ssb.PixelWidth, h = ssb.PixelHeight;
+        var found = await detector.DetectFacesAsync(gray);
+        double w = gray.PixelWidth, h = gray.PixelHeight;
         // Fractions of the scaled bitmap apply unchanged to the full image; the largest area comes
         // first.
         return found.Select(f => new FaceBox(f.FaceBox.X / w, f.FaceBox.Y / h, f.FaceBox.Width / w, f.FaceBox.Height / h))

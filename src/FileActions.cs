@@ -167,8 +167,8 @@ internal static class FileActions
     {
         // True only when every selected path is an existing file, so a selection with any folder
         // falls through to the last branch. An empty array also gives true.
-        bool anyFiles = files.All(File.Exists);
-        bool allArchives = anyFiles && files.All(IsArchive);
+        bool allFiles = files.All(File.Exists);
+        bool allArchives = allFiles && files.All(IsArchive);
 
         // Centre is never assigned here, and any cell a branch does not set stays null.
         var g = new GridCell[9];
@@ -203,7 +203,7 @@ internal static class FileActions
             g[Up]        = Cell("다른 곳에\n풀기…", G.PickFolder, ActionKind.ExtractElsewhere);
             more.Add(Cell("zip으로\n다시 압축", G.Zip, ActionKind.Compress));
         }
-        else if (anyFiles && files.All(PdfTools.IsPdf))
+        else if (allFiles && files.All(PdfTools.IsPdf))
         {
             var several = files.Length > 1;
 
@@ -236,7 +236,7 @@ internal static class FileActions
             more.Add(new GridCell { Label = "서명·\n도장", Glyph = G.Sign, Soon = true });
             more.Add(Cell("zip으로\n압축", G.Zip, ActionKind.Compress));
         }
-        else if (anyFiles && files.All(f => ImageExts.Contains(Path.GetExtension(f))))
+        else if (allFiles && files.All(f => ImageExts.Contains(Path.GetExtension(f))))
         {
             // Every image action opens the same window now — the preview and the knobs
             // belong together.
@@ -267,11 +267,11 @@ internal static class FileActions
 
             // Only offered when the selection is *all* documents: translating an unlisted
             // file would fail halfway through with a message about a file nobody sent.
-            if (anyFiles && files.All(f => WebJobs.DocExts.Contains(Path.GetExtension(f))
+            if (allFiles && files.All(f => WebJobs.DocExts.Contains(Path.GetExtension(f))
                                            || WebJobs.TextDocExts.Contains(Path.GetExtension(f))))
                 more.Add(TranslateCell(files, "번역"));
 
-            if (anyFiles && files.All(DocText.CanRead))
+            if (allFiles && files.All(DocText.CanRead))
                 more.Add(Cell("글자수\n세기", G.Count, ActionKind.CountText));
             more.Add(Cell("7z로\n압축하기", G.Zip, ActionKind.Compress, "7z"));
         }

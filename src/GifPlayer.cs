@@ -22,7 +22,7 @@ internal sealed class GifPlayer
     public GifPlayer(Image target, IEnumerable<string> paths)
     {
         _target = target;
-        var w0 = 0; var h0 = 0;
+        var canvasWidth = 0; var canvasHeight = 0;
         foreach (var p in paths)
         {
             try
@@ -30,18 +30,18 @@ internal sealed class GifPlayer
                 using var fs = File.OpenRead(p);
                 var dec = new GifBitmapDecoder(fs, BitmapCreateOptions.PreservePixelFormat, BitmapCacheOption.OnLoad);
                 // A file whose screen size cannot be read still adds its frames. If no size is
-                // ever read, w0 or h0 stays 0 and no canvas is made.
-                try { w0 = Math.Max(w0, Convert.ToInt32(dec.Metadata.GetQuery("/logscrdesc/Width"))); h0 = Math.Max(h0, Convert.ToInt32(dec.Metadata.GetQuery("/logscrdesc/Height"))); } catch { }
+                // ever read, canvasWidth or canvasHeight stays 0 and no canvas is made.
+                try { canvasWidth = Math.Max(canvasWidth, Convert.ToInt32(dec.Metadata.GetQuery("/logscrdesc/Width"))); canvasHeight = Math.Max(canvasHeight, Convert.ToInt32(dec.Metadata.GetQuery("/logscrdesc/Height"))); } catch { }
                 var frames = new List<Frame>();
                 foreach (var f in dec.Frames)
                 {
-                    var q = (BitmapMetadata)f.Metadata!;
-                    var l = Convert.ToInt32(q.GetQuery("/imgdesc/Left") ?? 0);
-                    var t = Convert.ToInt32(q.GetQuery("/imgdesc/Top") ?? 0);
+                    var meta = (BitmapMetadata)f.Metadata!;
+                    var l = Convert.ToInt32(meta.GetQuery("/imgdesc/Left") ?? 0);
+                    var t = Convert.ToInt32(meta.GetQuery("/imgdesc/Top") ?? 0);
                     // The GIF delay is in hundredths of a second, so 4 becomes 40 ms. It is
                     // floored at 20 ms, so 0 or 1 becomes 20 ms. A missing or unreadable delay
                     // leaves 50 ms.
-                    var d = 50; try { d = Math.Max(20, Convert.ToInt32(q.GetQuery("/grctlext/Delay")) * 10); } catch { }
+                    var d = 50; try { d = Math.Max(20, Convert.ToInt32(meta.GetQuery("/grctlext/Delay")) * 10); } catch { }
                     var conv = new FormatConvertedBitmap(f, PixelFormats.Bgra32, null, 0);
                     // The pixels are copied tightly packed at 4 bytes per pixel. Draw relies on
                     // this when it reads row y at offset y * W * 4.
@@ -58,8 +58,8 @@ internal sealed class GifPlayer
         }
         // Without a canvas the timer is never hooked, and Start, ShowFrame and Draw all return
         // early.
-        if (_clips.Count == 0 || w0 <= 0 || h0 <= 0) return;
-        _canvas = new WriteableBitmap(w0, h0, 96, 96, PixelFormats.Bgra32, null);
+        if (_clips.Count == 0 || canvasWidth <= 0 || canvasHeight <= 0) return;
+        _canvas = new WriteableBitmap(canvasWidth, canvasHeight, 96, 96, PixelFormats.Bgra32, null);
         _target.Source = _canvas;
         _timer.Tick += (_, _) => Advance();
     }

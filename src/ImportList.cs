@@ -151,16 +151,16 @@ internal static class ImportList
         // Icons load at Background priority, 8 per tick, so the list draws first and stays
         // responsive. With 20 icons that is 3 ticks (8, 8, 4). With none, the first tick stops the
         // timer.
-        var rt = new System.Windows.Threading.DispatcherTimer(
+        var iconTimer = new System.Windows.Threading.DispatcherTimer(
             System.Windows.Threading.DispatcherPriority.Background)
             { Interval = TimeSpan.FromMilliseconds(1) };
-        rt.Tick += (_, _) =>
+        iconTimer.Tick += (_, _) =>
         {
             for (int n = 0; n < 8 && i < icons.Count; n++, i++)
                 icons[i].Img.Source = icons[i].Load();
-            if (i >= icons.Count) rt.Stop();
+            if (i >= icons.Count) iconTimer.Stop();
         };
-        rt.Start();
+        iconTimer.Start();
 
         return root;
     }

@@ -117,14 +117,14 @@ sealed class LightenWindow : ToolWindow
             Text = "닫기는 저장할지 물으면 직접 답해 주세요. 응답 없는 프로그램만 강제로 꺼요.",
             FontFamily = Ui.Font, FontSize = 12, Foreground = Ui.Dim, TextWrapping = TextWrapping.Wrap,
         });
-        var openTm = new TextBlock
+        var taskManagerLink = new TextBlock
         {
             Text = "작업 관리자 열기", FontFamily = Ui.Font, FontSize = 12, Foreground = Ui.Dim,
             TextDecorations = TextDecorations.Underline, Cursor = System.Windows.Input.Cursors.Hand,
             Margin = new Thickness(0, 8, 0, 0), HorizontalAlignment = System.Windows.HorizontalAlignment.Left,
         };
-        openTm.MouseLeftButtonUp += (_, _) => { try { Process.Start(new ProcessStartInfo("taskmgr.exe") { UseShellExecute = true }); } catch { } };
-        footer.Children.Add(openTm);
+        taskManagerLink.MouseLeftButtonUp += (_, _) => { try { Process.Start(new ProcessStartInfo("taskmgr.exe") { UseShellExecute = true }); } catch { } };
+        footer.Children.Add(taskManagerLink);
         DockPanel.SetDock(footer, Dock.Bottom);
         root.Children.Add(footer);
 

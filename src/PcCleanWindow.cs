@@ -34,7 +34,7 @@ internal sealed class PcCleanWindow : ToolWindow
         Closed += (_, _) => _open = null;
     }
 
-    private async void Rescan(string? note) => List(await Look(), note);
+    private async void Rescan(string? note) => ShowList(await Look(), note);
 
     /// <summary>Scans off the UI thread (the registry walk takes a moment) and updates the remote's badge count.</summary>
     private async Task<List<PcCleanItem>> Look()
@@ -47,7 +47,7 @@ internal sealed class PcCleanWindow : ToolWindow
         return items;
     }
 
-    private void List(List<PcCleanItem> items, string? note)
+    private void ShowList(List<PcCleanItem> items, string? note)
     {
         var root = new DockPanel();
 
@@ -139,7 +139,7 @@ internal sealed class PcCleanWindow : ToolWindow
         catch (Exception e) { Log.Write("pcclean start failed: " + e.GetType().Name); failed = "정리하지 못했어요."; }
 
         var items = await Look();
-        List(items, failed ?? Summary(keys, results!, items));
+        ShowList(items, failed ?? Summary(keys, results!, items));
     }
 
     /// <summary>What went, judged by the rescan; the result file only adds which ones wait for a restart.</summary>

@@ -141,11 +141,11 @@ internal static class PdfTest
 
             // -------------------------------------------------------------- PDF → JPG
             sw.Restart();
-            var bmps = Run("jpg", [a], Job());
-            var pics = Directory.GetFiles(bmps, "*.jpg");
+            var jpgFolder = Run("jpg", [a], Job());
+            var pics = Directory.GetFiles(jpgFolder, "*.jpg");
             var first = BitmapFrame.Create(new Uri(pics[0]));
             Check(pics.Length == 3 && Math.Abs(first.PixelWidth - 1666) <= 1,
-                $"to JPG: {pics.Length} pictures in 「{Path.GetFileName(bmps)}」, {first.PixelWidth}x{first.PixelHeight} at {PdfTools.JpgDpi} dpi, {sw.ElapsedMilliseconds} ms");
+                $"to JPG: {pics.Length} pictures in 「{Path.GetFileName(jpgFolder)}」, {first.PixelWidth}x{first.PixelHeight} at {PdfTools.JpgDpi} dpi, {sw.ElapsedMilliseconds} ms");
             var single = Run("jpg", [c], Job());
             Check(File.Exists(single) && Path.GetFileName(single) == "2 먼저.jpg", "one page → one file " + Path.GetFileName(single));
 
@@ -239,16 +239,16 @@ internal static class PdfTest
             Check(!Directory.EnumerateFileSystemEntries(work, ".valronor-*").Any(), "no temporary files left");
 
             // -------------------------------------------------------------- real PDFs passed in
-            var real_ = real.SelectMany(r => Directory.Exists(r) ? Directory.GetFiles(r, "*.pdf") : [r])
+            var realFiles = real.SelectMany(r => Directory.Exists(r) ? Directory.GetFiles(r, "*.pdf") : [r])
                             .Where(File.Exists).ToList();
-            if (real_.Count > 0)
+            if (realFiles.Count > 0)
             {
                 var copyDir = Path.Combine(work, "실제 PDF");
                 Directory.CreateDirectory(copyDir);
                 int ok = 0, bad = 0, shrank = 0;
                 long inBytes = 0, outBytes = 0;
                 var copies = new List<string>();
-                foreach (var rawPath in real_)
+                foreach (var rawPath in realFiles)
                 {
                     var src = Path.Combine(copyDir, Path.GetFileName(rawPath));   // never the original
                     File.Copy(rawPath, src, overwrite: true);
@@ -256,21 +256,21 @@ internal static class PdfTest
                     var steps = new List<string>();
                     try
                     {
-                        var sw3 = Stopwatch.StartNew();
+                        var stepWatch = Stopwatch.StartNew();
                         int pages = Count(src);
                         using (var d = Pdfium.Doc.Open(src))
                             d.Render(0, 200, 6000);
-                        steps.Add($"{pages}p render {sw3.ElapsedMilliseconds}ms");
-                        sw3.Restart();
+                        steps.Add($"{pages}p render {stepWatch.ElapsedMilliseconds}ms");
+                        stepWatch.Restart();
                         var comp = Run("compress", [src], Job());
                         long b0 = new FileInfo(src).Length, b1 = comp == null ? b0 : new FileInfo(comp).Length;
                         inBytes += b0; outBytes += b1; if (comp != null) shrank++;
                         if (comp != null) Count(comp);   // the smaller copy is still a PDF and opens
-                        steps.Add($"shrink {b0 / 1024}→{b1 / 1024}KB {sw3.ElapsedMilliseconds}ms");
-                        sw3.Restart();
+                        steps.Add($"shrink {b0 / 1024}→{b1 / 1024}KB {stepWatch.ElapsedMilliseconds}ms");
+                        stepWatch.Restart();
                         var turned = Run("rotate:2", [src], Job());
                         if (Count(turned) != pages) throw new Exception("rotated copy lost pages");
-                        steps.Add($"rotate {sw3.ElapsedMilliseconds}ms");
+                        steps.Add($"rotate {stepWatch.ElapsedMilliseconds}ms");
                         // long documents are not split page by page
                         if (pages > 1 && pages <= 60)
                         { if (Directory.GetFiles(Run("split", [src], Job(pages: new PageChoice(PageMode.EachPage, [])))).Length != pages) throw new Exception("split count"); steps.Add("split ok"); }
@@ -292,7 +292,7 @@ internal static class PdfTest
                     }
                     catch (Exception ex) { bad++; Line("  FAIL merge real: " + ex.Message); }
                 }
-                Check(bad == 0, $"real PDFs: {ok}/{real_.Count} fine, {shrank} got smaller (total {inBytes / 1048576.0:0.0} MB → {outBytes / 1048576.0:0.0} MB)");
+                Check(bad == 0, $"real PDFs: {ok}/{realFiles.Count} fine, {shrank} got smaller (total {inBytes / 1048576.0:0.0} MB → {outBytes / 1048576.0:0.0} MB)");
             }
         }
         catch (Exception ex)

@@ -24,7 +24,7 @@ internal static class PhotoTest
             AddLine((ok ? "PASS" : "FAIL") + " " + what);
         }
         string outRoot = Path.Combine(folder, "out");
-        string P(string n) => Path.Combine(outRoot, n);
+        string OutPath(string n) => Path.Combine(outRoot, n);
         // Clearing the previous run first lets the counts below start from zero, and keeps
         // File.Copy from throwing on names left from an earlier run.
         if (Directory.Exists(outRoot)) Directory.Delete(outRoot, recursive: true);
@@ -121,7 +121,7 @@ internal static class PhotoTest
         {
             string pdfDir = Path.Combine(outRoot, "pdf");
             Directory.CreateDirectory(pdfDir);
-            var pics = new[] { "gps.jpg", "plain.jpg" }.Select(P).Where(File.Exists)
+            var pics = new[] { "gps.jpg", "plain.jpg" }.Select(OutPath).Where(File.Exists)
                 .Select(p => { string q = Path.Combine(pdfDir, Path.GetFileName(p)); File.Copy(p, q); return q; }).ToList();
             if (heic.Length > 0) { string q = Path.Combine(pdfDir, Path.GetFileName(heic[0])); File.Copy(heic[0], q); pics.Add(q); }
             string pdf = Photos.MakePdf(pics, new Job());

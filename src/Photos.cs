@@ -73,15 +73,15 @@ static class Photos
         {
             var (imW, imH, jpg) = images[i];
             var page = 3 + i * 3; var img = page + 1; var cont = page + 2;
-            var w100 = (pagePt?.Item1 ?? imW * 0.75).ToString("0.##", CultureInfo.InvariantCulture);
-            var h100 = (pagePt?.Item2 ?? imH * 0.75).ToString("0.##", CultureInfo.InvariantCulture);
-            obj(page, () => w($"<< /Type /Page /Parent 2 0 R /MediaBox [0 0 {w100} {h100}] /Resources << /XObject << /Im{i} {img} 0 R >> >> /Contents {cont} 0 R >>"));
+            var pageW = (pagePt?.Item1 ?? imW * 0.75).ToString("0.##", CultureInfo.InvariantCulture);
+            var pageH = (pagePt?.Item2 ?? imH * 0.75).ToString("0.##", CultureInfo.InvariantCulture);
+            obj(page, () => w($"<< /Type /Page /Parent 2 0 R /MediaBox [0 0 {pageW} {pageH}] /Resources << /XObject << /Im{i} {img} 0 R >> >> /Contents {cont} 0 R >>"));
             obj(img, () =>
             {
                 w($"<< /Type /XObject /Subtype /Image /Width {imW} /Height {imH} /ColorSpace /DeviceRGB /BitsPerComponent 8 /Filter /DCTDecode /Length {jpg.Length} >>\nstream\n");
                 fs.Write(jpg); w("\nendstream");
             });
-            var content = $"q {w100} 0 0 {h100} 0 0 cm /Im{i} Do Q";
+            var content = $"q {pageW} 0 0 {pageH} 0 0 cm /Im{i} Do Q";
             obj(cont, () => w($"<< /Length {content.Length} >>\nstream\n{content}\nendstream"));
         }
         var size = 3 + images.Count * 3;

@@ -194,11 +194,11 @@ internal sealed class PickerWindow : Window
         var p = new POINT { X = (left + right) / 2, Y = (top + bottom) / 2 };
         var mi = new MONITORINFO { cbSize = Marshal.SizeOf<MONITORINFO>() };
         if (!GetMonitorInfo(MonitorFromPoint(p, MONITOR_DEFAULTTONEAREST), ref mi)) return;
-        var sa = mi.rcWork;
+        var work = mi.rcWork;
         // The left and top edges are checked first, so a panel larger than the work area stays
         // pinned to the left and top.
-        int dx = left < sa.Left ? sa.Left - left : right > sa.Right ? sa.Right - right : 0;
-        int dy = top < sa.Top ? sa.Top - top : bottom > sa.Bottom ? sa.Bottom - bottom : 0;
+        int dx = left < work.Left ? work.Left - left : right > work.Right ? work.Right - right : 0;
+        int dy = top < work.Top ? work.Top - top : bottom > work.Bottom ? work.Bottom - bottom : 0;
         if (dx == 0 && dy == 0) return;
 
         SetWindowPos(_hwnd, HWND_TOPMOST, w.Left + dx, w.Top + dy, 0, 0, SWP_NOSIZE | SWP_NOACTIVATE);

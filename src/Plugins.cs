@@ -107,7 +107,7 @@ internal static class Plugins
         catch (Exception ex) { Log.Write("plugins: reading " + name + " failed: " + ex.Message); return null; }
     }
 
-    private static Version V(string s) => Version.TryParse(s, out var v) ? v : new Version(0, 0);
+    private static Version ParseVersion(string s) => Version.TryParse(s, out var v) ? v : new Version(0, 0);
 
     // ───────────────────────── 받기 ─────────────────────────
 
@@ -126,7 +126,7 @@ internal static class Plugins
             if (have != null) return have;
             throw new UserMessageException("이 기능은 아직 준비 중입니다.");
         }
-        if (V(info.MinApp) > AppVersion)
+        if (ParseVersion(info.MinApp) > AppVersion)
         {
             if (have != null) return have;
             throw new UserMessageException("이 기능을 쓰려면 퀵클릭을 새 버전으로 바꿔 주세요 (downloads.example).");
@@ -134,7 +134,7 @@ internal static class Plugins
         if (have != null)
         {
             // 새 버전이 있으면 뒤에서 받아 두고, 지금은 쓰던 것으로(화면을 멈추지 않음). 못 받으면 다음에 다시.
-            if (V(info.Version) > V(Path.GetFileName(have)))
+            if (ParseVersion(info.Version) > ParseVersion(Path.GetFileName(have)))
                 _ = Task.Run(async () =>
                 {
                     try { await Install(info, _ => { }, CancellationToken.None); }
@@ -158,8 +158,8 @@ internal static class Plugins
             if (!SafeName(p.Name) || !SafeName(p.Version))
                 throw new UserMessageException("플러그인 정보가 올바르지 않습니다.", $"bad plugin name/version {p.Name} {p.Version}");
             // 기다리는 사이 다른 쪽이 같은 버전을 이미 받았으면 그것을 씀.
-            var now = Installed(p.Name);
-            if (now != null && V(p.Version) <= V(Path.GetFileName(now))) return now;
+            var installed = Installed(p.Name);
+            if (installed != null && ParseVersion(p.Version) <= ParseVersion(Path.GetFileName(installed))) return installed;
 
             var home = Directory.CreateDirectory(Path.Combine(Root, p.Name)).FullName;
             var part = Path.Combine(home, "." + p.Version + ".zip.part");
@@ -273,10 +273,10 @@ internal static class Plugins
                 var keep = File.ReadAllText(current).Trim();
                 foreach (var sub in Directory.EnumerateDirectories(dir))
                 {
-                    var b = Path.GetFileName(sub);
-                    if (b == keep) continue;
-                    if (SafeName(b) || b.EndsWith(".tmp"))
-                        try { Directory.Delete(sub, true); Log.Write("plugins: removed old " + Path.GetFileName(dir) + " " + b); }
+                    var name = Path.GetFileName(sub);
+                    if (name == keep) continue;
+                    if (SafeName(name) || name.EndsWith(".tmp"))
+                        try { Directory.Delete(sub, true); Log.Write("plugins: removed old " + Path.GetFileName(dir) + " " + name); }
                         catch (Exception ex) { Log.Write("plugins: could not remove " + sub + ": " + ex.Message); }
                 }
             }
@@ -375,18 +375,18 @@ internal static class Plugins
     {
         var stdout = new StreamWriter(Console.OpenStandardOutput(), new UTF8Encoding(false)) { AutoFlush = true };
         void emit(object o) { lock (stdout) stdout.WriteLine(JsonSerializer.Serialize(o)); }   // 왜 lock: 진행률은 기능 쪽 쓰레드에서도 올 수 있음
-        int ai = 1;                              // [0]은 --plugin-run
+        int argIndex = 1;                        // [0]은 --plugin-run
         // 자동 확인이 임시 어셈블리를 올릴 때만 — 출시(Release) 빌드는 이 표시를 받지 않음
 #if DEBUG
-        bool unsignedTest = ai < args.Length && args[ai] == "--unsigned-test";
+        bool unsignedTest = argIndex < args.Length && args[argIndex] == "--unsigned-test";
 #else
         bool unsignedTest = false;
 #endif
-        if (unsignedTest) { ai++; }
+        if (unsignedTest) { argIndex++; }
         try
         {
-            string dir = args[ai], action = args[ai + 1], outDir = args[ai + 2], optionsJson = args[ai + 3];
-            var files = args.Skip(ai + 5).ToArray();
+            string dir = args[argIndex], action = args[argIndex + 1], outDir = args[argIndex + 2], optionsJson = args[argIndex + 3];
+            var files = args.Skip(argIndex + 5).ToArray();
             var (pluginName, _, asm, cls) = ReadDescription(dir);
             var entry = Path.GetFullPath(Path.Combine(dir, asm));
             if (!entry.StartsWith(Path.GetFullPath(dir), StringComparison.OrdinalIgnoreCase))
@@ -400,9 +400,9 @@ internal static class Plugins
                 try
                 {
                     using var stdin = Console.OpenStandardInput();
-                    using var rin = new StreamReader(stdin);
+                    using var reader = new StreamReader(stdin);
                     string? line;
-                    while ((line = rin.ReadLine()) != null)
+                    while ((line = reader.ReadLine()) != null)
                         if (line.Trim() == "cancel") { cancel.Cancel(); break; }
                 }
                 catch { /* 입력줄이 없는 곳 */ }

@@ -16,7 +16,7 @@ static class Program
     internal static RemoteWindow? Remote;
     static ClockSpot? _clockSpot;
 
-    internal static Action<string> NotifyForUpdate = _ => { };
+    internal static Action<string> TrayNotify = _ => { };
 
     [STAThread]
     static int Main(string[] args)
@@ -201,16 +201,16 @@ static class Program
                 // Selftest starts with auto show off. SelfTest turns it on and off through the
                 // callback passed to it below.
                 watcher.AutoShow = !selftest;
-                var autoDock = new System.Windows.Forms.ToolStripMenuItem("끌면 바로 표시")
+                var autoShow = new System.Windows.Forms.ToolStripMenuItem("끌면 바로 표시")
                 {
                     CheckOnClick = true, Checked = watcher.AutoShow
                 };
-                autoDock.CheckedChanged += (_, _) =>
+                autoShow.CheckedChanged += (_, _) =>
                 {
-                    watcher.AutoShow = autoDock.Checked;
-                    Log.Write("auto show: " + autoDock.Checked);
+                    watcher.AutoShow = autoShow.Checked;
+                    Log.Write("auto show: " + autoShow.Checked);
                 };
-                tray.ContextMenuStrip.Items.Add(autoDock);
+                tray.ContextMenuStrip.Items.Add(autoShow);
                 // The 0.7 only ends up in the label text as "0.7초". Nothing here passes it to the
                 // watcher.
                 var hold = new System.Windows.Forms.ToolStripMenuItem($"끌다가 잠깐 멈추면 표시 ({0.7:0.0}초)")
@@ -262,8 +262,8 @@ static class Program
                 // the worker threads RunJob uses.
                 void NotifyBubble(string message) => app.Dispatcher.BeginInvoke(() =>
                     tray.ShowBalloonTip(3000, AppName, message, System.Windows.Forms.ToolTipIcon.Info));
-                // Until this assignment, update notices go to a no-op.
-                NotifyForUpdate = NotifyBubble;
+                // Until this assignment, tray notices go to a no-op.
+                TrayNotify = NotifyBubble;
                 picker.Chosen += (option, files) =>
                 {
                     // These quick actions run on the UI thread with no progress window.

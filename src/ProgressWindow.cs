@@ -42,17 +42,17 @@ internal sealed class ProgressWindow : Window
         _title.TextWrapping = TextWrapping.NoWrap;
         _title.VerticalAlignment = VerticalAlignment.Center;
         var x = Ui.CloseX(Cancel, 12, "닫기 (작업 취소)");
-        var bar = new DockPanel();
+        var header = new DockPanel();
         DockPanel.SetDock(x, Dock.Right);
-        bar.Children.Add(x);
-        bar.Children.Add(_title);
+        header.Children.Add(x);
+        header.Children.Add(_title);
 
         _cancelButton.HorizontalAlignment = HorizontalAlignment.Right;
         _cancelButton.Margin = new Thickness(0, 0, 8, 0);
         _cancelButton.Click += (_, _) => Cancel();
 
         var root = new StackPanel { Margin = new Thickness(18, 12, 10, 14) };
-        root.Children.Add(bar);
+        root.Children.Add(header);
         root.Children.Add(_bar);
         root.Children.Add(_cancelButton);
         Content = root;

@@ -47,18 +47,18 @@ internal sealed class Recipe
     /// </summary>
     public static bool MostlyHangul(string text)
     {
-        int h = 0, desc = 0;
+        int hangulCount = 0, letterCount = 0;
         foreach (char c in text)
         {
             // The two ranges are the precomposed syllables and the compatibility jamo. Both are
-            // letters, so every Hangul character is counted in desc as well as in h.
+            // letters, so every Hangul character is counted in letterCount as well as in hangulCount.
             bool hangul = c is >= '\uAC00' and <= '\uD7A3' or >= '\u3131' and <= '\u318E';
-            if (hangul) h++;
-            if (hangul || char.IsLetter(c)) desc++;
+            if (hangul) hangulCount++;
+            if (hangul || char.IsLetter(c)) letterCount++;
         }
         // Ties count as Hangul. For "안녕 hi", 2 of the 4 letters are Hangul, and 2*2 >= 4 is true.
         // Text with no letters at all (empty, digits, punctuation) returns false.
-        return desc > 0 && h * 2 >= desc;
+        return letterCount > 0 && hangulCount * 2 >= letterCount;
     }
 
     public Dictionary<string, string> VarsFor(string text)

@@ -749,8 +749,8 @@ internal sealed class RemoteAddWindow : Window
             // time.
             if (set == 1)
                 foreach (var dict in RemoteItems.Dictionaries.Reverse())
-                    if (RemoteItems.Get(dict) is { } li && ids.All(c => c.id != dict))
-                        ids.Insert(0, (li.Id, li.Label, li.Glyph));
+                    if (RemoteItems.Get(dict) is { } item && ids.All(c => c.id != dict))
+                        ids.Insert(0, (item.Id, item.Label, item.Glyph));
 
             foreach (var (id, label, glyph) in ids)
             {

@@ -151,7 +151,7 @@ internal sealed class RemoteImport : Window
         _imported = true;
         _done?.Invoke(at);
         // A negative result means nothing new was added, so no page is named.
-        Program.NotifyForUpdate(at >= 0 ? $"리모컨 {at + 1}쪽에 넣었어요. 시계에 마우스를 올려 보세요." : "이미 다 들어 있어요.");
+        Program.TrayNotify(at >= 0 ? $"리모컨 {at + 1}쪽에 넣었어요. 시계에 마우스를 올려 보세요." : "이미 다 들어 있어요.");
         Close();
     }
 }

@@ -28,13 +28,13 @@ namespace ValroNor {
             var keys = RemoteStore.Keys();
             // The three keys after "translate" must be the dictionaries that exist, in their
             // listed order. Unavailable ones are skipped.
-            int afterSpell = defaults.IndexOf("translate");
+            int translateAt = defaults.IndexOf("translate");
             // Spell is first, the browser key lives only in the dock, and the clock is on the
             // pages.
             Ok("defaults in order", keys.Count == defaults.Count && keys[0].Feature == "spell"
                 && !keys.Any(k => k.Feature == "browser")
                 && keys.Count(k => k.Feature == "spell") == 1 && keys.Any(k => k.Feature == "@clock"));
-            Ok("dictionaries after 번역", afterSpell >= 0 && defaults.Skip(afterSpell + 1).Take(3)
+            Ok("dictionaries after 번역", translateAt >= 0 && defaults.Skip(translateAt + 1).Take(3)
                 .SequenceEqual(RemoteItems.Dictionaries.Where(d => RemoteItems.Get(d) != null)));
 
             // A page holds 15 keys, so these are the keys on page 1.
@@ -61,10 +61,10 @@ namespace ValroNor {
                 "  {\"slot\":2,\"path\":\"C:\\\\Windows\\\\notepad.exe\",\"name\":\"메모\"}]}");
             RemoteStore.Reload();
             keys = RemoteStore.Keys();
-            int wild = defaults.Count;
+            int ownStart = defaults.Count;
             // Paint adds a key only when it is not already among the defaults.
-            Ok("v1 own keys kept in order", keys.Count == wild + 2 + (defaults.Contains("paint") ? 0 : 1)
-                && keys[wild].Url == "https://www.naver.com/" && keys[wild + 1].Path == @"C:\Windows\notepad.exe");
+            Ok("v1 own keys kept in order", keys.Count == ownStart + 2 + (defaults.Contains("paint") ? 0 : 1)
+                && keys[ownStart].Url == "https://www.naver.com/" && keys[ownStart + 1].Path == @"C:\Windows\notepad.exe");
             Ok("v1 feature not doubled", keys.Count(k => k.Feature == "paint") == 1);
             var saved = JsonNode.Parse(File.ReadAllText(RemoteStore.FilePath))!;
             // Reading a v1 file rewrites it as v2 and keeps the three original entries under
@@ -233,17 +233,17 @@ namespace ValroNor {
             Directory.CreateDirectory(practice);
             try {
                 string zip = Path.Combine(practice, "연습 시험.zip");
-                using (var made = System.IO.Compression.ZipFile.Open(zip, System.IO.Compression.ZipArchiveMode.Create))
-                using (var text = new StreamWriter(made.CreateEntry("안녕.txt").Open())) text.Write("hi");
+                using (var archive = System.IO.Compression.ZipFile.Open(zip, System.IO.Compression.ZipArchiveMode.Create))
+                using (var text = new StreamWriter(archive.CreateEntry("안녕.txt").Open())) text.Write("hi");
                 string desktop = Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory);
                 // Extracting a practice file must land beside it, so the desktop entry count must
                 // not change.
                 int before = Directory.GetFileSystemEntries(desktop).Length;
-                string made2 = FileActions.Extract(zip, ActionKind.ExtractToDesktop, null, null);
+                string extracted = FileActions.Extract(zip, ActionKind.ExtractToDesktop, null, null);
                 Ok("practice is practice", FileActions.IsPractice(zip) && !FileActions.IsPractice(desktop));
                 // && binds tighter than ||. The check passes on the first pair, or if the file
                 // turns up anywhere under the practice folder.
-                Ok("practice beside itself", FileActions.IsPractice(made2) && File.Exists(Path.Combine(practice, "안녕.txt"))
+                Ok("practice beside itself", FileActions.IsPractice(extracted) && File.Exists(Path.Combine(practice, "안녕.txt"))
                     || Directory.EnumerateFiles(practice, "안녕.txt", SearchOption.AllDirectories).Any());
                 Ok("desktop untouched", Directory.GetFileSystemEntries(desktop).Length == before);
             } finally { try { Directory.Delete(practice, true); } catch { } }

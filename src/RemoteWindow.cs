@@ -104,7 +104,7 @@ internal sealed class RemoteWindow : Window
     // The clock's whole rectangle - the remote is drawn next to THIS, never at the pointer.
     private Native.RECT _clock;
     private TextBlock? _centreLive;   // the live line in the middle of the clock key
-    private TextBlock? _ampm;         // the "timer" line above it, only while a timer runs
+    private TextBlock? _timerLine;    // the "timer" line above it, only while a timer runs
 
     // --- Pop-up-when-hovering -------------------------------------------------
     private DispatcherTimer? _leave;
@@ -477,16 +477,16 @@ internal sealed class RemoteWindow : Window
             Native.SetWindowPos(_hwnd, Native.HWND_TOPMOST, 0, 0, 0, 0, Native.SWP_NOMOVE | Native.SWP_NOSIZE | Native.SWP_NOACTIVATE);
         }
         if (_pinned) return;
-        bool in_reach = InReach(p);
+        bool inReach = InReach(p);
 
         // During a peek, a pointer out of reach changes nothing, because the peek timer decides
         // when to go. A pointer in reach takes the peek over.
         if (_peeking)
         {
-            if (in_reach) TakeOverPeek();
+            if (inReach) TakeOverPeek();
             return;
         }
-        if (in_reach) { CancelLeave(); return; }
+        if (inReach) { CancelLeave(); return; }
         // There is only one leave timer at a time. Further moves outside don't restart the 1.5
         // seconds.
         if (_leave != null) return;
@@ -662,7 +662,7 @@ internal sealed class RemoteWindow : Window
         // It refuses while visible, because it rewrites _set, _edit and the live visual tree that
         // the window is showing.
         if (IsVisible) return null;
-        int was = _set; bool edit_was = _edit;
+        int was = _set; bool wasEdit = _edit;
         try
         {
             RebuildVisible();
@@ -694,7 +694,7 @@ internal sealed class RemoteWindow : Window
         finally
         {
             // The live state comes back and is redrawn, even when the render failed.
-            _set = was; _edit = edit_was; _still = false; _hintFrame = false;
+            _set = was; _edit = wasEdit; _still = false; _hintFrame = false;
             Redraw();
         }
     }
@@ -811,10 +811,10 @@ internal sealed class RemoteWindow : Window
         // ClockFace sets these two again only if the clock key is on this page. Until then
         // UpdateLive does nothing.
         _centreLive = null;
-        _ampm = null;
+        _timerLine = null;
         var keys = RemoteStore.Keys();
         int onPage = _set * PageSize;
-        int dock = -1;   // the cell where the '+' lands on this page
+        int plusCell = -1;   // the cell where the '+' lands on this page
         for (int cell = 0; cell < PageSize; cell++)
         {
             int pos = onPage + cell;
@@ -822,16 +822,16 @@ internal sealed class RemoteWindow : Window
                 Put(_cells, cell, KeyElement(keys[_vis[pos]], new(false, pos)), KeyH);
             else if (pos == _vis.Count)
             {
-                dock = cell;
+                plusCell = cell;
                 Put(_cells, cell, PlusKey(), KeyH);
             }
         }
         // The card needs the row under the '+'. A '+' in row 0 puts the card in row 1, a '+' in
         // row 1 puts it in row 2, and a '+' in row 2 gets no card.
-        if (dock >= 0 && !_edit && !RemoteStore.OfferDone
+        if (plusCell >= 0 && !_edit && !RemoteStore.OfferDone
             && !keys.Any(k => k.IsMine)      // only until the person has keys of their own
-            && (dock / 5 + 1) <= 2)          // a row under the '+' has to be free
-            _cells.Children.Add(OfferCard(row: dock / 5 + 1));
+            && (plusCell / 5 + 1) <= 2)      // a row under the '+' has to be free
+            _cells.Children.Add(OfferCard(row: plusCell / 5 + 1));
         // The marker is drawn only when the target is on this page, in its cell on the page, and
         // on top of the key already there.
         if (_dropTarget is { Dock: false } mark && mark.Index >= onPage && mark.Index < onPage + PageSize)
@@ -936,14 +936,14 @@ internal sealed class RemoteWindow : Window
             RemoteItem it = RemoteItems.Get(id)!;
             Border face = Face(it.Glyph, it.Label, KeyBrush, Ink, compact: compact);
             // An action with an icon of its own shows it in place of the glyph.
-            var icon2 = it.Icon?.Invoke();
-            if (icon2 != null && face.Child is StackPanel acte && acte.Children.Count > 0)
+            var icon = it.Icon?.Invoke();
+            if (icon != null && face.Child is StackPanel stack && stack.Children.Count > 0)
             {
-                acte.Children.RemoveAt(0);
-                double d2 = compact ? 21 : 24;
-                acte.Children.Insert(0, new System.Windows.Controls.Image
+                stack.Children.RemoveAt(0);
+                double size = compact ? 21 : 24;
+                stack.Children.Insert(0, new System.Windows.Controls.Image
                 {
-                    Source = icon2, Width = d2, Height = d2, Margin = new(0, 0, 0, compact ? 4 : 7),
+                    Source = icon, Width = size, Height = size, Margin = new(0, 0, 0, compact ? 4 : 7),
                     HorizontalAlignment = HorizontalAlignment.Center
                 });
             }
@@ -1026,13 +1026,13 @@ internal sealed class RemoteWindow : Window
     // One key, whatever it holds - with the remove button on top while editing.
     private FrameworkElement KeyElement(RemoteKey k, Pos pos)
     {
-        FrameworkElement e = KeyFace(k, pos.Dock);
+        FrameworkElement face = KeyFace(k, pos.Dock);
         // Keys don't light up under the pointer while editing.
-        if (e is Border b) { if (!_edit) Hover(b); }
+        if (face is Border b) { if (!_edit) Hover(b); }
 
         Grid key = new() { Background = Brushes.Transparent, Cursor = _edit ? Cursors.SizeAll : Cursors.Hand,
             ToolTip = _edit ? null : Tip(k) };
-        key.Children.Add(e);
+        key.Children.Add(face);
         // The lifted key shows faded where it is; the ghost follows the pointer.
         if (_drag is { } from && from == pos) key.Opacity = 0.3;
         if (_edit)
@@ -1121,7 +1121,7 @@ internal sealed class RemoteWindow : Window
     {
         bool dragging = _drag != null || _oleDrag;
         // A soft glow behind the empty spot - on while something is being dragged.
-        Border e = new()
+        Border glow = new()
         {
             CornerRadius = new(14), Background = GlowBrush,
             BorderBrush = GlowLine, BorderThickness = new(1.5), Opacity = dragging || _hintFrame ? 1.0 : 0,
@@ -1129,14 +1129,14 @@ internal sealed class RemoteWindow : Window
         };
         Grid inner = new() { Children =
         {
-            e,
+            glow,
             new Rectangle { RadiusX = 14, RadiusY = 14, Stroke = dragging ? GlowLine : DashBrush, StrokeThickness = 1.5,
                 StrokeDashArray = [3, 3] },
             new TextBlock { Text = "\uE710", FontFamily = IconFont, FontSize = 15, Foreground = dragging ? Ink : DimInk,
                 HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center }
         }};
         // Only glows at rest are collected for the one-time pulse.
-        if (!dragging) _dockGlows.Add(e);
+        if (!dragging) _dockGlows.Add(glow);
         Border b = new() { CornerRadius = new(14), Background = Brushes.Transparent, Child = inner, Cursor = Cursors.Hand };
         b.MouseEnter += (_, _) => { if (_drag == null) b.Background = KeyBrush; };
         b.MouseLeave += (_, _) => b.Background = Brushes.Transparent;
@@ -1203,14 +1203,14 @@ internal sealed class RemoteWindow : Window
         card.Children.Add(cross);
         card.Children.Add(words);
 
-        Border card_shell = new() { CornerRadius = new(16), Background = KeyBrush, BorderBrush = LineBrush, BorderThickness = new(1), Child = card };
-        card_shell.Height = KeyH;   // exactly one row of the grid
-        card_shell.VerticalAlignment = VerticalAlignment.Top;
+        Border shell = new() { CornerRadius = new(16), Background = KeyBrush, BorderBrush = LineBrush, BorderThickness = new(1), Child = card };
+        shell.Height = KeyH;   // exactly one row of the grid
+        shell.VerticalAlignment = VerticalAlignment.Top;
         // Clicking the card's own empty spots must not leave edit mode or the remote.
-        card_shell.MouseLeftButtonDown += (_, e) => e.Handled = true;
+        shell.MouseLeftButtonDown += (_, e) => e.Handled = true;
         // The card spans all 5 columns of its row.
-        Grid.SetRow(card_shell, row); Grid.SetColumn(card_shell, 0); Grid.SetColumnSpan(card_shell, 5);
-        return card_shell;
+        Grid.SetRow(shell, row); Grid.SetColumn(shell, 0); Grid.SetColumnSpan(shell, 5);
+        return shell;
     }
 
     private static Border CardButton(string text, Action click)
@@ -1247,8 +1247,8 @@ internal sealed class RemoteWindow : Window
         System.Windows.Controls.Viewbox clockView = new() { Stretch = Stretch.Uniform, StretchDirection = StretchDirection.DownOnly,
             MaxWidth = 80, Child = stack };
 
-        _ampm = Line(stack, "타이머", 10.5, Ink);   // hidden while no timer runs (UpdateLive)
-        _ampm.Margin = new(0, 0, 0, -2);
+        _timerLine = Line(stack, "타이머", 10.5, Ink);   // hidden while no timer runs (UpdateLive)
+        _timerLine.Margin = new(0, 0, 0, -2);
         _centreLive = Line(stack, "", 21, Ink, bold: true);
         // The date is fixed when the face is built. Only the weekday or timer line is refreshed
         // each second.
@@ -1266,8 +1266,8 @@ internal sealed class RemoteWindow : Window
         System.Windows.Controls.Viewbox view = new() { Stretch = Stretch.Uniform, StretchDirection = StretchDirection.DownOnly,
             MaxWidth = 78, Child = stack };
 
-        string? n = TestCopied ?? CopiedText.Get();
-        if (string.IsNullOrEmpty(n))
+        string? text = TestCopied ?? CopiedText.Get();
+        if (string.IsNullOrEmpty(text))
         {
             Line(stack, "복사한 글", 10.5, DimInk);
             Line(stack, "없음", 17, Ink, bold: true);
@@ -1277,7 +1277,7 @@ internal sealed class RemoteWindow : Window
         {
             // Only the first 300,000 characters are counted, so longer clipboard text shows the
             // count of that part.
-            Counts c = TextCount.Count(n.Length > 300_000 ? n.Substring(0, 300_000) : n);
+            Counts c = TextCount.Count(text.Length > 300_000 ? text.Substring(0, 300_000) : text);
             Line(stack, "복사한 글", 10.5, DimInk);
             Line(stack, $"{c.Chars:N0}자", 19, GreenBrush, bold: true);
             Line(stack, $"공백 빼고 {c.CharsNoSpace:N0}", 9.5, DimInk);
@@ -1294,7 +1294,7 @@ internal sealed class RemoteWindow : Window
         // Total minutes are used, so a countdown of an hour or more reads, for example, 75:05.
         _centreLive.Text = left is { } t ? $"{(int)t.TotalMinutes}:{t.Seconds:00}" : DateTime.Now.ToString("dddd", new System.Globalization.CultureInfo("ko-KR"));
         // The "timer" line only belongs over a countdown.
-        if (_ampm != null) _ampm.Visibility = left is { } ? Visibility.Visible : Visibility.Collapsed;
+        if (_timerLine != null) _timerLine.Visibility = left is { } ? Visibility.Visible : Visibility.Collapsed;
     }
 
     // ------------------------------------------------------------ Editing

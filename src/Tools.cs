@@ -114,15 +114,15 @@ sealed class TimerWindow : ToolWindow
                     StartTimer(TimeSpan.FromMinutes(v));
             }));
 
-            var again = new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Center, Margin = new Thickness(0, 6, 0, 0) };
-            again.Children.Add(Btn(_paused is not null ? "계속" : "멈춤", false, () =>
+            var pauseRow = new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Center, Margin = new Thickness(0, 6, 0, 0) };
+            pauseRow.Children.Add(Btn(_paused is not null ? "계속" : "멈춤", false, () =>
             {
                 if (_paused is { } p) StartTimer(p);
                 else if (Remaining is { } r) { _paused = r; _end = null; Build(); }
             }));
-            again.Children.Add(Btn("취소", false, () => { _end = null; _paused = null; Build(); }));
+            pauseRow.Children.Add(Btn("취소", false, () => { _end = null; _paused = null; Build(); }));
             panel.Children.Add(row);
-            panel.Children.Add(again);
+            panel.Children.Add(pauseRow);
         }
         else
         {
@@ -153,8 +153,8 @@ sealed class TimerWindow : ToolWindow
     {
         if (_stopwatch)
         {
-            var sw = Watch.Elapsed;
-            _big.Text = sw.TotalHours >= 1 ? sw.ToString(@"h\:mm\:ss") : sw.ToString(@"mm\:ss\.f");
+            var elapsed = Watch.Elapsed;
+            _big.Text = elapsed.TotalHours >= 1 ? elapsed.ToString(@"h\:mm\:ss") : elapsed.ToString(@"mm\:ss\.f");
             return;
         }
         // Keeps the finish message on screen while no timer is set or paused. Without this, a

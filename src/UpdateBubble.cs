@@ -53,7 +53,7 @@ internal sealed class UpdateBubble : Window
             Padding = new Thickness(14, 6, 14, 7), HorizontalAlignment = HorizontalAlignment.Left, Cursor = System.Windows.Input.Cursors.Hand,
             Child = new TextBlock { Text = "업데이트", FontFamily = Ui.Font, FontSize = 13, FontWeight = FontWeights.SemiBold, Foreground = Brushes.White } };
         // The bubble closes before the install starts, so _open is already cleared.
-        pill.MouseLeftButtonUp += (_, _) => { Finish("install"); Updater.Install(Program.NotifyForUpdate); };
+        pill.MouseLeftButtonUp += (_, _) => { Finish("install"); Updater.Install(Program.TrayNotify); };
         body.Children.Add(pill);
 
         var close = Ui.CloseX(() => { Updater.Later(); Finish("later"); }, 10, "나중에 (내일 다시 알려 드려요)");

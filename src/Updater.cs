@@ -353,8 +353,8 @@ internal static class Updater
 
                 Check("http:// feed refused", !Allowed("http://updates.example/version.json"));
 
-                var b1 = Bucket();
-                Check("rollout bucket stable", b1 == Bucket() && b1 >= 0 && b1 < 100);
+                var bucket = Bucket();
+                Check("rollout bucket stable", bucket == Bucket() && bucket >= 0 && bucket < 100);
             }
             catch (Exception ex) { Log.Write("test-update failed: " + ex.GetType().Name + " " + ex.Message); bad++; }
             Log.Write($"test-update done: {bad} failed");

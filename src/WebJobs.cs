@@ -74,11 +74,11 @@ static class WebJobs
             if (size > MaxTextDocBytes) throw new UserMessageException("파일이 너무 큽니다 (100MB까지).");
             // This reads one character past MaxTextDocChars, so the length check below can tell
             // whether the text was cut.
-            var body0 = await Task.Run(() => DocText.Read(path, MaxTextDocChars + 1), ct);
-            if (string.IsNullOrWhiteSpace(body0)) throw new UserMessageException($"「{name}」에서 글을 찾지 못했습니다.");
-            bool cut = body0.Length > MaxTextDocChars;
+            var body = await Task.Run(() => DocText.Read(path, MaxTextDocChars + 1), ct);
+            if (string.IsNullOrWhiteSpace(body)) throw new UserMessageException($"「{name}」에서 글을 찾지 못했습니다.");
+            bool cut = body.Length > MaxTextDocChars;
             string suffix = cut ? " (앞쪽 10만 자까지)" : "";
-            var t = await TranslateAsync(cut ? body0[..MaxTextDocChars] : body0, null, ct);
+            var t = await TranslateAsync(cut ? body[..MaxTextDocChars] : body, null, ct);
             return t with { Note = "「" + name + "」의 글을 번역했습니다." + suffix };
         }
 
@@ -117,10 +117,10 @@ static class WebJobs
         string? temp = Path.Combine(AppData.Dir, "downloads", Guid.NewGuid().ToString("N") + ext);
         try
         {
-            var (result, made, netErr) = await WebEngine.Shared.RunFileAsync(r, path, temp, vars, ct);
+            var (result, made, detected) = await WebEngine.Shared.RunFileAsync(r, path, temp, vars, ct);
             // 사이트가 사진에서 한글을 찾았는데 방향이 달랐다면, 한국어 글에 맞는 방향으로 다시 보냅니다.
-            if (image && netErr != null
-                && r.Extra.TryGetValue("hangulDetected", out var h) && netErr.StartsWith(h)
+            if (image && detected != null
+                && r.Extra.TryGetValue("hangulDetected", out var h) && detected.StartsWith(h)
                 && vars.GetValueOrDefault("tl") != r.Vars["tl"].Item1)
             {
                 // The first output is removed so the retry writes into the same temp path again.
@@ -134,19 +134,19 @@ static class WebJobs
             {
                 // The site can return a different image format, so the extension comes from the
                 // file's first bytes.
-                string ext2 = image ? (SniffImageExt(temp) ?? ".png") : ext;
+                string savedExt = image ? (SniffImageExt(temp) ?? ".png") : ext;
                 saved = Converter.UniquePath(Path.Combine(Path.GetDirectoryName(path)!,
-                                            Path.GetFileNameWithoutExtension(path) + " (번역)" + ext2));
+                                            Path.GetFileNameWithoutExtension(path) + " (번역)" + savedExt));
                 File.Move(temp, saved);
             }
 
             // This label is taken from the final vars, so after a retry it shows the direction
             // that was used.
-            string dir = vars.GetValueOrDefault("tl") == "en" ? "(한국어 → 영어)" : "(→ 한국어)";
+            string direction = vars.GetValueOrDefault("tl") == "en" ? "(한국어 → 영어)" : "(→ 한국어)";
             string url = r.Fill(r.OpenUrl ?? r.Url, "", vars);
             string note = saved != null ? "「" + Path.GetFileName(saved) + "」(으)로 저장했습니다. 원본은 그대로입니다."
                                         : "번역한 파일은 받지 못했습니다.";
-            return new(Title: (image ? "사진 번역 " : "문서 번역 ") + dir,
+            return new(Title: (image ? "사진 번역 " : "문서 번역 ") + direction,
                        Source: r.Source, OpenUrl: url, Text: result?.Trim() ?? "",
                        Note: note, SavedPath: saved);
         }

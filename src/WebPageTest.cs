@@ -166,10 +166,10 @@ internal static class WebTest
                 if (!filesOnly)
                 {
 
-                var w = await WebJobs.TranslateAsync("오늘 날씨가 정말 좋네요.\n\n내일은 비가 온대요.", null);
-                bool render = w.Text.Contains("weather", System.StringComparison.OrdinalIgnoreCase)
-                              && w.Text.Contains('\n') && w.Title.Contains("영어");
-                Check(render, $"Korean → English in {sw.ElapsedMilliseconds} ms (first start included): {w.Text.Replace("\n", " / ")}");
+                var koToEn = await WebJobs.TranslateAsync("오늘 날씨가 정말 좋네요.\n\n내일은 비가 온대요.", null);
+                bool toEn = koToEn.Text.Contains("weather", System.StringComparison.OrdinalIgnoreCase)
+                            && koToEn.Text.Contains('\n') && koToEn.Title.Contains("영어");
+                Check(toEn, $"Korean → English in {sw.ElapsedMilliseconds} ms (first start included): {koToEn.Text.Replace("\n", " / ")}");
 
                 sw.Restart();
                 var en = await WebJobs.TranslateAsync("The meeting has been moved to Friday afternoon.", null);
@@ -177,18 +177,18 @@ internal static class WebTest
                 Check(toKo, $"English → Korean in {sw.ElapsedMilliseconds} ms: {en.Text}");
 
                 var png = Path.Combine(folder, "card-translate.png");
-                ResultCard.RenderTo(w, png);
+                ResultCard.RenderTo(koToEn, png);
 
                 sw.Restart();
                 string bigEn = string.Join("\n", Enumerable.Range(1, 30).Select(i =>
                     $"Paragraph {i}. The library opens at nine and closes at six on weekdays, and the reading room is quiet."));
-                var pieces2 = new List<double>();
+                var progress = new List<double>();
                 // Each progress report is counted as one piece; 60 paragraphs go in and at least
                 // 50 lines must come back.
-                var bigKo = await WebJobs.TranslateAsync(bigEn + "\n" + bigEn, p => pieces2.Add(p));
-                bool big1 = pieces2.Count >= 2 && bigKo.Text.Contains("도서관")
+                var bigKo = await WebJobs.TranslateAsync(bigEn + "\n" + bigEn, p => progress.Add(p));
+                bool bigOk = progress.Count >= 2 && bigKo.Text.Contains("도서관")
                             && bigKo.Text.Split('\n').Length >= 50;
-                Check(big1, $"long text ({bigEn.Length * 2} chars) in {pieces2.Count} pieces, {sw.ElapsedMilliseconds} ms, {bigKo.Text.Split('\n').Length} lines back");
+                Check(bigOk, $"long text ({bigEn.Length * 2} chars) in {progress.Count} pieces, {sw.ElapsedMilliseconds} ms, {bigKo.Text.Split('\n').Length} lines back");
 
                 sw.Restart();
                 string wrong = "아버지가방에들어가신다. 어의없는 일이 됬다. 금새 왔다. 오늘은 왠지 기분이 좋다.";
@@ -223,7 +223,7 @@ internal static class WebTest
                 // Each test names its own fixture file.
                 foreach (var old in Directory.GetFiles(folder, "*(번역)*", SearchOption.TopDirectoryOnly))
                     File.Delete(old);
-                string Fix(string name)
+                string CopyFixture(string name)
                 {
                     // Copied out of the fixtures folder into the test folder.
                     string p = Path.Combine(folder, name);
@@ -233,16 +233,16 @@ internal static class WebTest
                 }
 
                 // hwp, hwpx and PDF text is read here.
-                string labor = Fix("labor-contract-standard.hwp");
+                string labor = CopyFixture("labor-contract-standard.hwp");
                 string laborText = DocText.Read(labor);
                 bool hwpOk = laborText.StartsWith("표준근로계약서")
                              && laborText.Contains("근로개시일") && laborText.Length > 5000;
                 Check(hwpOk, $"hwp text read here ({laborText.Length:N0} chars)");
-                string hwpRhwp = DocText.Read(Fix("rhwp-english.hwp"));
+                string hwpRhwp = DocText.Read(CopyFixture("rhwp-english.hwp"));
                 Check(hwpRhwp.Contains("They have been married for fifty years."),
                       "hwp with Korean and English text");
-                Check(DocText.Read(Fix("rhwp-2024.hwpx")).Contains("11223344"), "hwpx text");
-                Check(DocText.Read(Fix("notice-ko.pdf")).Contains("대출 기간은 2주"),
+                Check(DocText.Read(CopyFixture("rhwp-2024.hwpx")).Contains("11223344"), "hwpx text");
+                Check(DocText.Read(CopyFixture("notice-ko.pdf")).Contains("대출 기간은 2주"),
                       "PDF text (page 2 included)");
 
                 // A document over 10 MB is refused before anything is sent.
@@ -255,16 +255,16 @@ internal static class WebTest
                 File.Delete(bigDoc);
                 Check(tooBig, "a document over 10 MB is stopped here, nothing sent");
                 sw.Restart();
-                var docx = Fix("meeting-en.docx");
+                var docx = CopyFixture("meeting-en.docx");
 
                 // The hash before and after shows the source file is never written.
                 var beforeHash = Sha256(docx);
                 var doc = await WebJobs.TranslateFileAsync(docx);
                 string saved = doc.SavedPath ?? "";
-                bool ok2 = Path.GetFileName(saved) == "meeting-en (번역).docx" && File.Exists(saved)
+                bool docOk = Path.GetFileName(saved) == "meeting-en (번역).docx" && File.Exists(saved)
                            && DocText.Read(saved).Contains("금요일")
                            && Sha256(docx) == beforeHash;
-                Check(ok2, $"document translation in {sw.ElapsedMilliseconds} ms: saved 「{Path.GetFileName(saved)}」, original unchanged");
+                Check(docOk, $"document translation in {sw.ElapsedMilliseconds} ms: saved 「{Path.GetFileName(saved)}」, original unchanged");
 
                 ResultCard.RenderTo(doc, Path.Combine(folder, "card-doc.png"));
 
@@ -275,15 +275,15 @@ internal static class WebTest
                 Check(Path.GetFileName(again.SavedPath ?? "") == "meeting-en (번역) (1).docx", "a second run never overwrites the first result");
 
                 sw.Restart();
-                var pdf = await WebJobs.TranslateFileAsync(Fix("notice-ko.pdf"));
+                var pdf = await WebJobs.TranslateFileAsync(CopyFixture("notice-ko.pdf"));
                 string pdfSaved = pdf.SavedPath ?? "";
                 string pdfText = File.Exists(pdfSaved) ? DocText.Read(pdfSaved) : "";
-                bool ok3 = pdf.Title.Contains("영어") && pdfSaved.EndsWith("(번역).pdf")
+                bool pdfOk = pdf.Title.Contains("영어") && pdfSaved.EndsWith("(번역).pdf")
                            && pdfText.Contains("library", System.StringComparison.OrdinalIgnoreCase);
-                Check(ok3, $"Korean PDF → English PDF in {sw.ElapsedMilliseconds} ms: {pdfText.Replace("\n", " / ")}");
+                Check(pdfOk, $"Korean PDF → English PDF in {sw.ElapsedMilliseconds} ms: {pdfText.Replace("\n", " / ")}");
 
                 sw.Restart();
-                var img = await WebJobs.TranslateFileAsync(Fix("sign-en.png"));
+                var img = await WebJobs.TranslateFileAsync(CopyFixture("sign-en.png"));
                 bool ko = img.Text.Contains("일요일") && File.Exists(img.SavedPath!)
                           && Path.GetFileName(img.SavedPath!).StartsWith("sign-en (번역).");
                 Check(ko, $"picture → Korean in {sw.ElapsedMilliseconds} ms, saved 「{Path.GetFileName(img.SavedPath ?? "")}」: {img.Text.Replace("\n", " / ")}");
@@ -292,7 +292,7 @@ internal static class WebTest
                 sw.Restart();
                 // A Korean picture must come back in English, so the direction follows the
                 // picture's language.
-                var imgKo = await WebJobs.TranslateFileAsync(Fix("sign-ko.png"));
+                var imgKo = await WebJobs.TranslateFileAsync(CopyFixture("sign-ko.png"));
                 bool koEn = imgKo.Title.Contains("영어") && imgKo.Text.Contains("Sunday", System.StringComparison.OrdinalIgnoreCase);
                 Check(koEn, $"Korean picture → English in {sw.ElapsedMilliseconds} ms (Google saw Korean, asked again toward English): {imgKo.Text.Replace("\n", " / ")}");
 
