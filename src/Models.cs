@@ -15,7 +15,7 @@ internal sealed class GridCell
     /// <summary>
     /// Label and Glyph are required, so every cell, placeholders included, must set both.
     /// </summary>
-    public required string Glyph { get; init; }     // emoji shown as the icon (Segoe UI Emoji)
+    public required string Glyph { get; init; }     // icon-font glyph shown as the icon (Segoe Fluent Icons)
     public PickOption? Option { get; init; }
     public GridCell[]? Bag { get; init; }           // non-null -> opens a sub 3x3 in the same popup
     /// <summary>

@@ -100,8 +100,8 @@ static class PdfTools
             try { lock (Pdfium.Gate) return Pdfium.Doc.Open(path, password); }
             catch (Pdfium.OpenException x) when (x.NeedsPassword)
             {
-                // At most three passwords are asked: attempt 0 tries no password, attempts 1 to 2
-                // retry after a prompt, and attempt 3 gives up.
+                // At most three passwords are asked: attempt 0 tries no password, attempts 1 to 3
+                // try the password from a prompt, and a wrong one on attempt 3 gives up.
                 if (attempt >= 3 || job.AskPassword == null)
                     throw new UserMessageException("비밀번호가 맞지 않습니다.");
                 // The second argument tells the prompt that an earlier password was wrong.

@@ -560,7 +560,7 @@ internal static class ShellIcon
     {
         if (string.IsNullOrEmpty(path)) return null;
         // A relative path is made full before the shell sees it.
-        path = Path.GetFullPath(path).TrimEnd('\\');   // SHFILEINFO wants no trailing slash
+        path = Path.GetFullPath(path).TrimEnd('\\');   // SHGetFileInfo wants no trailing backslash
 
         if (path.EndsWith(".lnk", StringComparison.OrdinalIgnoreCase) && FromFactory(path, 48) is { } preview)
             return preview;

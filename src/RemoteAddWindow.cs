@@ -409,8 +409,8 @@ internal sealed class RemoteAddWindow : Window
 
         var page = new DockPanel();
 
-        // Browsers keep the bookmarks bar out of the normal bookmarks file, so the
-        // scan above cannot see them. Offer to bring them over on their own.
+        // Browser bookmarks are not on the desktop, so the desktop list cannot show them.
+        // Offer to bring them over on their own.
         var have = ValroNor.BrowserBookmarks.Available();
         if (have.Count > 0 && !ForDock) // the catalogue has nothing to go on a bar
         {

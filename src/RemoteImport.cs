@@ -112,7 +112,7 @@ internal sealed class RemoteImport : Window
                     };
                     tabs.Children.Add(tab);
                 }
-                // Matches the list shown at 147, which is always the first browser.
+                // Matches the list shown below, which is always the first browser.
                 tabList[0].Background = Hot;
                 DockPanel.SetDock(tabs, Dock.Top);
                 root.Children.Add(tabs);

@@ -6,7 +6,7 @@ using System.Linq;
 namespace ValroNor;
 
 /// <summary>
-/// The actions available on the phone remote, and how they are laid out on its pages.
+/// The actions available on the remote, and how they are laid out on its pages.
 ///
 /// <para>There are more keys than fit on one page, so they are sorted into three pages
 /// of 15 — and every page has <b>spare keys</b>: a spare takes the place of a page key
@@ -193,7 +193,7 @@ internal static class RemoteItems
         Add("dict_en", "영어사전", "\uE82D", 1, _ => MiniBrowser.OpenDictionary(DictKind.English, CopiedText.Get()));
         Add("dict_mini", "작은 사전", "\uE736", 1, _ => MiniBrowser.OpenDictionary(DictKind.Mini, CopiedText.Get()));
 
-        // Remaining Windows settings page, if one is wanted for a phone key.
+        // Remaining Windows settings page, if one is wanted for a remote key.
         Add("display", "디스플레이", "\uE7F4", 2, Uri("ms-settings:display"));
 
 
@@ -244,7 +244,7 @@ internal static class RemoteItems
     static Action<RemoteRun> Folder(Guid known) => r =>
     {
         var path = KnownFolder.Path(known);
-        // A folder that can't be resolved or no longer exists is reported to the phone instead of
+        // A folder that can't be resolved or no longer exists is reported through Notify instead of
         // being handed to the shell.
         if (path == null || !Directory.Exists(path)) r.Notify("폴더를 찾지 못했습니다.");
         else Shell(path, r);
@@ -257,7 +257,7 @@ internal static class RemoteItems
     public static void Shell(string target, RemoteRun r)
     {
         // Shell execute lets one call open executables, URIs, shell: app ids and folders. A
-        // failure is logged by exception type only and reported to the phone.
+        // failure is logged by exception type only and reported through Notify.
         try { Process.Start(new ProcessStartInfo(target) { UseShellExecute = true }); }
         catch (Exception e) { Log.Write("remote open failed: " + e.GetType().Name); r.Notify("열지 못했습니다."); }
     }

@@ -5,9 +5,9 @@ using System.IO.Compression;
 namespace ValroNor;
 
 /// <summary>
-/// The remote's own layout: up to two sets of fifteen keys and which of them
-/// sit on the dock. One file on three of these is easy to back up and to move
-/// to another Windows password, because the keys' settings are all of it.
+/// The remote's own layout: its keys, in pages of fifteen, and which of them
+/// sit on the dock. One file is easy to back up and to move to another
+/// Windows account, because the keys' settings are all of it.
 ///
 /// The file stores what makes a key its own feature: the catalogue id, or the
 /// url / path of a site / custom key. A custom key known to the catalogue is
@@ -31,10 +31,10 @@ internal static class RemoteStore
     private static JsonArray _v1mine;
     private static bool _unreadable;
 
-    /// <summary>Anything may change the keys; the settings window rebuilds when told.</summary>
+    /// <summary>Anything may change the keys; the remote window redraws when told.</summary>
     public static event Action Changed;
 
-    /// <summary>Which of the two fifteen-key sets was shown last.</summary>
+    /// <summary>Which fifteen-key page was shown last.</summary>
     public static int LastSet
     {
         get { Load(); return _lastSet; }
@@ -433,7 +433,7 @@ internal static class RemoteStore
         if (notify) Changed?.Invoke();
     }
 
-    /// <summary>One more use of an item — what Popular has to go on.</summary>
+    /// <summary>One more use of an item, counted in remote-stats.json.</summary>
     public static void Count(string id)
     {
         try

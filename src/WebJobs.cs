@@ -244,8 +244,8 @@ static class WebJobs
 
         // 단어 단위 최장 공통 부분수열(LCS) — 가운데가 고쳐진 걸 한 덩어리로 잡히게 합니다.
         var lcs = new int[n + 1, m + 1];
-        // Cell [i, j] holds the longest common run of words between a[i..] and b[j..]. Filling
-        // from the end means row n and column m stay 0 as the base case.
+        // Cell [i, j] holds the length of the longest common subsequence of words between a[i..]
+        // and b[j..]. Filling from the end means row n and column m stay 0 as the base case.
         for (int i = n - 1; i >= 0; i--)
             for (int j = m - 1; j >= 0; j--)
                 lcs[i, j] = a[i].Text == b[j].Text

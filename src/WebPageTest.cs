@@ -204,7 +204,7 @@ internal static class WebTest
 
                 // Text over 300 chars is checked in pieces.
                 sw.Restart();
-                // 20 × 11 + 19 spaces, one space, then 20 × 7 + 19 spaces: 399 chars with 40
+                // 20 × 11 + 19 spaces, one space, then 20 × 7 + 19 spaces: 399 chars with 60
                 // mistakes; at least 30 fixes must come back.
                 string longWrong = string.Join(" ", Enumerable.Range(0, 20).Select(_ => "어의없는 일이 됬다.")) + " " +
                                    string.Join(" ", Enumerable.Range(0, 20).Select(_ => "금새 끝났다."));
