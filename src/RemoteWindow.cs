@@ -309,7 +309,7 @@ internal sealed class RemoteWindow : Window
     private static Border Pill(string text, string tip) => new()
     {
         CornerRadius = new(9), Height = 18, Padding = new(9, 0, 9, 1),
-        Background = Ui.Frozen(Color.FromRgb(0x58, 0x65, 0xF2)),
+        Background = Ui.Frozen(Blurple),
         HorizontalAlignment = HorizontalAlignment.Right, VerticalAlignment = VerticalAlignment.Center,
         Margin = new(0, 0, 44, 0), Cursor = Cursors.Hand, Visibility = Visibility.Collapsed, ToolTip = tip,
         Child = new TextBlock { Text = text, FontFamily = Ui.Font, FontSize = 11, FontWeight = FontWeights.SemiBold,

@@ -333,7 +333,7 @@ internal sealed class TutorialWindow : Window
         _next = new Button
         {
             FontFamily = Ui.Font, FontSize = 16, FontWeight = FontWeights.SemiBold,
-            Foreground = Ui.Frozen(Color.FromRgb(20, 21, 24)), Background = Ui.Text,
+            Foreground = Bg, Background = Ui.Text,
             BorderThickness = new Thickness(0), Cursor = System.Windows.Input.Cursors.Hand,
             Padding = new Thickness(30, 13, 30, 13), HorizontalAlignment = System.Windows.HorizontalAlignment.Left,
             Margin = new Thickness(0, 34, 0, 0), Template = RoundTemplate(10),
@@ -486,7 +486,7 @@ internal sealed class TutorialWindow : Window
         var go = new Button
         {
             Content = "바탕화면 바로가기 가져오기", FontFamily = Ui.Font, FontSize = 15, FontWeight = FontWeights.SemiBold,
-            Foreground = Ui.Frozen(Color.FromRgb(20, 21, 24)), Background = Ui.Text, BorderThickness = new Thickness(0),
+            Foreground = Bg, Background = Ui.Text, BorderThickness = new Thickness(0),
             Cursor = System.Windows.Input.Cursors.Hand, Padding = new Thickness(22, 12, 22, 12),
             HorizontalAlignment = System.Windows.HorizontalAlignment.Left, Template = RoundTemplate(10),
         };
