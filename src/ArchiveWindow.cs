@@ -162,7 +162,7 @@ internal sealed class ArchiveWindow : Window
             }
             catch (NotSupportedException)
             {
-                _summary.Text = "이 형식(ALZ·EGG)은 아직 지원하지 않습니다.";
+                _summary.Text = FileActions.UnsupportedMessage;
                 // Extraction would hit the same unsupported format, so the actions are turned off
                 // as well.
                 foreach (var button in _actions)

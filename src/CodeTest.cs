@@ -190,5 +190,5 @@ internal static class CodeTest
     }
 
     internal static bool OffersReadCode(string[] f) =>
-        FileActions.GridFor(f)[8].Bag.Any(c => c?.Option?.Kind == ActionKind.ReadCode);
+        FileActions.GridFor(f)[FileActions.DownRight].Bag.Any(c => c?.Option?.Kind == ActionKind.ReadCode);
 }

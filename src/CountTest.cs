@@ -88,12 +88,12 @@ internal static class CountTest
                 Encoding.RegisterProvider(System.Text.CodePagesEncodingProvider.Instance);   // .NET 8 does not have CP949 built in
                 File.WriteAllBytes(cp949, Encoding.GetEncoding(949).GetBytes(sample));
                 File.WriteAllText(bom, "# 제목\n\n본문 한 줄.", new UTF8Encoding(true));
-                var fromUtf8 = CountWindow.Read(utf8).Item1;
-                var fromCp949 = CountWindow.Read(cp949).Item1;
+                var fromUtf8 = CountWindow.Read(utf8).Counts;
+                var fromCp949 = CountWindow.Read(cp949).Counts;
                 Check(fromUtf8 != null && fromCp949 != null && fromUtf8 == fromCp949
                       && fromUtf8 == TextCount.Count(sample),
                     "txt in UTF-8 and in CP949 (old Windows) give the same numbers");
-                var withBom = CountWindow.Read(bom).Item1;
+                var withBom = CountWindow.Read(bom).Counts;
                 Check(withBom?.Chars == "# 제목\n\n본문 한 줄.".Length, "md with BOM: the BOM is not counted");
 
                 // The real formats.
@@ -104,15 +104,15 @@ internal static class CountTest
                 var hwpx = Fixture("rhwp-2024.hwpx");
                 var png = Fixture("sign-en.png");
 
-                var hwpCounts = CountWindow.Read(hwp).Item1;
+                var hwpCounts = CountWindow.Read(hwp).Counts;
                 Check(hwpCounts != null && hwpCounts.Chars > 5000 && hwpCounts.CharsNoSpace < hwpCounts.Chars,
                     $"hwp: {hwpCounts?.Chars:N0} / {hwpCounts?.CharsNoSpace:N0} chars, 원고지 약 {hwpCounts?.ManuscriptPages}매");
-                var docxCounts = CountWindow.Read(docx).Item1;
+                var docxCounts = CountWindow.Read(docx).Counts;
                 Check(docxCounts?.Words == 13, $"docx: {docxCounts?.Chars} chars, {docxCounts?.Words} words");
-                var pdfCounts = CountWindow.Read(pdf).Item1;
+                var pdfCounts = CountWindow.Read(pdf).Counts;
                 Check(pdfCounts != null && pdfCounts.Paragraphs == 3,
                     $"pdf (2 pages): {pdfCounts?.Chars} chars, {pdfCounts?.Paragraphs} paragraphs");
-                var hwpxCounts = CountWindow.Read(hwpx).Item1;
+                var hwpxCounts = CountWindow.Read(hwpx).Counts;
                 Check(hwpxCounts != null && hwpxCounts.CharsNoSpace >= 17, $"hwpx: {hwpxCounts?.CharsNoSpace} chars without spaces");
                 var (pic, picWhy) = CountWindow.Read(png);
                 Check(pic == null && picWhy.Contains("사진"), "a picture: no numbers, says it is a picture");
@@ -240,7 +240,7 @@ internal static class CountTest
 
     /// <summary>Does the 9-cell "more" grid offer character counting for these files?</summary>
     internal static bool OffersCount(string[] files) =>
-        FileActions.GridFor(files)[8].Bag.Any(c => c?.Option?.Kind == ActionKind.CountText);
+        FileActions.GridFor(files)[FileActions.DownRight].Bag.Any(c => c?.Option?.Kind == ActionKind.CountText);
 
     /// <summary>
     /// Hashes the whole file in memory. Used to confirm extraction leaves the source untouched.
@@ -250,5 +250,5 @@ internal static class CountTest
 
     /// <summary>Does the 9-cell "more" grid offer this action for these files?</summary>
     internal static bool Offers(ActionKind kind, string[] files) =>
-        FileActions.GridFor(files)[8].Bag.Any(c => c?.Option?.Kind == kind);
+        FileActions.GridFor(files)[FileActions.DownRight].Bag.Any(c => c?.Option?.Kind == kind);
 }

@@ -85,10 +85,10 @@ internal static class PdfTest
 
             // -------------------------------------------------------------- which actions show for a PDF
             var grid = FileActions.GridFor([a]);
-            Check(grid[5]?.Option?.Arg == "compress" && grid[1]?.Option?.Arg == "split" && grid[0]?.Option?.Arg == "jpg"
-                  && grid[6]?.Option?.Arg == "lock" && grid[2]?.Bag != null && grid[3]?.Option?.Kind == ActionKind.Open, "");
+            Check(grid[FileActions.Right]?.Option?.Arg == "compress" && grid[FileActions.Up]?.Option?.Arg == "split" && grid[FileActions.UpLeft]?.Option?.Arg == "jpg"
+                  && grid[FileActions.DownLeft]?.Option?.Arg == "lock" && grid[FileActions.UpRight]?.Bag != null && grid[FileActions.Left]?.Option?.Kind == ActionKind.Open, "");
             var two = FileActions.GridFor([a, b]);
-            Check(two[1]?.Option?.Arg == "merge" && two[1]!.Label.StartsWith("2개"), "two PDFs: ↑ 「2개 하나로 합치기」");
+            Check(two[FileActions.Up]?.Option?.Arg == "merge" && two[FileActions.Up]!.Label.StartsWith("2개"), "two PDFs: ↑ 「2개 하나로 합치기」");
 
             // -------------------------------------------------------------- merge goes in file name order, becomes 첫장-외-N개
             var sw = Stopwatch.StartNew();
@@ -155,7 +155,7 @@ internal static class PdfTest
             try { Count(locked); } catch (Pdfium.OpenException ex) { sealed_ = ex.NeedsPassword; }
             Check(sealed_ && Count(locked, "비번 123!") == 3 && PdfTools.LooksLocked(locked) && !PdfTools.LooksLocked(a),
                 "lock → " + Path.GetFileName(locked) + ": no open without the password, opens with it (AES-256)");
-            Check(FileActions.GridFor([locked])[6]?.Option?.Arg == "unlock", "locked PDF shows ↙ 비밀번호 풀기");
+            Check(FileActions.GridFor([locked])[FileActions.DownLeft]?.Option?.Arg == "unlock", "locked PDF shows ↙ 비밀번호 풀기");
             Check(Run("lock", [locked], Job(), secret: "x") == null, "lock on a locked PDF: left alone — " + LastNote());
 
             // a wrong password is asked again, the right one unlocks
@@ -197,7 +197,7 @@ internal static class PdfTest
                 bool frozen = false;
                 try { Run("compress", [r], Job()); } catch (UserMessageException ex) { frozen = ex.Message.Contains("제한"); }
                 Check(frozen, fixture + ": shrink refused, asks to unlock first");
-                Check(FileActions.GridFor([r])[6]?.Option?.Arg == "unlock", fixture + ": ↙ shows 비밀번호 풀기");
+                Check(FileActions.GridFor([r])[FileActions.DownLeft]?.Option?.Arg == "unlock", fixture + ": ↙ shows 비밀번호 풀기");
             }
 
             // -------------------------------------------------------------- make PDFs smaller

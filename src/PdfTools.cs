@@ -517,7 +517,7 @@ static class PdfTools
         {
             // Overlaps collapse here: (2,4) and (3,5) drop pages {2,3,4,5}, so drop.Count counts
             // distinct pages.
-            var drop = new HashSet<int>(choice.Ranges.SelectMany(r => Enumerable.Range(r.Item1, r.Item2 - r.Item1 + 1)));
+            var drop = new HashSet<int>(choice.Ranges.SelectMany(r => Enumerable.Range(r.First, r.Last - r.First + 1)));
             var keep = Enumerable.Range(1, count).Where(p => !drop.Contains(p)).ToList();
             if (keep.Count == 0)
                 throw new UserMessageException("모든 쪽을 빼면 남는 것이 없습니다.");

@@ -170,7 +170,7 @@ internal sealed class PickerWindow : Window
         // the offset must be scaled by.
         SetWindowPos(_hwnd, HWND_TOPMOST, p.X, p.Y, 0, 0, SWP_NOSIZE | SWP_NOACTIVATE);
         var dpi = VisualTreeHelper.GetDpi(this).DpiScaleX;
-        var centre = CellCentre(4);
+        var centre = CellCentre(FileActions.Centre);
         // The centre of cell 4 is (186, 168) DIPs, so at a DPI scale of 1.5 the window goes 279 px
         // left of and 252 px above the pointer.
         SetWindowPos(_hwnd, HWND_TOPMOST,
@@ -240,7 +240,7 @@ internal sealed class PickerWindow : Window
         {
             var r = CellRect(i);
             // Index 4 is always drawn as the centre cell, whatever the grid holds there.
-            var cell = i == 4 ? CentreCell() : Square(_grid[i]);
+            var cell = i == FileActions.Centre ? CentreCell() : Square(_grid[i]);
             cell.Width = r.Width;
             cell.Height = r.Height;
             Place(cell, r.X, r.Y);
@@ -370,9 +370,9 @@ internal sealed class PickerWindow : Window
                 // The dwell runs only for a bag on the root grid or for the centre while inside a
                 // bag. Entering another cell restarts it, so it fires only after DwellMs on one
                 // cell.
-                if (under >= 0 && (_grid[under]?.Bag != null && !InBag || (under == 4 && InBag))) _dwell.Start();
+                if (under >= 0 && (_grid[under]?.Bag != null && !InBag || (under == FileActions.Centre && InBag))) _dwell.Start();
             }
-            bool on = under >= 0 && under != 4 && _grid[under] is { Enabled: true };
+            bool on = under >= 0 && under != FileActions.Centre && _grid[under] is { Enabled: true };
             // After a scroll, moving over the centre, a gap or a disabled cell keeps the chosen
             // selection. Only an enabled cell, or leaving the panel, replaces it.
             if (!_sticky || on || !InsidePanel(p))
@@ -394,7 +394,7 @@ internal sealed class PickerWindow : Window
         // Opening a bag swaps _grid to it. _root keeps the top grid, and InBag compares against it
         // by reference.
         if (!InBag && _grid[_under] is { Bag: { } bag } cell) { _bagTitle = cell.Label; _grid = bag; Log.Write("opened bag: " + cell.Label); }
-        else if (InBag && _under == 4) { _grid = _root; Log.Write("closed bag"); }
+        else if (InBag && _under == FileActions.Centre) { _grid = _root; Log.Write("closed bag"); }
         else return;
 
         Redraw();
@@ -403,7 +403,7 @@ internal sealed class PickerWindow : Window
         if (GetCursorPos(out var q)) CentreOn(q);
         // Redraw reset _under to -1. Setting it to the centre here means the dwell that closes a
         // bag does not start until the pointer leaves the centre cell and comes back.
-        _under = 4;
+        _under = FileActions.Centre;
     }
 
     bool EnsureFiles(DragEventArgs e)

@@ -211,9 +211,7 @@ static class Program
                     Log.Write("auto show: " + autoShow.Checked);
                 };
                 tray.ContextMenuStrip.Items.Add(autoShow);
-                // The 0.7 only ends up in the label text as "0.7초". Nothing here passes it to the
-                // watcher.
-                var hold = new System.Windows.Forms.ToolStripMenuItem($"끌다가 잠깐 멈추면 표시 ({0.7:0.0}초)")
+                var hold = new System.Windows.Forms.ToolStripMenuItem($"끌다가 잠깐 멈추면 표시 ({DragWatcher.HoldMs / 1000.0:0.0}초)")
                 {
                     CheckOnClick = true, Checked = watcher.HoldEnabled
                 };
@@ -415,7 +413,7 @@ static class Program
             {
                 case ActionKind.Open:
                     // At most 10 files are opened per drop, and the rest are ignored.
-                    foreach (string file in files.Take(10)) Open(app, file, notify);
+                    foreach (string file in files.Take(FileActions.MaxOpen)) Open(app, file, notify);
                     break;
                 case ActionKind.Properties:
                     // 2 = SHOP_FILEPATH
@@ -463,7 +461,7 @@ static class Program
             // dialog.
             if (FileActions.IsUnsupportedArchive(path))
             {
-                notify("이 형식(ALZ·EGG)은 아직 지원하지 않습니다.");
+                notify(FileActions.UnsupportedMessage);
                 return;
             }
             if (File.Exists(path) && FileActions.IsArchive(path))

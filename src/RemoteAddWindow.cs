@@ -741,9 +741,9 @@ internal sealed class RemoteAddWindow : Window
             // The live widgets lead the first set on the remote, and the dictionaries
             // lead the second when they are not already in it.
             if (set == 0 && !ForDock)
-                foreach (var id in new[] { "@clock", "@copied" })
+                foreach (var id in new[] { RemoteItems.ClockKey, RemoteItems.CopiedKey })
                     if (RemoteItems.Live(id) is { } live)
-                        ids.Insert(0, (id, live.Item1, live.Item2));
+                        ids.Insert(0, (id, live.Label, live.Glyph));
             // Going through the dictionaries in reverse while inserting at 0 leaves them at the
             // front in their original order. A dictionary already in the set is not added a second
             // time.

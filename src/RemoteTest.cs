@@ -224,7 +224,7 @@ namespace ValroNor {
             Ok("vat from supply", VatWindow.Compute(10000, false) == (10000, 1000, 11000));
             Ok("vat from total", VatWindow.Compute(11000, true) == (10000, 1000, 11000));
             var split = VatWindow.Compute(10001, true);
-            Ok("vat odd total", split.Item1 + split.Item2 == split.Item3 && split.Item1 == 9092);
+            Ok("vat odd total", split.supply + split.vat == split.total && split.supply == 9092);
             Ok("qr made", QrMakeWindow.Render("https://qr-sample.example", 512)?.PixelWidth > 100);
 
             // A random suffix keeps runs apart. The folder is removed in finally, and a failed

@@ -928,8 +928,8 @@ internal sealed class RemoteWindow : Window
     private FrameworkElement KeyFace(RemoteKey k, bool compact)
     {
         // The two live keys - the clock and the copied-text count.
-        if (k.Feature == "@clock") return ClockFace();
-        if (k.Feature == "@copied") return CopiedFace();
+        if (k.Feature == RemoteItems.ClockKey) return ClockFace();
+        if (k.Feature == RemoteItems.CopiedKey) return CopiedFace();
 
         if (k.Feature is { } id)
         {
@@ -990,8 +990,8 @@ internal sealed class RemoteWindow : Window
     private Action RunFor(RemoteKey k)
     {
         // The clock key does nothing when clicked and leaves the remote open.
-        if (k.Feature == "@clock") return () => { };
-        if (k.Feature == "@copied") return () => { var it = RemoteItems.Get("count"); if (it != null) Run(it); };
+        if (k.Feature == RemoteItems.ClockKey) return () => { };
+        if (k.Feature == RemoteItems.CopiedKey) return () => { var it = RemoteItems.Get("count"); if (it != null) Run(it); };
         if (k.Feature != null) return () => { var it = RemoteItems.Get(k.Feature); if (it != null) Run(it); };
         if (k.Path != null)
         {

@@ -182,7 +182,7 @@ internal sealed class TutorialWindow : Window
     // 끌어 보는 연습용 파일 — 압축 파일과 사진. 바탕화면에 만들지 않는다.
     static string PracticeDir()
     {
-        var dir = Path.Combine(AppData.Dir, "연습");
+        var dir = FileActions.PracticeDir;
         Directory.CreateDirectory(dir);
         return dir;
     }

@@ -121,7 +121,7 @@ static class WebJobs
             // 사이트가 사진에서 한글을 찾았는데 방향이 달랐다면, 한국어 글에 맞는 방향으로 다시 보냅니다.
             if (image && detected != null
                 && r.Extra.TryGetValue("hangulDetected", out var h) && detected.StartsWith(h)
-                && vars.GetValueOrDefault("tl") != r.Vars["tl"].Item1)
+                && vars.GetValueOrDefault("tl") != r.Vars["tl"].Hangul)
             {
                 // The first output is removed so the retry writes into the same temp path again.
                 if (made) File.Delete(temp);

@@ -86,7 +86,7 @@ internal static class WebTest
             // Index 8 is the 9th cell, so GridFor must return at least nine cells; fewer throws
             // into the outer catch. Result example: "사진 번역|0" is one live choice and none greyed;
             // "|1" is no live choice and one greyed.
-            var choices = FileActions.GridFor(names.Select(n => Path.Combine(fixtures, n)).ToArray())[8].Bag;
+            var choices = FileActions.GridFor(names.Select(n => Path.Combine(fixtures, n)).ToArray())[FileActions.DownRight].Bag;
             return string.Join(",", choices.Where(c => c?.Option?.Kind == ActionKind.WebTranslate).Select(c => c.Label.Replace("\n", " "))) +
                    "|" + choices.Count(c => c != null && c.Option == null && c.Label.Contains("번역"));
         }
