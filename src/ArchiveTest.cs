@@ -169,12 +169,12 @@ internal static class ArchiveTest
             string compressDir = Path.Combine(work, "compress");
             CopyDir(src, compressDir);
             var sources = Directory.GetFileSystemEntries(compressDir);
-            // Each pass runs once as a single archive and once split into volumes.
-            foreach (bool split in new[] { false, true })
+            // Each pass runs once as a zip and once as a 7z.
+            foreach (bool sevenZip in new[] { false, true })
             {
                 try
                 {
-                    string made = FileActions.Compress(sources, null, split);
+                    string made = FileActions.Compress(sources, null, sevenZip);
                     string back = FileActions.Extract(made, ActionKind.ExtractToFolder, null);
                     // Folders contribute all their nested files by path relative to compressDir, and
                     // loose files contribute their name. Empty folders are not compared.
@@ -190,13 +190,13 @@ internal static class ArchiveTest
 
                     // The same inputs compressed again must get a new name and leave the first
                     // archive in place.
-                    string again = FileActions.Compress(sources, null, split);
+                    string again = FileActions.Compress(sources, null, sevenZip);
                     bool noOverwrite = again != made && File.Exists(made) && File.Exists(again);
                     if (!noOverwrite) failures++;
                     Line((noOverwrite ? "PASS" : "FAIL") + " second compress -> " + Path.GetFileName(again));
 
-                    // ZipFile.OpenRead reads one file, so only the unsplit archive is checked.
-                    if (!split)
+                    // ZipFile.OpenRead reads only zip, so only the zip pass is checked.
+                    if (!sevenZip)
                     {
                         // Korean names must be readable in the zip's name table too.
                         using var zip = System.IO.Compression.ZipFile.OpenRead(made);

@@ -305,7 +305,7 @@ internal static class DocText
                 if (++guard > _miniFat.Count + 1) throw new InvalidDataException("mini sector loop");
                 // Mini sectors are counted from the start of the mini stream, with no header
                 // offset.
-                long o = (long)s * _miniSectorSize;
+                long o = s * _miniSectorSize;
                 if (o + _miniSectorSize > _miniStream.Length) throw new InvalidDataException("mini sector past end");
                 ms.Write(_miniStream, (int)o, _miniSectorSize);
             }

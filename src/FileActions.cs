@@ -6,7 +6,7 @@ using System.Text.RegularExpressions;
 
 namespace ValroNor;
 
-/// <summary>Grid cells are Segoe glyphs so the radial menu draws no images.</summary>
+/// <summary>Grid cells are Segoe glyphs so the 3×3 picker draws no images.</summary>
 internal static class FileActions
 {
     /// <summary>Shown as the error for archives we still can't open.</summary>

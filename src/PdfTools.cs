@@ -234,10 +234,10 @@ static class PdfTools
         }
         // Named after the first file in order: three files starting with "a.pdf" give "a 외 2개
         // (합침).pdf".
-        var out_ = Path.Combine(Path.GetDirectoryName(ordered[0])!,
+        var merged = Path.Combine(Path.GetDirectoryName(ordered[0])!,
                                 $"{Base(ordered[0])} 외 {ordered.Length - 1}개 (합침).pdf");
         var pages = 0;
-        var result = WriteFile(out_, temp =>
+        var result = WriteFile(merged, temp =>
         {
             using var all = Pdfium.Doc.CreateNew();
             for (var i = 0; i < ordered.Length; i++)

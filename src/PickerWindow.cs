@@ -59,7 +59,7 @@ internal sealed class PickerWindow : Window
     private bool _sticky, _holdSelection;
     private Point? _anchor;   // where the pointer was when the selection started being held
 
-    /// Wired by App, which owns the detector and the queue.
+    /// Wired by Program.Main, which owns the detector and the queue.
     public event Action<PickOption, string[]>? Chosen;
     public event Action? Dismissed, Released;
     public event Action<string[]>? Opened;

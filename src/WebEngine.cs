@@ -237,7 +237,7 @@ sealed class WebEngine
     }
 
     // Text recipe: fill the search box, wait for the answer, read it off the
-    // page. `extract` is a JavaScript expression with DOM access; `submit` is
+    // page. `extract` lists the selectors whose text is read; `submit` is
     // a selector to click (empty means none).
     // The whole job has a deadline, so a slow service never wedges the queue.
     public async Task<string> RunPieceAsync(Recipe r, string text,

@@ -742,7 +742,7 @@ internal sealed class Workbench : ToolWindow
         int sw = (int)Math.Round(SheetW / 25.4 * Dpi), sh = (int)Math.Round(SheetH / 25.4 * Dpi);
         var cols = (int)((SheetW - Gap) / (widthMm + Gap));
         var rows = (int)((SheetH - Gap) / (heightMm + Gap));
-        double mm = Dpi / 25.4, cw = widthMm * mm, ch = heightMm * mm, gap = Gap * mm;
+        double pxPerMm = Dpi / 25.4, cw = widthMm * pxPerMm, ch = heightMm * pxPerMm, gap = Gap * pxPerMm;
         double left = (sw - (cols * cw + (cols - 1) * gap)) / 2, top = (sh - (rows * ch + (rows - 1) * gap)) / 2;
         var line = new Pen(Ui.Frozen(Color.FromRgb(0xC8, 0xC8, 0xC8)), 1);
         line.Freeze();
