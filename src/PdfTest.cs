@@ -85,8 +85,9 @@ internal static class PdfTest
 
             // -------------------------------------------------------------- which actions show for a PDF
             var grid = FileActions.GridFor([a]);
-            Check(grid[FileActions.Right]?.Option?.Arg == "compress" && grid[FileActions.Up]?.Option?.Arg == "split" && grid[FileActions.UpLeft]?.Option?.Arg == "jpg"
-                  && grid[FileActions.DownLeft]?.Option?.Arg == "lock" && grid[FileActions.UpRight]?.Bag != null && grid[FileActions.Left]?.Option?.Kind == ActionKind.Open, "");
+            Check(grid[FileActions.Right]?.Option?.Arg == "compress" && grid[FileActions.Up]?.Option?.Arg == "split"
+                  && grid[FileActions.UpLeft]?.Option?.Arg == "jpg" && grid[FileActions.DownLeft]?.Option?.Arg == "lock"
+                  && grid[FileActions.UpRight]?.Bag != null && grid[FileActions.Left]?.Option?.Kind == ActionKind.Open, "");
             var two = FileActions.GridFor([a, b]);
             Check(two[FileActions.Up]?.Option?.Arg == "merge" && two[FileActions.Up]!.Label.StartsWith("2개"), "two PDFs: ↑ 「2개 하나로 합치기」");
 
